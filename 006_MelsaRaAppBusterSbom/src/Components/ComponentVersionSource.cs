@@ -1,0 +1,8 @@
+namespace MelsaRa.AppBuster.Sbom.Components;
+
+public enum ComponentVersionSource
+{
+    VersionInfo,
+    FileNamePattern,
+    None
+}

@@ -127,7 +127,7 @@ public static class CycloneDxInventoryReader
             Name = name,
             Version = Str(element, "version"),
             Publisher = publisher,
-            Kind = Enum.TryParse<InventoryItemKind>(Get(props, "kind"), out var kind) ? kind : InventoryItemKind.Application,
+            Kind = Enum.TryParse<InventoryItemKind>(Get(props, "kind"), out var kind) ? kind : InventoryItemKind.DesktopApp,
             Scope = Enum.TryParse<InventoryScope>(Get(props, "scope"), out var scope) ? scope : InventoryScope.Machine,
             IsStoreApp = Get(props, "storeApp") == "true",
             IsSystemApp = Get(props, "systemApp") == "true",

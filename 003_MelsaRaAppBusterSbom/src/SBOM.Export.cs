@@ -269,11 +269,11 @@ public static class InventoryAnonymizer {
       Items = inventory.Items.Select(item => {
         var clone = item with {
           InstallLocation = AnonymizePath(item.InstallLocation, current, others),
-          UninstallKey = AnonymizeSids(item.UninstallKey)
+          UninstallKey = AnonymizeSids(item.UninstallKey),
+          // Components is set on the copy, so the original item's list is untouched. A null
+          // Components stays null, and each library is copied with a fresh Files list.
+          Components = item.Components?.Select(c => c with { Files = c.Files.Select(f => AnonymizePath(f, current, others)).ToList() }).ToList()
         };
-        // Components is reassigned on the copy, so the original item's list is untouched. A null
-        // Components stays null, and each library is copied with a fresh Files list.
-        clone.Components = item.Components?.Select(c => c with { Files = c.Files.Select(f => AnonymizePath(f, current, others)).ToList() }).ToList();
         return clone;
       }).ToList()
     };

@@ -73,7 +73,7 @@ public sealed class SbomMatcher
         {
             // Frameworks and other kinds are not matched as programs here, but their embedded
             // components below are still checked.
-            var InventoryItem = Item.Kind is InventoryItemKind.Program or InventoryItemKind.UwpApp;
+            var InventoryItem = Item.Kind is InventoryItemKind.DesktopApp or InventoryItemKind.WindowsApp;
             if (InventoryItem && !Item.IsFramework)
             {
                 ProgramsChecked++;

@@ -15,9 +15,6 @@ using System.IO.Enumeration;
 
 namespace MelsaRa.AppBuster.Sbom.Components;
 
-/// <summary>Where a component's version came from.</summary>
-public enum ComponentVersionSource { VersionInfo, FileName }
-
 /// <summary>
 /// Identifies components embedded inside installed programs from their file system, something a
 /// software list cannot show: Chromium and Electron self-update in place, so their files change

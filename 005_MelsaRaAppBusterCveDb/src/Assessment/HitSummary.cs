@@ -46,9 +46,9 @@ public sealed record HitSummary
 
     /// <summary>The most severe status the certain hits justify.</summary>
     public SecurityStatus Status =>
-        Kev > 0 || Highest == SeverityLevel.Critical ? SecurityStatus.HighRisk
-        : Highest == SeverityLevel.High ? SecurityStatus.MediumRisk
-        : SecurityStatus.NoBaseline;
+        Kev > 0 || Highest == SeverityLevel.Critical ? SecurityStatus.Critical
+        : Highest == SeverityLevel.High ? SecurityStatus.Warning
+        : SecurityStatus.Ok;
 
     /// <summary>Sort order for risk views: rows with certain hits first, then by confident severity.</summary>
     public static IComparer<HitSummary> RiskOrder { get; } = Comparer<HitSummary>.Create(CompareRisk);

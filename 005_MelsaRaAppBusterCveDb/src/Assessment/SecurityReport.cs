@@ -83,7 +83,7 @@ public sealed record SecurityReport
     public int AffectedPrograms => Programs.Count(p => p.Summary.HasCertain);
 
     /// <summary>Programs with certain hits whose update outcome is patched or already patched.</summary>
-    public int ProgramsFixableByUpdate => Programs.Count(p => p.Summary.HasCertain && p.Update?.Outcome is UpdateFixOutcome.Patched or UpdateFixOutcome.AlreadyPatched);
+    public int ProgramsFixableByUpdate => Programs.Count(p => p.Summary.HasCertain && p.Update?.Outcome is UpdateFixOutcome.FixesAll or UpdateFixOutcome.FixesSome);
 
     /// <summary>Certain CVEs, across all programs, that taking an update clears.</summary>
     public int CvesFixableByUpdate => Programs.Where(p => p.Update is not null).Sum(p => p.Update!.Fixed);

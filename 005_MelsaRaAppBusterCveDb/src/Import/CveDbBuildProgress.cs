@@ -1,26 +1,8 @@
 /*
- * Declares the build stages, a progress report that pairs a stage with a count, and the finished
+ * Declares a progress report that pairs a build stage with a count, and the finished
  * build's outcome with its output paths, record counts, size and duration.
  */
 namespace MelsaRa.AppBuster.CveDb.Import;
-
-public enum CveDbBuildStage
-{
-    Preparing,
-    Extracting,
-    ProcessingCves,
-    KnownExploited,
-    EpssScores,
-    AlmaAdvisories,
-    RhelAdvisories,
-    UbuntuAdvisories,
-    DebianAdvisories,
-    SuseAdvisories,
-    GoAdvisories,
-    GitRepositories,
-    Packaging,
-    Complete,
-}
 
 /// <summary>
 /// Count defaults to zero, so a stage can be reported without any number.

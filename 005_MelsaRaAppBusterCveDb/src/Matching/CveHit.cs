@@ -4,7 +4,6 @@
  * must be set in the object initializer. The enrichment fields are optional and nullable, so a hit
  * is still valid when a source lacks a score.
  */
-using MelsaRa.AppBuster.Feed.Core;
 
 namespace MelsaRa.AppBuster.CveDb.Matching;
 

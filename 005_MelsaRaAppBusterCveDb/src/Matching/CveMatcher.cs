@@ -131,7 +131,7 @@ public sealed class CveMatcher : IDisposable
                 // verdict that is not NotAffected is downgraded to DefaultVersion.
                 yield return new Candidate(
                     cveId,
-                    !identity.Certain || verdict.Status != VersionStatus.Affected ? MatchConfidence.DefaultVersion : MatchConfidence.Definite,
+                    !identity.Certain || verdict.Status != VersionStatus.Affected ? MatchConfidence.Uncertain : MatchConfidence.Certain,
                     vendor, product, via == "cpe" ? dataSource + " (cpe)" : dataSource, identity.Source, verdict);
             }
         }
@@ -158,7 +158,7 @@ public sealed class CveMatcher : IDisposable
             // hits in the first pass.
             yield return new Candidate(
                 m.CveId,
-                identity.Certain && verdict.Status == VersionStatus.Affected ? MatchConfidence.Definite : MatchConfidence.DefaultVersion,
+                identity.Certain && verdict.Status == VersionStatus.Affected ? MatchConfidence.Certain : MatchConfidence.Uncertain,
                 m.Vendor, m.Product, m.DataSource + " (cpeApplicability)", identity.Source, verdict);
         }
     }

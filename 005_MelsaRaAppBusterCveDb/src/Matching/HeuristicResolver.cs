@@ -3,7 +3,6 @@
  * vendor/product pair marked certain, and the name-based candidates from ProductName are each
  * marked uncertain, with no vendor. Resolve keeps no state between calls.
  */
-using MelsaRa.AppBuster.Feed.Core;
 
 namespace MelsaRa.AppBuster.CveDb.Matching;
 

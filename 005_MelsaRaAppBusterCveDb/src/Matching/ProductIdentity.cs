@@ -5,7 +5,6 @@
  * a product key survives even if normalization yields nothing. VendorLoose stays null when the
  * vendor is unknown.
  */
-using MelsaRa.AppBuster.Feed.Core;
 
 namespace MelsaRa.AppBuster.CveDb.Matching;
 

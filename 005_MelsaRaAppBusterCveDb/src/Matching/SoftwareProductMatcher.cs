@@ -6,7 +6,6 @@
  * each identity in turn. Only Name is required on the record; the other fields are nullable, so a
  * resolver has to cope with any of them being missing.
  */
-using MelsaRa.AppBuster.Feed.Core;
 
 namespace MelsaRa.AppBuster.CveDb.Matching;
 
@@ -36,17 +35,3 @@ public sealed record SoftwareComponent
     public string?                   PackageFamilyName { get; init; }
 }
 
-/// <summary>
-/// Maps an installed component to candidate CVE-catalogue <see cref="ProductIdentity"/>s — the
-/// vendor/product pairs a CVE's product tree could say. Kept as its own seam, separate from finding
-/// lookup, because this is where accuracy is won or lost and it deserves to be evolved independently.
-/// </summary>
-public interface IProductResolver
-{
-    /// <summary>
-    /// Candidate product identities for a component, most specific first. Several are legitimate:
-    /// an app may plausibly map to more than one CVE product tree (a suite and its engine), so the
-    /// caller finds hits for each and records which identity matched.
-    /// </summary>
-    IReadOnlyList<ProductIdentity> Resolve(SoftwareComponent component);
-}

@@ -108,7 +108,7 @@ public sealed record MatchReport
                 h.Cvss?.ToString("0.0", culture),
                 h.Kev ? "yes" : "no",
                 h.Epss?.ToString("0.00000", culture),
-                h.Confidence == HitConfidence.Certain ? "certain" : "uncertain",
+                h.Confidence == MatchConfidence.Certain ? "certain" : "uncertain",
                 h.Severity,
                 h.CvssVersion,
                 h.EpssPercentile?.ToString("0.00000", culture),
@@ -222,7 +222,7 @@ public sealed record MatchReport
                 j.WriteNumber("epssPercentile", pct);
             }
             // Same mapping as in the CSV: anything but Certain is uncertain.
-            j.WriteString("confidence", h.Confidence == HitConfidence.Certain ? "certain" : "uncertain");
+            j.WriteString("confidence", h.Confidence == MatchConfidence.Certain ? "certain" : "uncertain");
             Opt(j, "cveVendor", h.CveVendor);
             Opt(j, "cveProduct", h.CveProduct);
             Opt(j, "range", h.Range);

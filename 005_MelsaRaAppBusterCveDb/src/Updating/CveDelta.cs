@@ -192,7 +192,7 @@ public static class CveDelta
         }
         SqliteConnection.ClearAllPools();
         // The counts come from the in-memory lists, so the file does not have to be read back.
-        return new CveDeltaSummary(ChangedCves: changed.Count, RemovedCves: removed.Count, ScoredCves: scored.Count);
+        return new CveDeltaSummary(Changed: changed.Count, Removed: removed.Count, ScoresOnly: scored.Count);
     }
 
     /// <summary>

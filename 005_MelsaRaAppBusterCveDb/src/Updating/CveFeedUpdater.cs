@@ -380,6 +380,12 @@ public sealed record CveFeedStatus(string Version, DateTimeOffset? ValidUntil)
         => ValidUntil is { } until && until <= now;
 }
 
+/// <summary>Source-generated JSON type info of the state file.</summary>
+[System.Text.Json.Serialization.JsonSerializable(typeof(CveFeedState))]
+internal sealed partial class CveFeedStateJson : System.Text.Json.Serialization.JsonSerializerContext
+{
+}
+
 /// <summary>
 /// State of the feed updater next to the database: which key set it has seen, which version
 /// of the database is installed, and the ETag of the last manifest.

@@ -26,7 +26,7 @@ using MelsaRa.AppBuster.Premium.Lib.Integration;
 using MelsaRa.AppBuster.Security;
 using MelsaRa.AppBuster.WinApp.Configuration;
 using MelsaRa.AppBuster.WinApp.UI.Controls;
-using MelsaRa.AppBuster.WinApp.UI.Main;
+using MelsaRa.AppBuster.WinApp.Support;
 using MelsaRa.AppBuster.WinApp.ViewModel;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Base.Support;

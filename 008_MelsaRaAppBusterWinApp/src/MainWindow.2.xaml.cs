@@ -11,16 +11,11 @@
  */
 using Microsoft.Win32;
 using MelsaRa.AppBuster.LibEngine.App;
-using MelsaRa.AppBuster.Native;
-using MelsaRa.AppBuster.Premium.Lib.App.DataStore;
-using MelsaRa.AppBuster.Premium.Lib.App.Update;
 using MelsaRa.AppBuster.Premium.Lib.Integration;
 using MelsaRa.AppBuster.Security;
-using MelsaRa.AppBuster.Security.Intune;
 using MelsaRa.AppBuster.WinApp.Configuration;
 using MelsaRa.AppBuster.WinApp.UI.Controls;
 using MelsaRa.AppBuster.WinApp.UI.Dialogs.Security;
-using MelsaRa.AppBuster.WinApp.UI.Window;
 using MelsaRa.AppBuster.WinApp.ViewModel;
 using MelsaRa.Shared.Lib.Base.App;
 using MelsaRa.Shared.Lib.Install;

@@ -8,6 +8,19 @@
  * its filter through InstalledAppsAppPackageDataGrid. Identification minimizes the window, lets a
  * picker return a window handle, maps the handle to an executable and then to a loaded package.
  */
+using System.Globalization;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using MelsaRa.AppBuster.LibEngine.App;
+using MelsaRa.AppBuster.Premium.Lib.Integration;
+using MelsaRa.AppBuster.Security;
+using MelsaRa.AppBuster.WinApp.Configuration;
+using MelsaRa.AppBuster.WinApp.UI.Controls;
+using MelsaRa.AppBuster.WinApp.ViewModel;
+using MelsaRa.Shared.Lib.UI.Controls;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
+
 namespace MelsaRa.AppBuster.WinApp;
 
 

@@ -8,19 +8,14 @@
  * dialog. The window is shown on its own or as a banner inside an open action dialog, and while it
  * still asks for consent it waits until no dialog is open.
  */
-using MelsaRa.AppBuster.Flow;
 using MelsaRa.AppBuster.LibEngine.App;
 using MelsaRa.AppBuster.Premium.Lib;
 using MelsaRa.AppBuster.Premium.Lib.Integration;
 using MelsaRa.AppBuster.WinApp.Properties;
 using MelsaRa.AppBuster.Security;
 using MelsaRa.AppBuster.WinApp.Configuration;
-using MelsaRa.AppBuster.WinApp.IntegratedProducts;
 using MelsaRa.AppBuster.WinApp.UI.Controls;
 using MelsaRa.AppBuster.WinApp.UI.Dialogs;
-using MelsaRa.AppBuster.WinApp.UI.Messages;
-using MelsaRa.AppBuster.WinApp.UI.Pages;
-using MelsaRa.AppBuster.WinApp.UI.UserControls;
 using MelsaRa.AppBuster.WinApp.ViewModel;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Base.Settings;
@@ -44,7 +39,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using Wpf.Shared.Lib.Themes;
 using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 
 namespace MelsaRa.AppBuster.WinApp;

@@ -6,9 +6,6 @@
  * WhatsNewVersion. Online help is wired through a registered window message and the F1 key once
  * the window handle exists.
  */
-using MelsaRa.AppBuster.CachedData;
-using MelsaRa.AppBuster.Configuration;
-using MelsaRa.AppBuster.Install;
 using MelsaRa.AppBuster.LibEngine.Appbuster.License.LiveUpdate;
 using MelsaRa.AppBuster.LibEngine.Config;
 using MelsaRa.AppBuster.LibEngine.Products;
@@ -16,21 +13,12 @@ using MelsaRa.AppBuster.LibEngine.Security;
 using MelsaRa.AppBuster.LibEngine.Security.Crypto;
 using MelsaRa.AppBuster.LibEngine.Support;
 using MelsaRa.AppBuster.Premium.Lib;
-using MelsaRa.AppBuster.Premium.Lib.Cleanup;
 using MelsaRa.AppBuster.Premium.Lib.Integration;
-using MelsaRa.AppBuster.Premium.Lib.ScriptsAndTags;
 using MelsaRa.AppBuster.Security;
-using MelsaRa.AppBuster.Setup;
 using MelsaRa.AppBuster.WinApp.Configuration;
-using MelsaRa.AppBuster.WinApp.UI.Appmeta;
-using MelsaRa.AppBuster.WinApp.UI.ControlCenter;
 using MelsaRa.AppBuster.WinApp.UI.Controls;
-using MelsaRa.AppBuster.WinApp.UI.Cve;
 using MelsaRa.AppBuster.WinApp.UI.Dialogs;
-using MelsaRa.AppBuster.WinApp.UI.Help;
-using MelsaRa.AppBuster.WinApp.UI.Premium;
 using MelsaRa.AppBuster.WinApp.UI.Support;
-using MelsaRa.AppBuster.WinApp.UI.Updates;
 using MelsaRa.Shared.Lib;
 using MelsaRa.Shared.Lib.Base;
 using MelsaRa.Shared.Lib.Base.Logging;

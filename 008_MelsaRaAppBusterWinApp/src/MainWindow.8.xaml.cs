@@ -31,22 +31,16 @@ using MelsaRa.Shared.Lib.UI.ResDict;
 using MelsaRa.Shared.Lib.UI.UserControls;
 using MelsaRa.Shared.Lib.Base.Util;
 using MelsaRa.AppBuster;
-using MelsaRa.AppBuster.Integration;
 using MelsaRa.AppBuster.Premium.Lib.Integration;
 using MelsaRa.AppBuster.LibEngine.App;
 using MelsaRa.AppBuster.LibEngine.Util;
 using MelsaRa.AppBuster.Security;
-using MelsaRa.AppBuster.V4.Lib;
-using MelsaRa.AppBuster.V4.Lib.Installer;
-using MelsaRa.AppBuster.WinApp.Actions;
 using MelsaRa.AppBuster.WinApp.UI;
 using MelsaRa.AppBuster.WinApp.UI.Controls;
 using MelsaRa.AppBuster.WinApp.ViewModel;
-using MelsaRa.AppBuster.WinApp.Localization;
 using MelsaRa.AppBuster.Premium.Lib;
 using MelsaRa.Shared.Lib.UI.DataGridCompoundControl;
 using Microsoft.Win32;
-using WindowsShortcut;
 
 namespace MelsaRa.AppBuster.WinApp
 {

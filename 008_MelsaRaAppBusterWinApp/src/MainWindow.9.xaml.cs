@@ -31,8 +31,6 @@ namespace MelsaRa.AppBuster.WinApp;
 /// </summary>
 public partial class MainWindow : Window, IPremiumMainWindow, ISecurityMainWindow
 {
-    private sealed partial record ViewModeOption;
-
     internal class NativeMethods
     {
         /// <summary>

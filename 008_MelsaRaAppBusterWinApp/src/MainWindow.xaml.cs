@@ -29,12 +29,9 @@ using MelsaRa.AppBuster.LibEngine.Recording;
 using MelsaRa.AppBuster.LibEngine.Uninstall;
 using MelsaRa.AppBuster.WinApp.Configuration;
 using MelsaRa.AppBuster.WinApp.Dialogs;
-using MelsaRa.AppBuster.WinApp.Helper;
 using MelsaRa.AppBuster.WinApp.UI.Controls;
 using MelsaRa.AppBuster.WinApp.UI.Dialogs;
 using MelsaRa.AppBuster.WinApp.UI.Identify;
-using MelsaRa.AppBuster.WinApp.UI.Microsoft365;
-using MelsaRa.AppBuster.WinApp.UI.Settings;
 using MelsaRa.AppBuster.WinApp.ViewModel;
 using MelsaRa.Shared.Lib.Base;
 using MelsaRa.Shared.Lib.Base.Config;
@@ -52,7 +49,6 @@ using MelsaRa.Shared.Lib.UI.Support.Icons;
 using MelsaRa.Shared.Lib.Install;
 using MelsaRa.Shared.Lib.UI.Debugging;
 using MelsaRa.Shared.Properties;
-using MelsaRa.AppBuster.WinApp.UI.Helper;
 using BackgroundWorker = System.ComponentModel.BackgroundWorker;
 using Button = System.Windows.Controls.Button;
 using DataGrid = System.Windows.Controls.DataGrid;
@@ -412,15 +408,6 @@ public partial class MainWindow : Window, IPremiumMainWindow, ISecurityMainWindo
 
     #endregion
 
-    #region Sorting
-
-    /// <summary>
-    /// Pairs a display label with the name of the property to sort by.
-    /// </summary>
-    record SortOption(string Label, string PropertyName);
-
-    #endregion
-
     #region IPremiumMainWindow Members
 
     /// <summary>
@@ -640,8 +627,6 @@ public partial class MainWindow : Window, IPremiumMainWindow, ISecurityMainWindo
 
     bool _WhatsNewBarOpen;
 
-    bool _WhatsNewBarClosedBefore;
-
     #endregion
 
     #region Identify teaching tip
@@ -649,16 +634,6 @@ public partial class MainWindow : Window, IPremiumMainWindow, ISecurityMainWindo
     bool _IdentifyTipChecked;
 
     bool _IdentifyTipShown;
-
-    #endregion
-
-    #region WithDropOverlay
-
-    string _DropOverlayFile;
-
-    bool _DropOverlayIsSetup;
-
-    DispatcherTimer _DropOverlayHide;
 
     #endregion
 

@@ -6,6 +6,7 @@
  * per process and appends a fixed company and app segment, then GetConfigFilename adds the file
  * name once per instance and logs whether the file exists.
  */
+using MelsaRa.AppBuster.Premium.Lib.Integration;
 using MelsaRa.AppBuster.WinApp.UI.Controls;
 using MelsaRa.Shared.Lib.Base.FileEx;
 using MelsaRa.Shared.Lib.Base.Logging;
@@ -19,7 +20,7 @@ using System.Xml.Serialization;
 namespace MelsaRa.AppBuster.WinApp.Configuration
 {
     [XmlRoot("Settings")]
-    public class UserSettings : BasicUserSettings, IUpdateSettings, ILogSettings
+    public class UserSettings : BasicUserSettings, IUpdateSettings, ILogSettings, IPremiumSettings
     {
         /// <summary>
         /// Static, so XmlSerializer neither writes nor reads it; one value is shared by every
@@ -48,6 +49,9 @@ namespace MelsaRa.AppBuster.WinApp.Configuration
         string? ILogSettings.DiagnosticLogLocation => null;
 
         #endregion ILogSettings Members
+
+        /// <summary>The premium part saves the settings it changed through the program's own save.</summary>
+        void IPremiumSettings.Save() => AppConfig.SaveUserSettings();
 
         private static string _LocalApplicationData;
         /// <summary>

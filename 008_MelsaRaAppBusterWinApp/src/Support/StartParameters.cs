@@ -7,11 +7,7 @@
  * combinations such as /apply together with a command.
  */
 using System.Globalization;
-using MelsaRa.AppBuster.LibEngine.Support;
-using MelsaRa.AppBuster.WinApp.Globals;
-using MelsaRa.Shared.Lib.Base.Filesystem;
-using MelsaRa.Shared.Lib.Base.Messaging;
-using MelsaRa.Shared.Lib.Native;
+using MelsaRa.AppBuster.WinApp.Configuration;
 
 namespace MelsaRa.AppBuster.WinApp.Support;
 

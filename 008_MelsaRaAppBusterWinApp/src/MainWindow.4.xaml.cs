@@ -17,6 +17,7 @@ using MelsaRa.AppBuster.WinApp.UI.Controls;
 using MelsaRa.AppBuster.WinApp.UI.Support;
 using MelsaRa.AppBuster.WinApp.ViewModel;
 using MelsaRa.Shared.Lib.UI.Converter;
+using MelsaRa.Shared.Lib.UI.Support;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

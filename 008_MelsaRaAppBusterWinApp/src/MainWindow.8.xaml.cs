@@ -22,14 +22,9 @@ using System.Windows.Resources;
 using System.Windows.Markup;
 using MelsaRa.License;
 using MelsaRa.License.LiveUpdateLib;
-using MelsaRa.Shared.Lib.Base.Log;
-using MelsaRa.Shared.Lib.Native;
 using MelsaRa.Shared.Lib.Products;
 using MelsaRa.Shared.Lib.Install;
-using MelsaRa.Shared.Lib.Install.UI;
-using MelsaRa.Shared.Lib.UI.ResDict;
 using MelsaRa.Shared.Lib.UI.UserControls;
-using MelsaRa.Shared.Lib.Base.Util;
 using MelsaRa.AppBuster;
 using MelsaRa.AppBuster.Premium.Lib.Integration;
 using MelsaRa.AppBuster.LibEngine.App;
@@ -39,7 +34,6 @@ using MelsaRa.AppBuster.WinApp.UI;
 using MelsaRa.AppBuster.WinApp.UI.Controls;
 using MelsaRa.AppBuster.WinApp.ViewModel;
 using MelsaRa.AppBuster.Premium.Lib;
-using MelsaRa.Shared.Lib.UI.DataGridCompoundControl;
 using Microsoft.Win32;
 
 namespace MelsaRa.AppBuster.WinApp

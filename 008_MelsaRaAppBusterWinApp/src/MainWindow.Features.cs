@@ -25,7 +25,6 @@ using MelsaRa.AppBuster.WinApp.UI.Controls;
 using MelsaRa.AppBuster.WinApp.UI.Dialogs;
 using MelsaRa.AppBuster.WinApp.UI.Support;
 using MelsaRa.AppBuster.WinApp.ViewModel;
-using MelsaRa.Shared.Lib.Install.BuilderMSI;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Products.Controls.ProductCards;
 using MelsaRa.Shared.Lib.UI.Dialogs;

@@ -787,7 +787,7 @@ public partial class MainWindow : Window, IPremiumMainWindow, ISecurityMainWindo
                 !AppConfig.UserSettings.DoNotShowProductCards && !_productCardsShownThisSession)
             {
                 Hide();
-                ShowProductCardsDialog();
+                ShowProductCardsDialog(default);
             }
         }
 

@@ -10,7 +10,6 @@
  */
 using MelsaRa.AppBuster.LibEngine.Elevation;
 using MelsaRa.AppBuster.Security;
-using MelsaRa.Shared.Lib.Base.Apps;
 using MelsaRa.Shared.Lib.Base.Localization;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Base.Security;

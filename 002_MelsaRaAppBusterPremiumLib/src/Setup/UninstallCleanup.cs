@@ -134,7 +134,7 @@ namespace MelsaRa.AppBuster.Premium.Lib.Setup
             public string? TaskCommand(string taskName) => new LogonTaskScheduler(taskName).QueryCommand();
             public void DeleteTask(string taskName) => new LogonTaskScheduler(taskName).Delete();
 
-            public IReadOnlyList<(int Id, string? ExePath)> OtherProcesses(string exeName)
+            public IReadOnlyList<(int ProcessId, string? ExePath)> OtherProcesses(string exeName)
             {
                 var self = Environment.ProcessId;
                 var others = new List<(int, string?)>();

@@ -1,11 +1,8 @@
 /*
- * Declares the three states a Consumer Features policy reading can end in, and registry access for
- * getting, setting and deleting named values.
+ * Registry access for getting, setting and deleting named values (the states a Consumer Features
+ * policy reading can end in are ConsumerFeaturesPolicyState in ConsumerFeaturesPolicy.cs).
  */
 namespace MelsaRa.AppBuster.Premium.Lib.Tweaks;
-
-/// <summary>How the machine's Consumer Features group policy reads now.</summary>
-public enum ConsumerFeaturesPolicyState { NotSet, SetByAppBuster, Managed }
 
 /// <summary>
 /// Everything needed in place of the Windows registry lives behind this interface.

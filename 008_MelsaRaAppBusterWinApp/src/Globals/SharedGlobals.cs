@@ -7,7 +7,6 @@
 using System.Globalization;
 using System.IO;
 using MelsaRa.AppBuster.WinApp.Configuration;
-using MelsaRa.Shared.Lib.Base.Collections.Extensions;
 using MelsaRa.Shared.Lib.Base.Config;
 using MelsaRa.Shared.Lib.Base.Localization;
 using MelsaRa.Shared.Lib.Base.Online;

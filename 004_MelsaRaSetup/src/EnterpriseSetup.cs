@@ -42,6 +42,13 @@ internal static partial class FolderPicker
     /// </summary>
     private const int ERROR_CANCELLED = unchecked((int)0x800704C7);
 
+    /// The shell's file dialog coclass; cast to IFileOpenDialog.
+    [ComImport]
+    [Guid("DC1C5A9C-E88A-4dde-A5A1-60F82A20AEF7")]
+    private class FileOpenDialog
+    {
+    }
+
     /// <summary>
     /// Members of an IUnknown-based COM import are called by slot position, so this declaration
     /// order must match the native vtable. Reordering, removing or inserting a member would make

@@ -508,7 +508,7 @@ namespace MelsaRa.Setup
                 if (error == ErrorNotReady) { return null; } // Nothing to copy to.
                 // Any failure other than not-ready or locked is shown as unformatted. The device
                 // name serves as the label, because no volume label could be read.
-                drive.State = error == FveLockedVolume ? PortableDriveState.Locked : PortableDriveState.Unformatted;
+                drive.State = error == FveLockedVolume ? PortableDriveState.Locked : PortableDriveState.Unreadable;
                 drive.Label = device.Name;
                 return drive;
             }

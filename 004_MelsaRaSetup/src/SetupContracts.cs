@@ -111,7 +111,7 @@ namespace MelsaRa.Setup
     {
         Ready,
         Locked,
-        Unformatted,
+        Unreadable,
         ReadOnly
     }
 

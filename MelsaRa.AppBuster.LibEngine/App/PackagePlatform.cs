@@ -1,7 +1,0 @@
-namespace MelsaRa.AppBuster.LibEngine.App;
-
-///<summary>Processor architecture of a Store package.</summary>
-public enum PackagePlatform
-{
-    None
-}

@@ -244,10 +244,10 @@ namespace MelsaRa.AppBuster.Security
         {
             string source = p.Stage switch
             {
-                CveDatabaseUpdateStage.Cve => "CVE List",
-                CveDatabaseUpdateStage.Kev => "CISA KEV",
-                CveDatabaseUpdateStage.Epss => "FIRST EPSS",
-                CveDatabaseUpdateStage.Manifest => Properties.Resources.CveDatabase_Title,
+                CveDatabaseUpdateStage.DownloadingCveList => "CVE List",
+                CveDatabaseUpdateStage.DownloadingKev => "CISA KEV",
+                CveDatabaseUpdateStage.DownloadingEpss => "FIRST EPSS",
+                CveDatabaseUpdateStage.DownloadingDatabase => Properties.Resources.CveDatabase_Title,
                 _ => null
             };
             // A null source means the stage is not a download.
@@ -259,8 +259,8 @@ namespace MelsaRa.AppBuster.Security
             }
             return p.Stage switch
             {
-                CveDatabaseUpdateStage.LocatingRelease => Properties.Resources.CveDatabase_Stage_FindingRelease,
-                CveDatabaseUpdateStage.Building => string.Format(CultureInfo.CurrentCulture, Properties.Resources.CveDatabase_Stage_Building, p.Records),
+                CveDatabaseUpdateStage.FindingRelease => Properties.Resources.CveDatabase_Stage_FindingRelease,
+                CveDatabaseUpdateStage.Parsing => string.Format(CultureInfo.CurrentCulture, Properties.Resources.CveDatabase_Stage_Building, p.Records),
                 CveDatabaseUpdateStage.Indexing => Properties.Resources.CveDatabase_Stage_Indexing,
                 CveDatabaseUpdateStage.Verifying => Properties.Resources.CveDatabase_Stage_Verifying,
                 _ => string.Empty

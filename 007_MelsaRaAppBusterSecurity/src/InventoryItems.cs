@@ -35,14 +35,14 @@ public static class InventoryItems
         if (name is null) return null;
 
         var kind = KindOf(app.ComponentType);
-        // Packaged kinds include Windows features, but only MSIX and desktop bridge items also get
-        // a full package name below.
-        bool isPackage = kind is InventoryItemKind.MsixPackage or InventoryItemKind.DesktopBridge or InventoryItemKind.WindowsFeature;
+        // Packaged kinds include orphaned Store apps and staged remnants, but only installed Store
+        // apps and staged remnants also get a full package name below.
+        bool isPackage = kind is InventoryItemKind.WindowsApp or InventoryItemKind.OrphanedWindowsApp or InventoryItemKind.StagedRemnant;
         // Only the first product property feeds version, scope, key and architecture; when there
         // is none, those fields fall back to null or Unknown.
         var product = app.ProductProperties?.FirstOrDefault();
 
-        // Negative sizes are clamped to zero. The user count is set only for MSIX packages whose
+        // Negative sizes are clamped to zero. The user count is set only for Store apps whose
         // user list was loaded, and stays null otherwise.
         return new InventoryItem
         {
@@ -52,11 +52,11 @@ public static class InventoryItems
             Kind = kind,
             Scope = ScopeOf(kind, product?.SourceHive),
             IsStoreApp = app.ComponentType.HasFlag(ComponentType.StoreApp),
-            IsSystemApp = app.ComponentType.HasFlag(ComponentType.SystemApp),
+            IsSystemApp = app.ComponentType.HasFlag(ComponentType.System),
             IsFramework = app.ComponentType.HasFlag(ComponentType.Framework),
             IsHidden = app.ComponentType.HasFlag(ComponentType.Hidden),
 
-            PackageFullName = kind is InventoryItemKind.MsixPackage or InventoryItemKind.DesktopBridge ? NullIfEmpty(app.Fullname) : null,
+            PackageFullName = kind is InventoryItemKind.WindowsApp or InventoryItemKind.StagedRemnant ? NullIfEmpty(app.Fullname) : null,
             PackageFamilyName = isPackage ? NullIfEmpty(app.FamilyName) : null,
             ProductCode = ProductCodeFromKey(product?.SourceKeyPath),
             UninstallKey = FormatUninstallKey(product?.SourceHive, product?.SourceKeyPath),
@@ -67,7 +67,7 @@ public static class InventoryItems
             InstallDate = app.InstalledDate,
             SizeBytes = Math.Max(0, app.FileSizeApp),
             InstalledForCurrentUser = app.IsInstalledForCurrentUser,
-            UserCount = kind == InventoryItemKind.MsixPackage && app.PackageUsers is not null ? app.InteractiveUserCount : null,
+            UserCount = kind == InventoryItemKind.WindowsApp && app.PackageUsers is not null ? app.InteractiveUserCount : null,
         };
     }
 
@@ -103,25 +103,25 @@ public static class InventoryItems
     }
 
     /// <summary>
-    /// The order of the checks sets precedence: a type flagged both DesktopBridge and Service maps
-    /// to DesktopBridge. A type with none of these flags is treated as an MSIX package.
+    /// The order of the checks sets precedence: a type flagged both OrphanedDesktopApp and
+    /// DesktopApp maps to OrphanedDesktopApp. A type with none of these flags is treated as a Store app.
     /// </summary>
     public static InventoryItemKind KindOf(ComponentType type) =>
-        type.HasFlag(ComponentType.DesktopBridge) ? InventoryItemKind.DesktopBridge
-            : type.HasFlag(ComponentType.Driver) ? InventoryItemKind.Driver
-            : type.HasFlag(ComponentType.Service) ? InventoryItemKind.Service
-            : type.HasFlag(ComponentType.WindowsFeature) ? InventoryItemKind.WindowsFeature
-            : type.HasFlag(ComponentType.Program) ? InventoryItemKind.UninstallEntry
-            : InventoryItemKind.MsixPackage;
+        type.HasFlag(ComponentType.OrphanedDesktopApp) ? InventoryItemKind.OrphanedDesktopApp
+            : type.HasFlag(ComponentType.OrphanedApp) ? InventoryItemKind.OrphanedWindowsApp
+            : type.HasFlag(ComponentType.DefectApp) ? InventoryItemKind.DefectApp
+            : type.HasFlag(ComponentType.AppXRemnant) ? InventoryItemKind.StagedRemnant
+            : type.HasFlag(ComponentType.DesktopApp) ? InventoryItemKind.DesktopApp
+            : InventoryItemKind.WindowsApp;
 
     /// <summary>
-    /// MSIX packages always count as per-user. Registry-backed kinds take their scope from the
-    /// hive, and features and desktop bridge apps stay Unknown.
+    /// Store apps always count as per-user. Registry-backed kinds take their scope from the
+    /// hive, and the other packaged kinds stay Unknown.
     /// </summary>
     public static InventoryScope ScopeOf(InventoryItemKind kind, RegistryHive? hive) => kind switch
     {
-        InventoryItemKind.MsixPackage => InventoryScope.User,
-        InventoryItemKind.UninstallEntry or InventoryItemKind.Service or InventoryItemKind.Driver
+        InventoryItemKind.WindowsApp => InventoryScope.User,
+        InventoryItemKind.DesktopApp or InventoryItemKind.OrphanedDesktopApp or InventoryItemKind.DefectApp
             => hive switch
             {
                 RegistryHive.LocalMachine => InventoryScope.Machine,

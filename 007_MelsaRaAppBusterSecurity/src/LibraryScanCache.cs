@@ -132,7 +132,7 @@ internal sealed class LibraryScanCache
                 IReadOnlyList<EmbeddedComponent> found = searched.Components ?? Array.Empty<EmbeddedComponent>();
                 answers[original] = found;
                 if (keys.TryGetValue(original, out string? key)
-                    && searched.ComponentScan is ComponentScanStatus.Complete or ComponentScanStatus.Limited)
+                    && searched.ComponentScan is ComponentScanStatus.Scanned or ComponentScanStatus.Truncated)
                 {
                     // A copy of the list is stored with the current time, which restarts its
                     // MaxAge.

@@ -261,9 +261,9 @@ public sealed class SecurityArea
             return;
         }
         MelsaRa.AppBuster.CveDb.Assessment.SecurityReport? report = service.Report;
-        // No report, Idle or Scanning clears the list, whereas Matching returned above and leaves
-        // the badges already shown in place.
-        if (report is null || service.State is SecurityScanState.Idle or SecurityScanState.Scanning)
+        // No report or a scan not started clears the list, whereas Matching returned above and
+        // leaves the badges already shown in place.
+        if (report is null || service.State is SecurityScanState.NotStarted)
         {
             ClearList();
             return;
@@ -284,7 +284,7 @@ public sealed class SecurityArea
                 continue;
             }
             (string updateText, UpdateKind updateKind) = SecurityOverviewModel.UpdateText(program, WingetUsable);
-            if (updateKind is UpdateKind.Known or UpdateKind.UsesAuto)
+            if (updateKind is UpdateKind.FixesAll or UpdateKind.FixesSome)
             {
                 // The rank counts down with report order: with 5 programs, index 0 gets 5 and
                 // index 4 gets 1.
@@ -299,8 +299,8 @@ public sealed class SecurityArea
         // The chip filter shows only apps that got a badge, labelled with the badge count.
         _Host.SetExtensionView(Resources.Security_Chip, app => badges.ContainsKey(app), badges.Count);
         _Host.SetAppBadges(badges);
-        // The note with the count is passed only when at least one app has a known or automatic
-        // update.
+        // The note with the count is passed only when at least one app has an update that fixes
+        // some or all of its CVEs.
         _Host.SetUpdateRanks(ranks, ranks.Count > 0 ? string.Format(CultureInfo.CurrentCulture, Resources.Security_UpdatesNote, ranks.Count) : null);
     }
 }

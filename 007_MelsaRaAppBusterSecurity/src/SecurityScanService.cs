@@ -33,7 +33,7 @@ public sealed class SecurityScanService
     /// The store location is computed on demand; before SecurityIntegration is initialized the
     /// lambda returns null.
     /// </summary>
-    private readonly LibraryScanCache _Libraries = new(diagnostics: null, location: () => SecurityIntegration.IsInitialized
+    private readonly LibraryScanCache _Libraries = new(store: () => SecurityIntegration.IsInitialized
         ? new LibraryScanCache.StoreLocation(
             Path.Combine(SecurityIntegration.Host.DataPath, "library-cache.json"),
             SecurityIntegration.Host.ProductVersion)
@@ -188,7 +188,7 @@ public sealed class SecurityScanService
 
             // Programs first, the library folders follow
             SecurityReport first = SecurityAssessor.Assess(matcher, info,
-                programs.Select(p => Subject(p.App, p.Item, null)), os, full: true,
+                programs.Select(p => Subject(p.App, p.Item, null)), os, librariesPending: true,
                 DateTimeOffset.UtcNow, token);
             // The program-only report is published early, without run, so Assessing stays true
             // until the libraries are done.
@@ -203,7 +203,7 @@ public sealed class SecurityScanService
             SecurityReport second = SecurityAssessor.Assess(matcher, info,
                 programs.Select(p => Subject(p.App, p.Item,
                     libraries.TryGetValue(p.Item, out IReadOnlyList<EmbeddedComponent>? list) ? list : null)),
-                os, full: false, DateTimeOffset.UtcNow, token);
+                os, librariesPending: false, DateTimeOffset.UtcNow, token);
             // Only this call and the two failure paths end a pass and can set AssessedAt.
             Set(SecurityScanState.Ready, second, run);
             Log("libraries", second, clock.Elapsed);
@@ -223,15 +223,15 @@ public sealed class SecurityScanService
     /// <summary>The installed programs of interest, with the SBOM item each becomes.</summary>
     internal static List<(AppPackage App, InventoryItem Item)> Programs(IEnumerable<AppPackage> apps)
     {
-        // Only Registry and Uwp items that are not frameworks are kept; a null item fails the
-        // pattern and is dropped.
+        // Only desktop programs and Store apps that are not frameworks are kept; a null item fails
+        // the pattern and is dropped.
         List<(AppPackage, InventoryItem)> programs = new();
         foreach (AppPackage app in apps)
         {
             try
             {
                 InventoryItem? item = InventoryItems.ToItem(app);
-                if (item is { Kind: InventoryItemKind.Registry or InventoryItemKind.Uwp, IsFramework: false })
+                if (item is { Kind: InventoryItemKind.DesktopApp or InventoryItemKind.WindowsApp, IsFramework: false })
                     programs.Add((app, item));
             }
             catch (Exception ex)

@@ -56,13 +56,13 @@ public static class SeverityPalette
     public static Brush Bar(SeverityLevel level) => Background(level);
 
     /// <summary>
-    /// Only Critical, High and Ok get their own colour; every other status gets the grey
+    /// Only Critical, Warning and Ok get their own colour; every other status gets the grey
     /// UnratedBrush, which matches Muted in colour but is a separate instance.
     /// </summary>
     public static Brush ForStatus(SecurityStatus status) => status switch
     {
         SecurityStatus.Critical => CriticalBrush,
-        SecurityStatus.High => HighBrush,
+        SecurityStatus.Warning => HighBrush,
         SecurityStatus.Ok => Ok,
         _ => UnratedBrush,
     };

@@ -30,7 +30,6 @@ using MelsaRa.AppBuster.LibEngine.Undo;
 using MelsaRa.AppBuster.LibEngine.Winget;
 using MelsaRa.AppBuster.WinApp.Configuration;
 using MelsaRa.AppBuster.WinApp.Dialogs;
-using MelsaRa.AppBuster.WinApp.Utils;
 using MelsaRa.AppBuster.WinApp.ViewModel;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Base.Security;

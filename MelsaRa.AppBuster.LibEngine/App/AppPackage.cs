@@ -1,6 +1,104 @@
+using System.Diagnostics;
+using MelsaRa.AppBuster.LibEngine.MSI.ProductBuilder;
+using MelsaRa.AppBuster.LibEngine.Uninstall;
+
 namespace MelsaRa.AppBuster.LibEngine.App;
 
-///<summary>One installed program or Store app.</summary>
+///<summary>One installed program (an Uninstall registry entry) or Store app.</summary>
 public class AppPackage
 {
+    ///<summary>Whom a removal is for; each wider scope includes the narrower ones.</summary>
+    [Flags]
+    public enum RemovalType
+    {
+        None = 0,
+        CurrentUser = 1,
+        AllUsers = 2,
+        Machine = 4,
+        ForCurrentUser = CurrentUser,
+        ForAllUsers = CurrentUser | AllUsers,
+        AllForCurrentMachine = CurrentUser | AllUsers | Machine
+    }
+
+    public string DisplayName { get; set; } = string.Empty;
+    public string? Publisher { get; set; }
+    public string VersionText { get; set; } = string.Empty;
+    ///<summary>Unique name: the package full name of a Store app, the hive, view and key name of a program.</summary>
+    public string Fullname { get; set; } = string.Empty;
+    ///<summary>Package family name of a Store app.</summary>
+    public string? FamilyName { get; set; }
+    public ComponentType ComponentType { get; set; }
+    public RecommendationType Recommendation { get; set; }
+    public string? InstalledLocation { get; set; }
+    public DateTime? InstalledDate { get; set; }
+    ///<summary>Size in bytes; 0 when unknown.</summary>
+    public long FileSizeApp { get; set; }
+    public bool IsInstalledForCurrentUser { get; set; }
+    ///<summary>SIDs of the users a Store app is installed for; null when not read.</summary>
+    public List<string>? PackageUsers { get; set; }
+    public int InteractiveUserCount => PackageUsers?.Count(s => s.StartsWith("S-1-5-21-", StringComparison.Ordinal)) ?? 0;
+    public List<PackagePlatform> PackagePlatforms { get; set; } = [];
+    public List<ProductProperties> ProductProperties { get; set; } = [];
+    public string? UninstallString { get; set; }
+    public string? QuietUninstallString { get; set; }
+    public string? WingetPackageId { get; set; }
+    public string? WingetAvailableVersion { get; set; }
+    public bool IsWingetUpdateAvailable => !string.IsNullOrEmpty(WingetPackageId) && !string.IsNullOrEmpty(WingetAvailableVersion)
+        && !string.Equals(WingetAvailableVersion, VersionText, StringComparison.OrdinalIgnoreCase);
+    ///<summary>Set by the last uninstall when the uninstaller asked for a restart.</summary>
+    public bool RestartRequired { get; private set; }
+    ///<summary>Not in the baseline of known apps given to the scan.</summary>
+    public bool IsNewOrChanged { get; set; }
+
+    public bool IsDesktopApp => ComponentType.HasFlag(ComponentType.DesktopApp);
+    public bool IsDefectApp => ComponentType.HasFlag(ComponentType.DefectApp);
+    public bool IsOrphanedApp => ComponentType.HasFlag(ComponentType.OrphanedApp);
+    public bool IsOrphanedDesktopApp => ComponentType.HasFlag(ComponentType.OrphanedDesktopApp);
+
+    ///<summary>What a rescan uses to recognise the same package: its unique name and kind.</summary>
+    public string ScanIdentity => Fullname + "|" + (int)ComponentType;
+
+    ///<summary>Name and version: a change of either makes the app new or changed against a baseline.</summary>
+    public string FingerPrint => Fullname + "|" + VersionText;
+
+    ///<summary>
+    /// Removes the app: a Store app through PowerShell's Remove-AppxPackage (for all users, and
+    /// deprovisioned for the machine, as the removal type says), a program by running its
+    /// uninstall command (its quiet form when asked and known) and waiting for it. A failing exit
+    /// code throws; a restart code sets RestartRequired.
+    ///</summary>
+    public void Uninstall(RemovalType removalType, bool quiet = false)
+    {
+        RestartRequired = false;
+        UninstallCommand command = UninstallCommandFor(removalType, quiet)
+            ?? throw new InvalidOperationException("'" + DisplayName + "' has no uninstall command.");
+        var info = new ProcessStartInfo(Environment.ExpandEnvironmentVariables(command.FileName), command.Arguments)
+        {
+            UseShellExecute = false,
+            CreateNoWindow = command.FileName == "powershell.exe",
+        };
+        using Process process = Process.Start(info) ?? throw new InvalidOperationException("'" + command + "' did not start.");
+        process.WaitForExit();
+        if (!UninstallCommand.IsSuccess(process.ExitCode))
+            throw new InvalidOperationException("'" + command + "' ended with exit code " + process.ExitCode + ".");
+        RestartRequired = UninstallCommand.IsRestartRequired(process.ExitCode);
+    }
+
+    ///<summary>The command that removes this package for the given scope; null when there is none.</summary>
+    public UninstallCommand? UninstallCommandFor(RemovalType removalType, bool quiet)
+    {
+        if (ComponentType.HasFlag(ComponentType.AppX) || ComponentType.HasFlag(ComponentType.AppXRemnant))
+        {
+            string script = "Remove-AppxPackage -Package '" + Fullname.Replace("'", "''") + "'"
+                + (removalType.HasFlag(RemovalType.AllUsers) ? " -AllUsers" : "");
+            if (removalType.HasFlag(RemovalType.Machine) && FamilyName is not null)
+                script += "; Get-AppxProvisionedPackage -Online | Where-Object PackageName -like '"
+                    + FamilyName.Split('_')[0].Replace("'", "''") + "_*' | Remove-AppxProvisionedPackage -Online";
+            return new UninstallCommand("powershell.exe", "-NoProfile -NonInteractive -Command \"" + script + "\"");
+        }
+        return (quiet ? UninstallCommand.Quiet(UninstallString, QuietUninstallString) : null)
+            ?? UninstallCommand.Parse(UninstallString);
+    }
+
+    public override string ToString() => DisplayName;
 }

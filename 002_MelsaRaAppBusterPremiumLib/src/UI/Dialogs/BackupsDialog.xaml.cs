@@ -18,6 +18,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using MelsaRa.AppBuster.LibEngine.Elevation;
+using MelsaRa.AppBuster.LibEngine.Undo;
 using MelsaRa.AppBuster.Premium.Lib.Integration;
 using MelsaRa.AppBuster.Premium.Lib.Properties;
 using MelsaRa.AppBuster.Premium.Lib.Undo;

@@ -11,7 +11,7 @@ namespace MelsaRa.AppBuster.WinApp.UI.Controls;
 /// <summary>
 /// Interaktionslogik für IconControl.xaml
 /// </summary>
-public partial class IconControl
+public partial class IconControl : System.Windows.Controls.UserControl
 {
     public static readonly DependencyProperty IconBoxSizeProperty =
         DependencyProperty.Register("IconBoxSize", typeof(double), typeof(IconControl), new PropertyMetadata(32.0));

@@ -1,0 +1,10 @@
+namespace MelsaRa.AppBuster.Security;
+
+/// <summary>Which panel of the security overview shows.</summary>
+public enum OverviewView
+{
+    Waiting,
+    NoDatabase,
+    Failed,
+    Report,
+}

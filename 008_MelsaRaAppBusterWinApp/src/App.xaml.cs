@@ -68,6 +68,8 @@ public partial class App : Application
 
             case StartPath.ElevatedBroker:
                 ElevatedBroker.UpgradeOfferHandler = UpgradeOfferBrokerInstall.HandleInBroker;
+                ElevatedBroker.MachinePolicyHandler = Premium.Lib.Tweaks.MachinePolicies.SetInThisProcess;
+                ElevatedBroker.RestorePointHandler = SystemRestorePoint.CreateSystemRestorePointInProcess;
                 Shutdown(ElevatedBroker.Run(StartParameters.BrokerPipeName, StartParameters.BrokerParentPid,
                     StartParameters.BrokerClientSid, StartParameters.BrokerLog));
                 return;

@@ -25,7 +25,7 @@ using MelsaRa.AppBuster.LibEngine;
 using MelsaRa.AppBuster.LibEngine.App;
 using MelsaRa.AppBuster.LibEngine.Elevation;
 using MelsaRa.AppBuster.LibEngine.History;
-using MelsaRa.AppBuster.LibEngine.Support.FileOps;
+using static MelsaRa.AppBuster.LibEngine.Support.FileOps;
 using MelsaRa.AppBuster.LibEngine.Undo;
 using MelsaRa.AppBuster.LibEngine.Winget;
 using MelsaRa.AppBuster.WinApp.Configuration;

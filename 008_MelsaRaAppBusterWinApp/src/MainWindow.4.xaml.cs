@@ -10,7 +10,7 @@
  */
 using MelsaRa.AppBuster.LibEngine.App;
 using MelsaRa.AppBuster.LibEngine.Elevation;
-using MelsaRa.AppBuster.LibEngine.Support.FileOps;
+using static MelsaRa.AppBuster.LibEngine.Support.FileOps;
 using MelsaRa.AppBuster.WinApp.Configuration;
 using MelsaRa.AppBuster.WinApp.Dialogs;
 using MelsaRa.AppBuster.WinApp.UI.Controls;

@@ -1,6 +1,9 @@
 using System.Diagnostics;
+using System.Runtime.InteropServices;
+using MelsaRa.AppBuster.LibEngine.Elevation;
 using MelsaRa.AppBuster.LibEngine.MSI.ProductBuilder;
 using MelsaRa.AppBuster.LibEngine.Uninstall;
+using MelsaRa.AppBuster.LibEngine.Winget;
 
 namespace MelsaRa.AppBuster.LibEngine.App;
 
@@ -83,6 +86,57 @@ public class AppPackage
             throw new InvalidOperationException("'" + command + "' ended with exit code " + process.ExitCode + ".");
         RestartRequired = UninstallCommand.IsRestartRequired(process.ExitCode);
     }
+
+    ///<summary>
+    /// Removes the app as <see cref="Uninstall(RemovalType, bool)"/> does, reporting its start. An
+    /// uninstaller asks for the rights it needs itself, so the elevation service is not used for it.
+    ///</summary>
+    public void Uninstall(RemovalType removalType, IElevationService? elevation, IProgress<AppActionProgress>? progress = null)
+    {
+        progress?.Report(new AppActionProgress { StatusText = DisplayName });
+        Uninstall(removalType);
+    }
+
+    ///<summary>Asks each locking process that can be closed to close, and ends it when it does not within five seconds.</summary>
+    public void CloseLockingProcesses(IReadOnlyList<LockerInfo> lockers, IElevationService? elevation)
+    {
+        foreach (LockerInfo locker in lockers.Where(l => l.CanBeClosed))
+        {
+            try
+            {
+                using Process process = Process.GetProcessById(locker.Pid);
+                if (!process.CloseMainWindow() || !process.WaitForExit(5000))
+                    process.Kill();
+                process.WaitForExit(5000);
+            }
+            catch (ArgumentException)
+            {
+                // Already gone.
+            }
+        }
+    }
+
+    ///<summary>
+    /// Queues the app's install folder, its files first, for deletion at the next restart. True when
+    /// everything was queued; this needs administrator rights.
+    ///</summary>
+    public bool ScheduleRemovalOnReboot(RemovalType removalType, IElevationService? elevation, IProgress<AppActionProgress>? progress = null)
+    {
+        if (string.IsNullOrWhiteSpace(InstalledLocation) || !Directory.Exists(InstalledLocation))
+            return false;
+        progress?.Report(new AppActionProgress { StatusText = DisplayName });
+        bool queued = true;
+        foreach (string file in Directory.EnumerateFiles(InstalledLocation, "*", SearchOption.AllDirectories))
+            queued &= MoveFileEx(file, null, MoveFileDelayUntilReboot);
+        foreach (string folder in Directory.EnumerateDirectories(InstalledLocation, "*", SearchOption.AllDirectories).OrderByDescending(f => f.Length))
+            queued &= MoveFileEx(folder, null, MoveFileDelayUntilReboot);
+        return queued & MoveFileEx(InstalledLocation, null, MoveFileDelayUntilReboot);
+    }
+
+    private const int MoveFileDelayUntilReboot = 4;
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern bool MoveFileEx(string existingFileName, string? newFileName, int flags);
 
     ///<summary>The command that removes this package for the given scope; null when there is none.</summary>
     public UninstallCommand? UninstallCommandFor(RemovalType removalType, bool quiet)

@@ -3,6 +3,7 @@
  * empty or unreadable file. Save with null or empty text deletes the file, so both paths end in
  * the same unlicensed state. Errors are caught in both methods and only logged as warnings.
  */
+using System.IO;
 using MelsaRa.Shared.Lib.Base.Logging;
 
 namespace MelsaRa.AppBuster.Premium.Lib.Licensing;

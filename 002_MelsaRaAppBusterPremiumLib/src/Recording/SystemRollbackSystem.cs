@@ -6,6 +6,7 @@
  * instead of throwing, and the shortcut and profile folders are worked out once at construction.
  */
 using System.Linq;
+using System.IO;
 using Environment = System.Environment;
 using Microsoft.Win32;
 using MelsaRa.AppBuster.LibEngine.Undo;

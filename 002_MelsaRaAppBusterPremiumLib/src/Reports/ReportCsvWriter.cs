@@ -6,6 +6,7 @@
  * Every field is escaped by CsvInventoryWriter.Escape against the chosen separator.
  */
 using System.Globalization;
+using System.IO;
 using System.Text;
 using MelsaRa.AppBuster.LibEngine.History;
 using MelsaRa.AppBuster.Sbom;

@@ -4,6 +4,7 @@
  * waits up to Timeout, and counts success only as a non-empty PDF on disk, logging failures and
  * returning false.
  */
+using System.IO;
 using Microsoft.Win32;
 using MelsaRa.Shared.Lib.Base.Logging;
 

@@ -83,9 +83,9 @@ public partial class BackupsDialog : Window
         // returned unchanged.
         return kind switch
                {
-                "Leftover" => Resources.Backup_Kind_Leftover,
-                "MsiProgram" => Resources.Backup_Kind_Msi,
-                "ExeProgram" => Resources.Backup_Kind_Exe,
+                "Leftover" => Properties.Resources.Backup_Kind_Leftover,
+                "MsiProgram" => Properties.Resources.Backup_Kind_Msi,
+                "ExeProgram" => Properties.Resources.Backup_Kind_Exe,
                 _ => kind
                };
     }
@@ -121,7 +121,7 @@ public partial class BackupsDialog : Window
         // The retention line shows the summed TotalBytes of every listed row, formatted once by
         // FormatSize. With no rows the sum is zero.
         this.RetentionText.Text = string.Format(CultureInfo.CurrentCulture,
-                                                Resources.Backup_Retention,
+                                                Properties.Resources.Backup_Retention,
                                                 RemovalBackupStore.FormatSize(Rows.Sum(R => R.Entry.Manifest.TotalBytes)));
 
         // Replacing ItemsSource changes what can be selected, so the buttons are recomputed from
@@ -187,7 +187,7 @@ public partial class BackupsDialog : Window
         string Question = BuildRestoreQuestion(Manifest, Check, Row.Date);
 
         if (MessageBoxEx.Show(Question,
-                               Resources.Backup_Title,
+                               Properties.Resources.Backup_Title,
                                MessageBoxButton.YesNo,
                                Check.HasConflicts || Check.Partial ? MessageBoxImage.Warning : MessageBoxImage.Question) !=
             MessageBoxResult.Yes)
@@ -212,10 +212,10 @@ public partial class BackupsDialog : Window
 
             MessageBoxEx.Show(string.Format(CultureInfo.CurrentCulture,
                                              Restart
-                                                 ? Resources.Backup_Restore_DoneRestart
-                                                 : Resources.Backup_Restore_Done,
+                                                 ? Properties.Resources.Backup_Restore_DoneRestart
+                                                 : Properties.Resources.Backup_Restore_Done,
                                              Manifest.App),
-                               Resources.Backup_Title,
+                               Properties.Resources.Backup_Title,
                                MessageBoxButton.OK,
                                MessageBoxImage.Information);
         }
@@ -233,7 +233,7 @@ public partial class BackupsDialog : Window
             Internals.Log?.Info("Restoring '{0}' refused ({1}): {2}", Manifest.App, Ex.Reason, Ex.Message);
 
             MessageBoxEx.Show(RefusalText(Ex),
-                               Resources.Backup_Title,
+                               Properties.Resources.Backup_Title,
                                MessageBoxButton.OK,
                                MessageBoxImage.Warning);
         }
@@ -242,8 +242,8 @@ public partial class BackupsDialog : Window
             // The log gets the full exception text, while the user sees only its Message.
             Internals.Log?.Error("Restoring '{0}' failed: {1}", Manifest.App, Ex.ToString());
 
-            MessageBoxEx.Show(string.Format(CultureInfo.CurrentCulture, Resources.Backup_Restore_Error_Failed, Ex.Message),
-                               Resources.Backup_Title,
+            MessageBoxEx.Show(string.Format(CultureInfo.CurrentCulture, Properties.Resources.Backup_Restore_Error_Failed, Ex.Message),
+                               Properties.Resources.Backup_Title,
                                MessageBoxButton.OK,
                                MessageBoxImage.Error);
         }
@@ -265,11 +265,11 @@ public partial class BackupsDialog : Window
     internal static string BuildRestoreQuestion(BackupManifest manifest, RestoreCheck check, string date)
     {
         // Each note below is appended after a blank line.
-        var Text = string.Format(CultureInfo.CurrentCulture, Resources.Backup_Restore_Confirm, manifest.App, date);
+        var Text = string.Format(CultureInfo.CurrentCulture, Properties.Resources.Backup_Restore_Confirm, manifest.App, date);
 
         if (check.Partial)
         {
-            Text += Environment.NewLine + Environment.NewLine + Resources.Backup_Restore_Partial;
+            Text += Environment.NewLine + Environment.NewLine + Properties.Resources.Backup_Restore_Partial;
         }
 
         // A reinstalled app takes precedence: the existing-entries note is added only when
@@ -279,7 +279,7 @@ public partial class BackupsDialog : Window
         if (check.InstalledAgain)
         {
             Text += Environment.NewLine + Environment.NewLine +
-                    string.Format(CultureInfo.CurrentCulture, Resources.Backup_Restore_InstalledAgain,
+                    string.Format(CultureInfo.CurrentCulture, Properties.Resources.Backup_Restore_InstalledAgain,
                                   check.InstalledVersion ?? "?");
         }
         else if (check.ExistingFiles.Count > 0 || check.ExistingKeys.Count > 0)
@@ -287,7 +287,7 @@ public partial class BackupsDialog : Window
             // Either count alone is enough. For example, 3 existing files and 0 keys still adds
             // the note, with both numbers.
             Text += Environment.NewLine + Environment.NewLine +
-                    string.Format(CultureInfo.CurrentCulture, Resources.Backup_Restore_Existing,
+                    string.Format(CultureInfo.CurrentCulture, Properties.Resources.Backup_Restore_Existing,
                                   check.ExistingFiles.Count, check.ExistingKeys.Count);
         }
 
@@ -298,12 +298,12 @@ public partial class BackupsDialog : Window
     internal static string RefusalText(RestoreRefusedException ex) =>
         ex.Reason switch
         {
-            RestoreRefusal.Tampered => Resources.Backup_Restore_Error_Tampered,
-            RestoreRefusal.NotTrusted => Resources.Backup_Restore_Error_NotTrusted,
-            RestoreRefusal.NotFound => Resources.Backup_Restore_Error_NotFound,
-            RestoreRefusal.InstallerCancelled => Resources.Backup_Restore_Error_Cancelled,
-            RestoreRefusal.Conflicts => Resources.Backup_Restore_Error_Conflicts,
-            _ => string.Format(CultureInfo.CurrentCulture, Resources.Backup_Restore_Error_Failed, ex.Message)
+            RestoreRefusal.Tampered => Properties.Resources.Backup_Restore_Error_Tampered,
+            RestoreRefusal.NotTrusted => Properties.Resources.Backup_Restore_Error_NotTrusted,
+            RestoreRefusal.NotFound => Properties.Resources.Backup_Restore_Error_NotFound,
+            RestoreRefusal.InstallerCancelled => Properties.Resources.Backup_Restore_Error_Cancelled,
+            RestoreRefusal.Conflicts => Properties.Resources.Backup_Restore_Error_Conflicts,
+            _ => string.Format(CultureInfo.CurrentCulture, Properties.Resources.Backup_Restore_Error_Failed, ex.Message)
         };
 
     private void DeleteButton_Click(object sender, RoutedEventArgs e)
@@ -318,9 +318,9 @@ public partial class BackupsDialog : Window
         // Unlike restore, deletion runs on the UI thread and has no conflict check. Answering No
         // returns before the reload, so the list is left untouched.
         if (MessageBoxEx.Show(
-                               string.Format(CultureInfo.CurrentCulture, Resources.Backup_Delete_Confirm, Row.Entry.Manifest.App,
+                               string.Format(CultureInfo.CurrentCulture, Properties.Resources.Backup_Delete_Confirm, Row.Entry.Manifest.App,
                                              Row.Date),
-                               Resources.Backup_Title,
+                               Properties.Resources.Backup_Title,
                                MessageBoxButton.YesNo,
                                MessageBoxImage.Question) !=
             MessageBoxResult.Yes)
@@ -341,8 +341,8 @@ public partial class BackupsDialog : Window
         {
             Internals.Log?.Error("Deleting backup '{0}' failed: {1}", Row.Entry.Name, Ex.Message);
 
-            MessageBoxEx.Show(string.Format(CultureInfo.CurrentCulture, Resources.Backup_Delete_Error, Ex.Message),
-                               Resources.Backup_Title,
+            MessageBoxEx.Show(string.Format(CultureInfo.CurrentCulture, Properties.Resources.Backup_Delete_Error, Ex.Message),
+                               Properties.Resources.Backup_Title,
                                MessageBoxButton.OK,
                                MessageBoxImage.Error);
         }
@@ -383,12 +383,12 @@ public partial class BackupsDialog : Window
             this.Date = Manifest.CreatedUtc.ToLocalTime().ToString("g", CultureInfo.CurrentCulture);
             this.Size = RemovalBackupStore.FormatSize(Manifest.TotalBytes);
             this.Kind = KindText(Manifest.Kind);
-            this.Origin = store.AdministratorsOnly ? Resources.Backup_Origin_Machine : Resources.Backup_Origin_User;
+            this.Origin = store.AdministratorsOnly ? Properties.Resources.Backup_Origin_Machine : Properties.Resources.Backup_Origin_User;
             // State stays empty until the manifest has a RestoredUtc, and then shows that date in
             // local time in the short date pattern.
             this.State =
                 Manifest.RestoredUtc.HasValue
-                    ? string.Format(CultureInfo.CurrentCulture, Resources.Backup_State_Restored,
+                    ? string.Format(CultureInfo.CurrentCulture, Properties.Resources.Backup_State_Restored,
                                     Manifest.RestoredUtc.Value.ToLocalTime().ToString("d", CultureInfo.CurrentCulture))
                     : string.Empty;
 

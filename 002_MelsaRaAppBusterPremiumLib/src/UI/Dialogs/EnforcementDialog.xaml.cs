@@ -45,22 +45,22 @@ public partial class EnforcementDialog : Window
 
         if (Profile == null)
         {
-            this.StatePanel.Text = Resources.Enforcement_State_Off;
+            this.StatePanel.Text = Properties.Resources.Enforcement_State_Off;
             this.StatePanel.Status = MelsaRa.Shared.Lib.UI.Controls.InfoPanelStatus.Default;
-            this.ActionButton.Content = Resources.Enforcement_TurnOn;
+            this.ActionButton.Content = Properties.Resources.Enforcement_TurnOn;
 
             return;
         }
 
         // The panel names the profile by its Description, or by the profile's file name when the
         // description is blank, and shows the count of enforced apps.
-        this.StatePanel.Text = string.Format(CultureInfo.CurrentCulture, Resources.Enforcement_State_On,
+        this.StatePanel.Text = string.Format(CultureInfo.CurrentCulture, Properties.Resources.Enforcement_State_On,
                                              string.IsNullOrWhiteSpace(Profile.Description)
                                                  ? Path.GetFileName(Enforcement.ProfilePath)
                                                  : Profile.Description,
                                              EnforcementCheck.CountEnforcedApps(Profile));
         this.StatePanel.Status = MelsaRa.Shared.Lib.UI.Controls.InfoPanelStatus.Default;
-        this.ActionButton.Content = Resources.Enforcement_TurnOff;
+        this.ActionButton.Content = Properties.Resources.Enforcement_TurnOff;
     }
 
     private void ActionButton_Click(object sender, RoutedEventArgs e)
@@ -84,7 +84,7 @@ public partial class EnforcementDialog : Window
             // format errors) all end up here.
             Internals.Log?.Error("Changing keep removed apps removed failed: {0}", Ex.ToString());
 
-            MessageBoxEx.Show(string.Format(CultureInfo.CurrentCulture, Resources.Enforcement_Error, Ex.Message),
+            MessageBoxEx.Show(string.Format(CultureInfo.CurrentCulture, Properties.Resources.Enforcement_Error, Ex.Message),
                                PremiumIntegration.Host.ProductName,
                                MessageBoxButton.OK,
                                MessageBoxImage.Error);
@@ -99,9 +99,9 @@ public partial class EnforcementDialog : Window
     {
         OpenFileDialog Dialog = new OpenFileDialog
                   {
-                      Title = Resources.ProfileImport_OpenDialogTitle,
+                      Title = Properties.Resources.ProfileImport_OpenDialogTitle,
                       DefaultExt = ".json",
-                      Filter = Resources.Profile_FileFilter,
+                      Filter = Properties.Resources.Profile_FileFilter,
                       Multiselect = false
                   };
 
@@ -123,9 +123,9 @@ public partial class EnforcementDialog : Window
         {
             Internals.Log?.Info("Enforcement profile '{0}' rejected ({1}): {2}", Dialog.FileName, Ex.Error, Ex.Message);
 
-            MessageBoxEx.Show(string.Format(CultureInfo.CurrentCulture, Resources.ProfileImport_Invalid,
+            MessageBoxEx.Show(string.Format(CultureInfo.CurrentCulture, Properties.Resources.ProfileImport_Invalid,
                                              ProfileTexts.ErrorText(Ex.Error), Ex.Message),
-                               Resources.Enforcement_Title,
+                               Properties.Resources.Enforcement_Title,
                                MessageBoxButton.OK,
                                MessageBoxImage.Warning);
 
@@ -136,8 +136,8 @@ public partial class EnforcementDialog : Window
         // message, and enforcement stays off.
         if (!EnforcementCheck.HasEnforcedEntries(Profile))
         {
-            MessageBoxEx.Show(Resources.Enforcement_NoEnforcedEntries,
-                               Resources.Enforcement_Title,
+            MessageBoxEx.Show(Properties.Resources.Enforcement_NoEnforcedEntries,
+                               Properties.Resources.Enforcement_Title,
                                MessageBoxButton.OK,
                                MessageBoxImage.Information);
 

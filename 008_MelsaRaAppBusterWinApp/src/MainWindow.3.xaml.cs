@@ -8,11 +8,6 @@
  * progress runs in a modeless ActionDialog that keeps the main window disabled until it closes.
  */
 using MelsaRa.AppBuster.LibEngine.App;
-using MelsaRa.AppBuster.LibEngine.Data.Databases.LiveUpdate;
-using MelsaRa.AppBuster.LibEngine.Properties;
-using MelsaRa.AppBuster.LibEngine.Tools.Avira;
-using MelsaRa.AppBuster.LibEngine.Tools.Microsoft;
-using MelsaRa.AppBuster.LibEngine.Tools.Winget;
 using MelsaRa.AppBuster.Premium.Lib.Integration;
 using MelsaRa.AppBuster.Security;
 using MelsaRa.AppBuster.WinApp.Configuration;

@@ -6,11 +6,7 @@
  * WhatsNewVersion. Online help is wired through a registered window message and the F1 key once
  * the window handle exists.
  */
-using MelsaRa.AppBuster.LibEngine.Appbuster.License.LiveUpdate;
-using MelsaRa.AppBuster.LibEngine.Config;
-using MelsaRa.AppBuster.LibEngine.Products;
 using MelsaRa.AppBuster.LibEngine.Security;
-using MelsaRa.AppBuster.LibEngine.Security.Crypto;
 using MelsaRa.AppBuster.LibEngine.Support;
 using MelsaRa.AppBuster.Premium.Lib;
 using MelsaRa.AppBuster.Premium.Lib.Integration;

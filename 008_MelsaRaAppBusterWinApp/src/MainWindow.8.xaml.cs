@@ -28,7 +28,6 @@ using MelsaRa.Shared.Lib.UI.UserControls;
 using MelsaRa.AppBuster;
 using MelsaRa.AppBuster.Premium.Lib.Integration;
 using MelsaRa.AppBuster.LibEngine.App;
-using MelsaRa.AppBuster.LibEngine.Util;
 using MelsaRa.AppBuster.Security;
 using MelsaRa.AppBuster.WinApp.UI;
 using MelsaRa.AppBuster.WinApp.UI.Controls;

@@ -23,8 +23,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Shell;
 using System.Windows.Threading;
 using MelsaRa.AppBuster.LibEngine.App;
-using MelsaRa.AppBuster.LibEngine.AppFilter;
-using MelsaRa.AppBuster.LibEngine.AppConfigs;
 using MelsaRa.AppBuster.LibEngine.Recording;
 using MelsaRa.AppBuster.LibEngine.Uninstall;
 using MelsaRa.AppBuster.WinApp.Configuration;

@@ -1,4 +1,5 @@
 // Stand-in for the maker's MelsaRa.Shared.Lib.UI: plain WPF controls with the members the product's XAML and code set.
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -42,6 +43,27 @@ public class SortKeepingDataGrid : DataGrid
 
     /// <summary>The grid's base filter by component; by default it accepts every item.</summary>
     public Func<object, bool> ComponentItemFilter { get; set; } = _ => true;
+
+    /// <summary>Sorts the rows by the column at this index (a negative index leaves the order as it is).</summary>
+    public void Sort(int column, ListSortDirection direction) => Sort(column, direction, -1, direction, true);
+
+    /// <summary>Sorts by one column, then by a second one (a negative index for none); with
+    /// clearOthers the other columns lose their sort arrow.</summary>
+    public void Sort(int column, ListSortDirection direction, int thenColumn, ListSortDirection thenDirection, bool clearOthers)
+    {
+        if (column < 0 || column >= Columns.Count) return;
+        if (clearOthers) foreach (var c in Columns) c.SortDirection = null;
+        Items.SortDescriptions.Clear();
+        AddSort(column, direction);
+        if (thenColumn >= 0 && thenColumn < Columns.Count && thenColumn != column) AddSort(thenColumn, thenDirection);
+    }
+
+    private void AddSort(int index, ListSortDirection direction)
+    {
+        var col = Columns[index];
+        col.SortDirection = direction;
+        if (!string.IsNullOrEmpty(col.SortMemberPath)) Items.SortDescriptions.Add(new SortDescription(col.SortMemberPath, direction));
+    }
 
     /// <summary>Applies the filters again to every row.</summary>
     public void RefreshFilter() => Items.Refresh();

@@ -5,7 +5,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using MelsaRa.AppBuster.WinApp.UI.Controls;
-using Req = MelsaRa.AppBuster.LibEngine.Requirement;
 
 namespace MelsaRa.AppBuster.WinApp.Support
 {

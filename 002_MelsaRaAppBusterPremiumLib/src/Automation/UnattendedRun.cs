@@ -25,7 +25,6 @@ using MelsaRa.AppBuster.Premium.Lib.Reports;
 using MelsaRa.AppBuster.Premium.Lib.Security;
 using MelsaRa.AppBuster.Premium.Lib.Properties;
 using MelsaRa.AppBuster.Sbom;
-using MelsaRa.AppBuster.Sbom.Export;
 using MelsaRa.AppBuster.Security;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Base.Security;
@@ -312,7 +311,7 @@ namespace MelsaRa.AppBuster.Premium.Lib.Automation
                 WingetUpgradeResult result = winget.UpgradeAsync(app.WingetPackageId!).GetAwaiter().GetResult();
                 // Every attempt is recorded; the detail text is the target version on success,
                 // otherwise Error, falling back to Output.
-                ActionHistory.Record(HistoryAction.Update, result.Success ? HistoryOutcome.Succeeded : HistoryOutcome.Failed,
+                ActionHistory.Record(HistoryAction.Updated, result.Success ? HistoryOutcome.Succeeded : HistoryOutcome.Failed,
                     app.DisplayName, version, app.Publisher, null,
                     result.Success ? "-> " + app.WingetAvailableVersion : result.Error ?? result.Output);
                 if (result.Success)

@@ -7,6 +7,7 @@
  * status text.
  */
 using MelsaRa.AppBuster.LibEngine.History;
+using MelsaRa.AppBuster.LibEngine.Undo;
 using MelsaRa.AppBuster.Premium.Lib.Properties;
 using MelsaRa.AppBuster.Premium.Lib.UI.Dialogs;
 using MelsaRa.AppBuster.Premium.Lib.Undo;

@@ -18,7 +18,7 @@ internal static class CloseToTray
         }
         else
         {
-            return (exitMenu || !keepRunningOnClose) ? CloseAction.Close : CloseAction.ConfirmClose;
+            return (exitMenu || !keepRunningOnClose) ? CloseAction.Close : CloseAction.Ask;
         }
     }
 }

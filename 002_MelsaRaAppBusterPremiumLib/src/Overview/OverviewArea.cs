@@ -201,7 +201,7 @@ internal sealed class OverviewArea
         {
             return null;
         }
-        return service.State == SecurityScanState.Downloading
+        return service.State == SecurityScanState.LibrariesPending
             ? Properties.Resources.Security_Libraries_Pending
             : Properties.Resources.Security_Matching;
     }
@@ -215,7 +215,7 @@ internal sealed class OverviewArea
             PremiumIntegration.Host.WingetUsable, System.DateTimeOffset.UtcNow);
         return new SecurityFacts
         {
-            HasReport = model.View == OverviewView.Findings,
+            HasReport = model.View == OverviewView.Report,
             NoDatabase = model.View == OverviewView.NoDatabase,
             AffectedText = model.AffectedValue,
             Alerts = model.BadgeCount,

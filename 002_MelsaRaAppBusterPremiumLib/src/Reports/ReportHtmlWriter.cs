@@ -246,7 +246,7 @@ public static class ReportHtmlWriter
         // failure and one rollback give 5 and 2.
         lines.Add(string.Format(culture, Resources.Report_Summary_Actions,
             report.Actions.Count,
-            report.Actions.Count(a => a.Outcome is HistoryOutcome.Failed or HistoryOutcome.RolledBack)));
+            report.Actions.Count(a => a.Outcome is HistoryOutcome.Failed || a.Action is HistoryAction.RolledBack)));
         return lines;
     }
 
@@ -286,9 +286,9 @@ public static class ReportHtmlWriter
     {
         InventoryItemKind.DesktopApp => Resources.Report_Kind_DesktopApp,
         InventoryItemKind.WindowsApp => Resources.Report_Kind_WindowsApp,
-        InventoryItemKind.MsixPackage or InventoryItemKind.Driver => Resources.Report_Kind_Leftover,
-        InventoryItemKind.Defect => Resources.Report_Kind_Defect,
-        InventoryItemKind.Preflight => Resources.Report_Kind_Staged,
+        InventoryItemKind.OrphanedWindowsApp or InventoryItemKind.OrphanedDesktopApp => Resources.Report_Kind_Leftover,
+        InventoryItemKind.DefectApp => Resources.Report_Kind_Defect,
+        InventoryItemKind.StagedRemnant => Resources.Report_Kind_Staged,
         _ => kind.ToString(),
     };
 

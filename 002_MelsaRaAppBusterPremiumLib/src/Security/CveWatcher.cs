@@ -190,9 +190,9 @@ public sealed class CveWatcher : IDisposable
         // Blocks this pool thread on Running until the scan has finished.
         scan.Running.Wait();
         SecurityReport report = scan.Report;
-        // A scan that did not reach Done writes no state, so the stored database time stays old
+        // A scan that did not reach Ready writes no state, so the stored database time stays old
         // and the next hourly tick assesses again.
-        if (report is null || scan.State != SecurityScanState.Done)
+        if (report is null || scan.State != SecurityScanState.Ready)
         {
             Log?.Info("Tray: CVE watcher: no assessment ({0})", scan.State);
             return null;

@@ -1,5 +1,6 @@
 // Stand-in for the maker's licence client (MelsaRa.License.ClientLib, SharedLib, RegWizardLib.Logic). The maker's licence
 // server cannot be reached from this stand-in: it accepts no key, validates nothing and always reports that no valid licence exists.
+// It also stands in for the maker's update library (MelsaRa.License.LiveUpdateLib): its update server cannot be reached either, so every check fails.
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
@@ -124,6 +125,13 @@ namespace MelsaRa.License.LiveUpdateLib.Logic
     public static class LiveUpdate
     {
         public enum CheckOutcomeEnum { UpToDate, UpdateAvailable, CheckFailed }
+
+        /// <summary>Asks the maker's update server for a newer version. That server cannot be reached here, so every check fails.</summary>
+        public static Task<(CheckOutcomeEnum Outcome, Version? NewVersion)> CheckAsync(Version currentVersion)
+            => Task.FromResult<(CheckOutcomeEnum, Version?)>((CheckOutcomeEnum.CheckFailed, null));
+
+        /// <summary>Downloads and starts the setup of a new version from the update server; it cannot be reached, so nothing starts.</summary>
+        public static Task<bool> DownloadAndRunSetupAsync(Version newVersion) => Task.FromResult(false);
     }
 
     public static class LiveUpdateInfo

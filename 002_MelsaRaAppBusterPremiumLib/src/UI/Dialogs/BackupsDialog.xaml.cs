@@ -25,6 +25,7 @@ using MelsaRa.AppBuster.Premium.Lib.Undo;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.Shared.Lib.UI.Support;
+using RestoreRefusal = MelsaRa.AppBuster.LibEngine.Undo.RestoreRefusal;
 
 namespace MelsaRa.AppBuster.Premium.Lib.UI.Dialogs;
 

@@ -16,6 +16,7 @@ using MelsaRa.AppBuster.Premium.Lib.Integration;
 using MelsaRa.AppBuster.Premium.Lib.Profiles;
 using MelsaRa.AppBuster.LibEngine.App;
 using MelsaRa.Shared.Lib.Base;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.Shared.Lib.UI.Support;
 

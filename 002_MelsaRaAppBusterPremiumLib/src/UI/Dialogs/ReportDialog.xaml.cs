@@ -25,6 +25,7 @@ using MelsaRa.AppBuster.Premium.Lib.Integration;
 using MelsaRa.AppBuster.Premium.Lib.Reports;
 using MelsaRa.AppBuster.Premium.Lib.Security;
 using MelsaRa.Shared.Lib.Base;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.Shared.Lib.UI.Support;
 

@@ -14,6 +14,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using MelsaRa.AppBuster.LibEngine.App;
 using MelsaRa.AppBuster.Premium.Lib.Integration;
+using MelsaRa.AppBuster.Premium.Lib.Profiles;
 using MelsaRa.AppBuster.Security;
 using MelsaRa.AppBuster.WinApp.Configuration;
 using MelsaRa.AppBuster.WinApp.UI.Controls;

@@ -121,28 +121,3 @@ public sealed class FeatureHintTracker
         return State.Seen.Add(key);
     }
 }
-
-/// <summary>The administrator's policy that turns the hints off.</summary>
-public static class FeatureHintPolicy
-{
-    private const string PolicyKey = @"SOFTWARE\Policies\" + Globals.SharedGlobals.FolderCompanyName + @"\" + Globals.SharedGlobals.BaseApplicationName;
-
-    /// <summary>True when the machine or user policy sets DisableFeatureHints to 1.</summary>
-    public static bool IsTurnedOff()
-    {
-        try
-        {
-            return IsSet(Registry.LocalMachine) || IsSet(Registry.CurrentUser);
-        }
-        catch (Exception error) when (error is System.Security.SecurityException or UnauthorizedAccessException or PlatformNotSupportedException)
-        {
-            return false;
-        }
-    }
-
-    private static bool IsSet(RegistryKey root)
-    {
-        using RegistryKey? key = root.OpenSubKey(PolicyKey);
-        return key?.GetValue("DisableFeatureHints") is int value && value == 1;
-    }
-}

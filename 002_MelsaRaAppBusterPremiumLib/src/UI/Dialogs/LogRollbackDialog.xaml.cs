@@ -306,6 +306,22 @@ namespace MelsaRa.AppBuster.Premium.Lib.UI.Dialogs
 		}
 
 		/// <summary>
+		/// Removes the chosen targets. While a removal backup is active, their files and keys are
+		/// saved first; a backup that fails throws RemovalBackupFailedException and nothing is removed.
+		/// </summary>
+		private static ForcedRemovalResult RemoveAskingAboutBackup ( RollbackPlan plan, List<string> ids )
+		{
+			var chosen = plan.Removable.Where ( t => ids.Contains ( t.Id ) ).ToList ( );
+			if ( RemovalBackup.Current != null && chosen.Count > 0 )
+			{
+				RemovalBackup.Current.Save ( ProgramName ( plan.Log ), plan.Log.Version, plan.Log.Publisher, RemovalKind.Leftover, chosen.Any ( t => t.NeedsAdministrator ),
+					chosen.Where ( t => t.Kind is LogRollbackTargetKind.Folder or LogRollbackTargetKind.File or LogRollbackTargetKind.Shortcut ).Select ( t => t.Path ),
+					chosen.Where ( t => t.Kind == LogRollbackTargetKind.UninstallEntry ).Select ( t => LogRollback.KeyOf ( t.Path ) ) );
+			}
+			return LogRollback.Remove ( plan, ids );
+		}
+
+		/// <summary>
 		/// Builds the result message: a done line with the removed count, then, when items failed
 		/// or were skipped, a heading with their total and one bullet each. With 5 removed, 1
 		/// failed and 1 skipped, that is the done line for 5, a blank line, the heading for 2, and

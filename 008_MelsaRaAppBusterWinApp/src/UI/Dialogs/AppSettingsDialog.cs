@@ -9,6 +9,7 @@
  */
 using MelsaRa.AppBuster.LibEngine.Support;
 using MelsaRa.AppBuster.Premium.Lib.Licensing;
+using MelsaRa.AppBuster.Premium.Lib.Profiles;
 using MelsaRa.AppBuster.WinApp.Configuration;
 using MelsaRa.AppBuster.WinApp.Properties;
 using MelsaRa.Shared.Lib.Base.Settings;

@@ -1,0 +1,175 @@
+/*
+ * Plans and carries out the undo of one installation log. Plan asks IRollbackSystem what is still
+ * there and gives each remaining created item a target with its block verdict; Remove takes away
+ * the chosen, unblocked targets of a plan and reports them by id like a forced removal.
+ */
+using MelsaRa.AppBuster.LibEngine.Elevation;
+using MelsaRa.AppBuster.LibEngine.Forced;
+using MelsaRa.AppBuster.LibEngine.Recording;
+using MelsaRa.AppBuster.LibEngine.Undo;
+using Microsoft.Win32;
+using System.IO;
+
+namespace MelsaRa.AppBuster.Premium.Lib.Recording;
+
+/// <summary>The rollback decision over an installation log, and the removal it allows.</summary>
+public static class LogRollback
+{
+    /// <summary>
+    /// Created items still in place become targets; created items that are gone count as already
+    /// gone, and changes or deletions the log saw are not undone.
+    /// </summary>
+    public static RollbackPlan Plan(InstallationLog log, IRollbackSystem system)
+    {
+        var plan = new RollbackPlan(log);
+        foreach (InstallationLogEntry entry in log.Entries)
+        {
+            if (entry.Action != LogAction.Created)
+            {
+                plan.NotUndone++;
+                continue;
+            }
+            if (!Exists(entry, system))
+            {
+                plan.AlreadyGone++;
+                continue;
+            }
+            var target = new RollbackTarget(KindOf(entry.Kind), entry.Path, entry.Value)
+            {
+                Files = entry.Files,
+                SubKeys = entry.SubKeys,
+            };
+            Classify(target, system);
+            plan.Targets.Add(target);
+        }
+        return plan;
+    }
+
+    /// <summary>Removes the plan's targets with the given ids; blocked or unknown ids are skipped.</summary>
+    public static ForcedRemovalResult Remove(RollbackPlan plan, IReadOnlyCollection<string> ids)
+    {
+        var result = new ForcedRemovalResult();
+        foreach (string id in ids)
+        {
+            RollbackTarget? target = plan.Removable.FirstOrDefault(t => t.Id == id);
+            if (target == null)
+            {
+                result.Skipped.Add(id);
+                continue;
+            }
+            try
+            {
+                RemoveTarget(target);
+                result.Removed.Add(id);
+            }
+            catch (Exception ex)
+            {
+                result.Failed[id] = ex.Message;
+            }
+        }
+        return result;
+    }
+
+    /// <summary>"HKLM\path" or "HKCU\path" as a key of the default view.</summary>
+    public static RegistryKeyRef KeyOf(string path)
+    {
+        int slash = path.IndexOf('\\');
+        RegistryHive hive = path.StartsWith("HKLM", StringComparison.OrdinalIgnoreCase) ? RegistryHive.LocalMachine : RegistryHive.CurrentUser;
+        return new RegistryKeyRef(hive, RegistryView.Default, slash < 0 ? string.Empty : path[(slash + 1)..]);
+    }
+
+    private static LogRollbackTargetKind KindOf(LogEntryKind kind) => kind switch
+    {
+        LogEntryKind.Folder => LogRollbackTargetKind.Folder,
+        LogEntryKind.File => LogRollbackTargetKind.File,
+        LogEntryKind.Shortcut => LogRollbackTargetKind.Shortcut,
+        LogEntryKind.UninstallEntry => LogRollbackTargetKind.UninstallEntry,
+        LogEntryKind.Service => LogRollbackTargetKind.Service,
+        _ => LogRollbackTargetKind.Autostart,
+    };
+
+    private static bool Exists(InstallationLogEntry entry, IRollbackSystem system) => entry.Kind switch
+    {
+        LogEntryKind.Folder => system.DirectoryExists(entry.Path),
+        LogEntryKind.File or LogEntryKind.Shortcut => system.FileExists(entry.Path),
+        LogEntryKind.UninstallEntry => system.KeyExists(KeyOf(entry.Path)),
+        LogEntryKind.Service => system.ServiceImagePath(entry.Value ?? string.Empty) != null,
+        _ => entry.Value != null && system.RunValues(KeyOf(entry.Path)).ContainsKey(entry.Value),
+    };
+
+    private static void Classify(RollbackTarget target, IRollbackSystem system)
+    {
+        string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+        switch (target.Kind)
+        {
+            case LogRollbackTargetKind.Folder:
+            case LogRollbackTargetKind.File:
+            case LogRollbackTargetKind.Shortcut:
+                KeyValuePair<RegistryKeyRef, string> other = system.InstallLocations()
+                    .FirstOrDefault(l => ForcedSafety.IsSameOrBelow(l.Value, target.Path) && !ForcedSafety.IsSameOrBelow(target.Path, l.Value));
+                bool inProfile = system.UserProfile.Length > 0 && ForcedSafety.IsSameOrBelow(target.Path, system.UserProfile);
+                target.Block =
+                    system.ContainsProgramFiles(target.Path) || (windows.Length > 0 && ForcedSafety.IsSameOrBelow(target.Path, windows)) ? RollbackBlock.ProtectedLocation :
+                    system.ShortcutFolders.Any(f => ForcedSafety.IsSameOrBelow(f, target.Path)) || (inProfile && ForcedSafety.IsSameOrBelow(system.UserProfile, target.Path)) ? RollbackBlock.SharedFolder :
+                    other.Key != null ? RollbackBlock.SharedWithOtherProgram :
+                    target.Kind != LogRollbackTargetKind.Shortcut && inProfile && !target.Path.Contains(@"\AppData\", StringComparison.OrdinalIgnoreCase) ? RollbackBlock.UserContent :
+                    RollbackBlock.None;
+                target.BlockDetail = other.Key?.ToString();
+                target.NeedsAdministrator = !inProfile;
+                break;
+            case LogRollbackTargetKind.UninstallEntry:
+                RegistryKeyRef key = KeyOf(target.Path);
+                target.Block = key.Path.Contains(@"\Uninstall\", StringComparison.OrdinalIgnoreCase) ? RollbackBlock.None : RollbackBlock.SystemKey;
+                target.NeedsAdministrator = key.Hive == RegistryHive.LocalMachine;
+                break;
+            case LogRollbackTargetKind.Service:
+                string image = Environment.ExpandEnvironmentVariables(system.ServiceImagePath(target.Value ?? string.Empty) ?? string.Empty).Trim('"');
+                target.Block = windows.Length > 0 && image.StartsWith(windows, StringComparison.OrdinalIgnoreCase) ? RollbackBlock.WindowsComponent : RollbackBlock.None;
+                target.NeedsAdministrator = true;
+                break;
+            default:
+                target.NeedsAdministrator = KeyOf(target.Path).Hive == RegistryHive.LocalMachine;
+                break;
+        }
+    }
+
+    private static void RemoveTarget(RollbackTarget target)
+    {
+        switch (target.Kind)
+        {
+            case LogRollbackTargetKind.Folder:
+            case LogRollbackTargetKind.Directory:
+                Directory.Delete(target.Path, true);
+                break;
+            case LogRollbackTargetKind.File:
+            case LogRollbackTargetKind.Shortcut:
+                File.Delete(target.Path);
+                break;
+            case LogRollbackTargetKind.Service:
+                using (var sc = System.Diagnostics.Process.Start("sc.exe", "delete \"" + target.Value + "\""))
+                {
+                    sc.WaitForExit();
+                    if (sc.ExitCode != 0)
+                    {
+                        throw new InvalidOperationException("sc.exe delete ended with " + sc.ExitCode + ".");
+                    }
+                }
+                break;
+            default:
+                RegistryKeyRef key = KeyOf(target.Path);
+                using (RegistryKey root = RegistryKey.OpenBaseKey(key.Hive, key.View))
+                {
+                    if (target.Kind == LogRollbackTargetKind.Autostart)
+                    {
+                        using RegistryKey? run = root.OpenSubKey(key.Path, true);
+                        run?.DeleteValue(target.Value!, false);
+                    }
+                    else
+                    {
+                        root.DeleteSubKeyTree(key.Path, false);
+                    }
+                }
+                break;
+        }
+    }
+}

@@ -131,6 +131,16 @@ public sealed class PremiumJobTests : IDisposable
     }
 
     [Fact]
+    public void Inventory_export_lists_the_programs_sorted_as_csv()
+    {
+        var inventory = MelsaRa.AppBuster.Premium.Lib.Inventory.InventoryBuilder.Build(
+            [Desktop("zeta", null), Desktop("Alpha", null)], "AppBuster", "4.0", anonymize: false);
+        Assert.Equal(["Alpha", "zeta"], inventory.Items.Select(i => i.Name));
+        string csv = MelsaRa.AppBuster.Sbom.CsvInventoryWriter.ToCsv(inventory, ';');
+        Assert.True(csv.IndexOf("Alpha", StringComparison.Ordinal) < csv.IndexOf("zeta", StringComparison.Ordinal));
+    }
+
+    [Fact]
     public void Enforcement_check_finds_an_enforced_app_that_came_back()
     {
         var profile = new ConfigurationProfile

@@ -30,6 +30,7 @@ using MelsaRa.Shared.Lib.UI.Controls;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.Shared.Lib.UI.Support;
 using AboutUpdateStatus = MelsaRa.Shared.Lib.UI.Dialogs.AboutDialog.Parameters.UpdateStatusEnum;
+using MelsaRa.AppBuster.WinApp.Globals;
 
 namespace MelsaRa.AppBuster.WinApp;
 

@@ -32,6 +32,7 @@ using System.Windows.Data;
 using System.Windows.Media;
 using UiProperties = MelsaRa.Shared.Lib.UI.Properties;
 using Resources = MelsaRa.AppBuster.WinApp.Properties.Resources;
+using MelsaRa.AppBuster.WinApp.Globals;
 
 namespace MelsaRa.AppBuster.WinApp
 {

@@ -44,6 +44,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 using PremiumResources = MelsaRa.AppBuster.Premium.Lib.Properties.Resources;
+using MelsaRa.AppBuster.WinApp.Globals;
 
 namespace MelsaRa.AppBuster.WinApp;
 

@@ -50,6 +50,7 @@ using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.AppBuster.WinApp.UI;
 using MelsaRa.AppBuster.Premium.Lib.Integration;
 using MelsaRa.AppBuster.Security;
+using MelsaRa.AppBuster.WinApp.Globals;
 
 namespace MelsaRa.AppBuster.WinApp;
 

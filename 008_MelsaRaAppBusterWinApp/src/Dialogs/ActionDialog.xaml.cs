@@ -551,15 +551,15 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
 
             if ((scope & AppPackage.RemovalType.Machine) == AppPackage.RemovalType.Machine)
             {
-                return Resources.ActionDialog_Scope_Machine;
+                return Properties.Resources.ActionDialog_Scope_Machine;
             }
 
             if ((scope & AppPackage.RemovalType.AllUsers) == AppPackage.RemovalType.AllUsers)
             {
-                return Resources.ActionDialog_Scope_AllUsers;
+                return Properties.Resources.ActionDialog_Scope_AllUsers;
             }
 
-            return Resources.ActionDialog_Scope_CurrentUser;
+            return Properties.Resources.ActionDialog_Scope_CurrentUser;
         }
 
         /// <summary>Saves the run report to a file chosen by the user.</summary>

@@ -17,6 +17,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Navigation;
 using MelsaRa.AppBuster.WinApp.Configuration;
 using MelsaRa.Shared.Lib.Products.Controls.AppUpdate;
+using MelsaRa.AppBuster.WinApp.Globals;
 
 namespace MelsaRa.AppBuster.WinApp.UI.Controls
 {

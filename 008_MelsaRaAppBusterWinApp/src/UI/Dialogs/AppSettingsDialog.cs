@@ -19,6 +19,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
 using PremiumResources = MelsaRa.AppBuster.Premium.Lib.Properties.Resources;
+using MelsaRa.AppBuster.WinApp.Globals;
 
 namespace MelsaRa.AppBuster.WinApp.UI.Dialogs
 {

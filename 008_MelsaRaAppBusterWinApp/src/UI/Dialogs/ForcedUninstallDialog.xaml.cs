@@ -69,13 +69,13 @@ namespace MelsaRa.AppBuster.WinApp.UI.Dialogs {
         /// Any kind not listed here, RegistryKey included, falls to the registry-key label.
         /// </summary>
         internal static string KindName(ForcedFindingKind kind) => kind switch {
-            ForcedFindingKind.UninstallEntry => Resources.Forced_Kind_UninstallEntry,
-            ForcedFindingKind.InstallerRegistration => Resources.Forced_Kind_InstallerRegistration,
-            ForcedFindingKind.Folder => Resources.Forced_Kind_Folder,
-            ForcedFindingKind.Shortcut => Resources.Forced_Kind_Shortcut,
-            ForcedFindingKind.Service => Resources.Forced_Kind_Service,
-            ForcedFindingKind.ScheduledTask => Resources.Forced_Kind_ScheduledTask,
-            _ => Resources.Forced_Kind_RegistryKey,
+            ForcedFindingKind.UninstallEntry => Properties.Resources.Forced_Kind_UninstallEntry,
+            ForcedFindingKind.InstallerRegistration => Properties.Resources.Forced_Kind_InstallerRegistration,
+            ForcedFindingKind.Folder => Properties.Resources.Forced_Kind_Folder,
+            ForcedFindingKind.Shortcut => Properties.Resources.Forced_Kind_Shortcut,
+            ForcedFindingKind.Service => Properties.Resources.Forced_Kind_Service,
+            ForcedFindingKind.ScheduledTask => Properties.Resources.Forced_Kind_ScheduledTask,
+            _ => Properties.Resources.Forced_Kind_RegistryKey,
         };
 
         /// <summary>The short "why" of a finding — or, where AppBuster refuses to take it away, why.</summary>
@@ -86,30 +86,30 @@ namespace MelsaRa.AppBuster.WinApp.UI.Dialogs {
             // location.
             if(finding.IsBlocked) {
                 return finding.Block switch {
-                    ForcedBlock.SharedWithOtherProgram => string.Format(CultureInfo.CurrentCulture, Resources.Forced_Block_SharedWithOtherProgram, finding.BlockDetail),
-                    ForcedBlock.SharedComponent => string.IsNullOrEmpty(finding.BlockDetail) ? Resources.Forced_Block_SharedRuntime : string.Format(CultureInfo.CurrentCulture, Resources.Forced_Block_SharedComponent, finding.BlockDetail),
-                    ForcedBlock.UserContent => Resources.Forced_Block_UserContent,
-                    ForcedBlock.ReservedName => Resources.Forced_Block_ReservedName,
-                    _ => Resources.Forced_Block_ProtectedLocation,
+                    ForcedBlock.SharedWithOtherProgram => string.Format(CultureInfo.CurrentCulture, Properties.Resources.Forced_Block_SharedWithOtherProgram, finding.BlockDetail),
+                    ForcedBlock.SharedComponent => string.IsNullOrEmpty(finding.BlockDetail) ? Properties.Resources.Forced_Block_SharedRuntime : string.Format(CultureInfo.CurrentCulture, Properties.Resources.Forced_Block_SharedComponent, finding.BlockDetail),
+                    ForcedBlock.UserContent => Properties.Resources.Forced_Block_UserContent,
+                    ForcedBlock.ReservedName => Properties.Resources.Forced_Block_ReservedName,
+                    _ => Properties.Resources.Forced_Block_ProtectedLocation,
                 };
             }
 
             // An unlisted reason reuses the name-contains text, the same as ProgramNameContains.
             return finding.Reason switch {
-                ForcedReason.ExactProgramName => Resources.Forced_Reason_EntryName,
-                ForcedReason.ExactProgramNameAmbiguous => Resources.Forced_Reason_EntryNameAmbiguous,
-                ForcedReason.ProgramNameContains => Resources.Forced_Reason_NameContains,
-                ForcedReason.EntryInSelectedFolder => Resources.Forced_Reason_EntryInFolder,
-                ForcedReason.InstallerOfMatchedEntry => Resources.Forced_Reason_InstallerOfEntry,
-                ForcedReason.SelectedFolderContents => Resources.Forced_Reason_SelectedFolder,
-                ForcedReason.BelongsToInstallLocation => Resources.Forced_Reason_InstallLocation,
-                ForcedReason.FolderNameEquals => Resources.Forced_Reason_FolderNameEquals,
-                ForcedReason.FolderNameStarts => Resources.Forced_Reason_FolderNameStarts,
-                ForcedReason.KeyParamPointsIntoFolder => Resources.Forced_Reason_PointsIntoFolder,
-                ForcedReason.BroadKeyNameEquals => Resources.Forced_Reason_KeyNameEquals,
-                ForcedReason.EntryOfOtherVendor => Resources.Forced_Reason_OtherVendor,
-                ForcedReason.OptionalLocationFolder => Resources.Forced_Reason_DataFolder,
-                _ => Resources.Forced_Reason_NameContains,
+                ForcedReason.ExactProgramName => Properties.Resources.Forced_Reason_EntryName,
+                ForcedReason.ExactProgramNameAmbiguous => Properties.Resources.Forced_Reason_EntryNameAmbiguous,
+                ForcedReason.ProgramNameContains => Properties.Resources.Forced_Reason_NameContains,
+                ForcedReason.EntryInSelectedFolder => Properties.Resources.Forced_Reason_EntryInFolder,
+                ForcedReason.InstallerOfMatchedEntry => Properties.Resources.Forced_Reason_InstallerOfEntry,
+                ForcedReason.SelectedFolderContents => Properties.Resources.Forced_Reason_SelectedFolder,
+                ForcedReason.BelongsToInstallLocation => Properties.Resources.Forced_Reason_InstallLocation,
+                ForcedReason.FolderNameEquals => Properties.Resources.Forced_Reason_FolderNameEquals,
+                ForcedReason.FolderNameStarts => Properties.Resources.Forced_Reason_FolderNameStarts,
+                ForcedReason.KeyParamPointsIntoFolder => Properties.Resources.Forced_Reason_PointsIntoFolder,
+                ForcedReason.BroadKeyNameEquals => Properties.Resources.Forced_Reason_KeyNameEquals,
+                ForcedReason.EntryOfOtherVendor => Properties.Resources.Forced_Reason_OtherVendor,
+                ForcedReason.OptionalLocationFolder => Properties.Resources.Forced_Reason_DataFolder,
+                _ => Properties.Resources.Forced_Reason_NameContains,
             };
         }
 
@@ -119,11 +119,11 @@ namespace MelsaRa.AppBuster.WinApp.UI.Dialogs {
         /// hidden status line.
         /// </summary>
         internal static string ProblemText(ForcedQueryProblem problem, string query) => problem switch {
-            ForcedQueryProblem.NameTooShort => string.Format(CultureInfo.CurrentCulture, Resources.Forced_Problem_NameTooShort, 4),
-            ForcedQueryProblem.NameTooGeneral => string.Format(CultureInfo.CurrentCulture, Resources.Forced_Problem_NameTooGeneral, query),
-            ForcedQueryProblem.FolderNotFound => Resources.Forced_Problem_FolderNotFound,
-            ForcedQueryProblem.FolderProtected => Resources.Forced_Problem_FolderProtected,
-            ForcedQueryProblem.FolderIsNoProgram => Resources.Forced_Problem_FolderNoProgram,
+            ForcedQueryProblem.NameTooShort => string.Format(CultureInfo.CurrentCulture, Properties.Resources.Forced_Problem_NameTooShort, 4),
+            ForcedQueryProblem.NameTooGeneral => string.Format(CultureInfo.CurrentCulture, Properties.Resources.Forced_Problem_NameTooGeneral, query),
+            ForcedQueryProblem.FolderNotFound => Properties.Resources.Forced_Problem_FolderNotFound,
+            ForcedQueryProblem.FolderProtected => Properties.Resources.Forced_Problem_FolderProtected,
+            ForcedQueryProblem.FolderIsNoProgram => Properties.Resources.Forced_Problem_FolderNoProgram,
             _ => string.Empty,
         };
 
@@ -298,7 +298,7 @@ namespace MelsaRa.AppBuster.WinApp.UI.Dialogs {
         /// 2, and two bullets.
         /// </summary>
         internal static string ResultText(ForcedRemovalResult result, IReadOnlyList<Row> selected) {
-            string text = string.Format(CultureInfo.CurrentCulture, Resources.Forced_Done, result.Removed.Count);
+            string text = string.Format(CultureInfo.CurrentCulture, Properties.Resources.Forced_Done, result.Removed.Count);
 
             List<string> problems = new();
             foreach(KeyValuePair<string, string> failed in result.Failed) {
@@ -308,12 +308,12 @@ namespace MelsaRa.AppBuster.WinApp.UI.Dialogs {
             foreach(string skipped in result.Skipped) {
                 string target = selected.FirstOrDefault(r => r.Finding.Id == skipped)?.Finding.Target ?? skipped;
                 // Skipped items have no error text, so they get the not-found-again message.
-                problems.Add("•  " + target + " — " + Resources.Forced_NotFoundAgain);
+                problems.Add("•  " + target + " — " + Properties.Resources.Forced_NotFoundAgain);
             }
 
             if(problems.Count > 0) {
                 text += Environment.NewLine + Environment.NewLine
-                      + string.Format(CultureInfo.CurrentCulture, Resources.Forced_NotRemoved, problems.Count) + Environment.NewLine
+                      + string.Format(CultureInfo.CurrentCulture, Properties.Resources.Forced_NotRemoved, problems.Count) + Environment.NewLine
                       + string.Join(Environment.NewLine, problems);
             }
 
@@ -375,9 +375,9 @@ namespace MelsaRa.AppBuster.WinApp.UI.Dialogs {
             /// Any confidence other than High or Medium reads as Low.
             /// </summary>
             public string ConfidenceText => Finding.Confidence switch {
-                ForcedConfidence.High => Resources.Forced_Confidence_High,
-                ForcedConfidence.Medium => Resources.Forced_Confidence_Medium,
-                _ => Resources.Forced_Confidence_Low,
+                ForcedConfidence.High => Properties.Resources.Forced_Confidence_High,
+                ForcedConfidence.Medium => Properties.Resources.Forced_Confidence_Medium,
+                _ => Properties.Resources.Forced_Confidence_Low,
             };
 
             /// <summary>

@@ -60,7 +60,7 @@ public partial class App : Application
             case StartPath.InvalidArguments:
                 if (!StartParameters.Quiet)
                 {
-                    MessageBoxEx.Show(Properties.Resources.Msg_WrongParameter + Environment.NewLine + StartParameters.InvalidArgument,
+                    MessageBoxEx.Show(WinApp.Properties.Resources.Msg_WrongParameter + Environment.NewLine + StartParameters.InvalidArgument,
                         SharedGlobals.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
                 Shutdown(AppExitCode.InvalidArguments);
@@ -189,7 +189,7 @@ public partial class App : Application
     /// <summary>Tells the user that the settings file could not be written.</summary>
     public void MessageBoxWriteINIFileError()
     {
-        MessageBoxEx.Show(Properties.Resources.Msg_WriteINIFile_Error + Environment.NewLine + AppConfig.ConfigFullPathFilename,
+        MessageBoxEx.Show(WinApp.Properties.Resources.Msg_WriteINIFile_Error + Environment.NewLine + AppConfig.ConfigFullPathFilename,
             SharedGlobals.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Error);
     }
 

@@ -669,8 +669,8 @@ namespace MelsaRa.AppBuster.WinApp
                 // The prompt uses the singular text when exactly one package is selected. A no
                 // answer ends the method without starting anything.
                 if (AppsQuestionDialog.Ask(
-                        Resources.PackageDialog_Title_Install,
-                        count == 1 ? Resources.PackageDialog_Explanation_Install_1 : Resources.PackageDialog_Explanation_Install,
+                        Properties.Resources.PackageDialog_Title_Install,
+                        count == 1 ? Properties.Resources.PackageDialog_Explanation_Install_1 : Properties.Resources.PackageDialog_Explanation_Install,
                         AppsQuestionDialog.SelectedHeader(count),
                         packagesToInstall.Select(vm => AppListItem.From(vm)),
                         icon: MessageBoxImage.Question))

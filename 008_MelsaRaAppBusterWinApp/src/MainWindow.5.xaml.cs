@@ -9,6 +9,7 @@
  * picker return a window handle, maps the handle to an executable and then to a loaded package.
  */
 using System.Globalization;
+using System.IO;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;

@@ -12,6 +12,7 @@ using MelsaRa.AppBuster.Premium.Lib;
 using MelsaRa.AppBuster.Premium.Lib.Integration;
 using MelsaRa.AppBuster.Security;
 using MelsaRa.AppBuster.WinApp.Configuration;
+using MelsaRa.AppBuster.WinApp.Support;
 using MelsaRa.AppBuster.WinApp.UI.Controls;
 using MelsaRa.AppBuster.WinApp.UI.Dialogs;
 using MelsaRa.AppBuster.WinApp.UI.Support;

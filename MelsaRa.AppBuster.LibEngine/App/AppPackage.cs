@@ -80,10 +80,12 @@ public class AppPackage
             UseShellExecute = false,
             CreateNoWindow = command.FileName == "powershell.exe",
         };
-        using Process process = Process.Start(info) ?? throw new InvalidOperationException("'" + command + "' did not start.");
+        using Process process = Process.Start(info) ?? throw new UninstallerFailedException("'" + command + "' did not start.", null);
         process.WaitForExit();
         if (!UninstallCommand.IsSuccess(process.ExitCode))
-            throw new InvalidOperationException("'" + command + "' ended with exit code " + process.ExitCode + ".");
+            throw info.CreateNoWindow
+                ? new PackageRemovalFailedException("'" + command + "' ended with exit code " + process.ExitCode + ".", process.ExitCode)
+                : new UninstallerFailedException("'" + command + "' ended with exit code " + process.ExitCode + ".", process.ExitCode);
         RestartRequired = UninstallCommand.IsRestartRequired(process.ExitCode);
     }
 

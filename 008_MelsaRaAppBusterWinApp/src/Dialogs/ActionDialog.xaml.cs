@@ -244,23 +244,23 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
             _RemovalType = removalType;
 
             // "Remove leftovers only" must not read as a full uninstall - mirrors the preview dialog's choice.
-            _uninstallTitle = leftoversOnly ? Resources.PackageDialog_Title_Remove : Resources.PackageDialog_Title_Uninstall;
+            _uninstallTitle = leftoversOnly ? Properties.Resources.PackageDialog_Title_Remove : Properties.Resources.PackageDialog_Title_Uninstall;
 
             switch (_ActionType)
             {
                 case ActionType.Install:
-                    Title = Resources.PackageDialog_Title_Install;
-                    Action.SetFormattedText(Resources.ActionDialog_Action_Install);
+                    Title = Properties.Resources.PackageDialog_Title_Install;
+                    Action.SetFormattedText(Properties.Resources.ActionDialog_Action_Install);
                     break;
 
                 case ActionType.Update:
-                    Title = Resources.Winget_UpdateDialog_Title;
-                    Action.SetFormattedText(Resources.Winget_UpdateDialog_Action);
+                    Title = Properties.Resources.Winget_UpdateDialog_Title;
+                    Action.SetFormattedText(Properties.Resources.Winget_UpdateDialog_Action);
                     break;
 
                 default:
                     Title = _uninstallTitle;
-                    string msg = Resources.ActionDialog_Action_Uninstall;
+                    string msg = Properties.Resources.ActionDialog_Action_Uninstall;
                     var separator = false;
 
                     // Each scope flag adds its text, and the separator goes only between parts.
@@ -269,23 +269,23 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
                     // text.
                     if (_RemovalType.HasValue && (_RemovalType & AppPackage.RemovalType.CurrentUser) == AppPackage.RemovalType.CurrentUser)
                     {
-                        msg += Resources.ActionDialog_Action_Uninstall_CurrentUser;
+                        msg += Properties.Resources.ActionDialog_Action_Uninstall_CurrentUser;
                         separator = true;
                     }
 
                     if (_RemovalType.HasValue && (_RemovalType & AppPackage.RemovalType.AllUsers) == AppPackage.RemovalType.AllUsers)
                     {
                         if (separator)
-                            msg += Resources.ActionDialog_Action_Uninstall_Separator;
-                        msg += Resources.ActionDialog_Action_Uninstall_AllUser;
+                            msg += Properties.Resources.ActionDialog_Action_Uninstall_Separator;
+                        msg += Properties.Resources.ActionDialog_Action_Uninstall_AllUser;
                         separator = true;
                     }
 
                     if (_RemovalType.HasValue && (_RemovalType & AppPackage.RemovalType.Machine) == AppPackage.RemovalType.Machine)
                     {
                         if (separator)
-                            msg += Resources.ActionDialog_Action_Uninstall_Separator;
-                        msg += Resources.ActionDialog_Action_Uninstall_Machine;
+                            msg += Properties.Resources.ActionDialog_Action_Uninstall_Separator;
+                        msg += Properties.Resources.ActionDialog_Action_Uninstall_Machine;
                     }
 
                     Action.SetFormattedText(msg);
@@ -312,7 +312,7 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
                 case Status.ProgressType.Running:
                     // For example, CurrentCount 2 and TotalCount 5 put the bar at 2 of 5 and
                     // format the label from both numbers.
-                    TotalProgress.ValueText = string.Format(Resources.ActionDialog_AppsCount_Msg, status.CurrentCount, status.TotalCount);
+                    TotalProgress.ValueText = string.Format(Properties.Resources.ActionDialog_AppsCount_Msg, status.CurrentCount, status.TotalCount);
                     TotalProgress.Maximum = status.TotalCount;
                     TotalProgress.Value = status.CurrentCount;
                     CurrentApp.Text = status.AppName;
@@ -330,12 +330,12 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
                 case Status.ProgressType.CancelledByUser:
                     // Update and Install have their own texts, and every other action type gets
                     // the uninstall text.
-                    Action.SetFormattedText(_ActionType == ActionType.Update ? Resources.Winget_UpdateDialog_CancelledByUser : _ActionType == ActionType.Install ? Resources.ActionDialog_Action_Install_CancelledByUser : Resources.ActionDialog_Action_Uninstall_CancelledByUser);
+                    Action.SetFormattedText(_ActionType == ActionType.Update ? Properties.Resources.Winget_UpdateDialog_CancelledByUser : _ActionType == ActionType.Install ? Properties.Resources.ActionDialog_Action_Install_CancelledByUser : Properties.Resources.ActionDialog_Action_Uninstall_CancelledByUser);
                     HideCurrentApp();
                     break;
 
                 case Status.ProgressType.AbortedByError:
-                    Action.SetFormattedText(_ActionType == ActionType.Update ? Resources.Winget_UpdateDialog_Error : _ActionType == ActionType.Install ? Resources.ActionDialog_Action_Install_Error : Resources.ActionDialog_Action_Uninstall_Error);
+                    Action.SetFormattedText(_ActionType == ActionType.Update ? Properties.Resources.Winget_UpdateDialog_Error : _ActionType == ActionType.Install ? Properties.Resources.ActionDialog_Action_Install_Error : Properties.Resources.ActionDialog_Action_Uninstall_Error);
                     // A worker abort shows the error badge and puts the worker's message into the
                     // visible message box.
                     ShowStatusBadge(StatusError);
@@ -360,21 +360,21 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
                     string done;
                     if (_ActionType == ActionType.Update)
                     {
-                        done = Resources.Winget_UpdateDialog_Finished;
+                        done = Properties.Resources.Winget_UpdateDialog_Finished;
                     }
                     else if (_ActionType == ActionType.Install)
                     {
-                        done = Resources.ActionDialog_Action_Install_Finished;
+                        done = Properties.Resources.ActionDialog_Action_Install_Finished;
                     }
                     else
                     {
                         // Rows that wait for a restart finished fully - they get their own section.
                         int pendingRestart = PendingRestartOnlyCount(status);
                         done = pendingRestart > 0
-                            ? string.Format(Resources.ActionDialog_Result_RemovedAndRestart, status.RemovedCount, pendingRestart)
+                            ? string.Format(Properties.Resources.ActionDialog_Result_RemovedAndRestart, status.RemovedCount, pendingRestart)
                             : status.TotalCount == 1
-                                ? Resources.ActionDialog_Result_Removed_1
-                                : string.Format(Resources.ActionDialog_Result_Removed_N, status.TotalCount);
+                                ? Properties.Resources.ActionDialog_Result_Removed_1
+                                : string.Format(Properties.Resources.ActionDialog_Result_Removed_N, status.TotalCount);
                     }
                     Action.SetFormattedText(done);
                     ShowStatusBadge(StatusDone);
@@ -399,9 +399,9 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
                         var pendingRestart = PendingRestartOnlyCount(status);
                         Action.SetFormattedText(
                             pendingRestart > 0
-                                ? string.Format(Resources.ActionDialog_Result_IssuesAndRestart, status.RemovedCount, pendingRestart, issueCount)
-                                : string.Format(Resources.ActionDialog_Result_Issues, status.RemovedCount, issueCount));
-                        ShowResultList(Resources.ActionDialog_Skipped_Label, FailureRows(status.Failures));
+                                ? string.Format(Properties.Resources.ActionDialog_Result_IssuesAndRestart, status.RemovedCount, pendingRestart, issueCount)
+                                : string.Format(Properties.Resources.ActionDialog_Result_Issues, status.RemovedCount, issueCount));
+                        ShowResultList(Properties.Resources.ActionDialog_Skipped_Label, FailureRows(status.Failures));
 
                         // Offer the user a retry clicked by them, never automatically.
                         _failedPackages = status.Failures.Where(f => f.Package != null).Select(f => f.Package!).ToList();
@@ -416,18 +416,18 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
                     else if (_ActionType == ActionType.Install && status.Failures != null)
                     {
                         // For installs, RemovedCount carries the number of apps that succeeded.
-                        Action.SetFormattedText(string.Format(Resources.ActionDialog_Install_Result_Issues, status.RemovedCount, status.Failures.Count));
-                        ShowResultList(Resources.ActionDialog_Skipped_Label, FailureRows(status.Failures));
+                        Action.SetFormattedText(string.Format(Properties.Resources.ActionDialog_Install_Result_Issues, status.RemovedCount, status.Failures.Count));
+                        ShowResultList(Properties.Resources.ActionDialog_Skipped_Label, FailureRows(status.Failures));
                     }
                     else if (_ActionType == ActionType.Update && status.Failures != null)
                     {
                         // No "skipped" metaphor for updates: these packages stayed at the installed version.
-                        Action.SetFormattedText(string.Format(Resources.Winget_Update_Result_Issues, status.RemovedCount, status.Failures.Count));
+                        Action.SetFormattedText(string.Format(Properties.Resources.Winget_Update_Result_Issues, status.RemovedCount, status.Failures.Count));
                         ShowResultList(NotDoneLabel, FailureRows(status.Failures));
                     }
                     else
                     {
-                        Action.SetFormattedText(Resources.Winget_UpdateDialog_FinishedWithErrors);
+                        Action.SetFormattedText(Properties.Resources.Winget_UpdateDialog_FinishedWithErrors);
                     }
 
                     ShowTerminalExtras(status);
@@ -470,13 +470,13 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
         /// </summary>
         private string DoneLabel => _ActionType switch
         {
-            ActionType.Install => Resources.ActionDialog_Installed_Label,
-            ActionType.Update => Resources.ActionDialog_Updated_Label,
-            _ => Resources.ActionDialog_Removed_Label
+            ActionType.Install => Properties.Resources.ActionDialog_Installed_Label,
+            ActionType.Update => Properties.Resources.ActionDialog_Updated_Label,
+            _ => Properties.Resources.ActionDialog_Removed_Label
         };
 
         /// <summary>"Not updated" for updates: the summary line says "couldn't be updated", and a skipped-by-user label would contradict that.</summary>
-        private string NotDoneLabel => _ActionType == ActionType.Update ? Resources.Winget_Update_Failed_Label : Resources.ActionDialog_Skipped_Label;
+        private string NotDoneLabel => _ActionType == ActionType.Update ? Properties.Resources.Winget_Update_Failed_Label : Properties.Resources.ActionDialog_Skipped_Label;
 
         private void ShowResultList(string label, List<AppListItem> rows)
         {
@@ -517,15 +517,15 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
             if (status.RemovalType.HasValue)
             {
                 // The caption joins the localized label with the single scope text from ScopeText.
-                ScopeCaption.Text = $"{Resources.ActionDialog_Scope_Label} {ScopeText(status.RemovalType)}";
+                ScopeCaption.Text = $"{Properties.Resources.ActionDialog_Scope_Label} {ScopeText(status.RemovalType)}";
                 ScopeCaption.Visibility = Visibility.Visible;
             }
 
             if (status.RebootNames != null && status.RebootNames.Count > 0)
             {
-                RebootList.Header = Resources.ActionDialog_Reboot_Label;
+                RebootList.Header = Properties.Resources.ActionDialog_Reboot_Label;
                 // The note formats the number of reboot names, for example 2 for two entries.
-                RebootList.Note = string.Format(Resources.ActionDialog_Restart_Notice, status.RebootNames.Count);
+                RebootList.Note = string.Format(Properties.Resources.ActionDialog_Restart_Notice, status.RebootNames.Count);
                 RebootList.ItemsSource = NameRows(status.RebootNames);
             }
 
@@ -594,7 +594,7 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
             }
             catch (Exception ex)
             {
-                _ = MessageBoxEx.Show(string.Format(Resources.ActionDialog_SaveLog_Error, ex.Message), Resources.ApplicationName, icon: MessageBoxImage.Error);
+                _ = MessageBoxEx.Show(string.Format(Properties.Resources.ActionDialog_SaveLog_Error, ex.Message), Properties.Resources.ApplicationName, icon: MessageBoxImage.Error);
             }
         }
 
@@ -605,12 +605,12 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
         private string BuildRunReport(Status status)
         {
             var sb = new StringBuilder();
-            sb.AppendLine(Resources.ApplicationName);
-            sb.AppendLine($"{(_ActionType == ActionType.Update ? Resources.Winget_Update_SaveLog_Header : Resources.ActionDialog_SaveLog_Header)} {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
+            sb.AppendLine(Properties.Resources.ApplicationName);
+            sb.AppendLine($"{(_ActionType == ActionType.Update ? Properties.Resources.Winget_Update_SaveLog_Header : Properties.Resources.ActionDialog_SaveLog_Header)} {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
 
             if (status.RemovalType.HasValue)
             {
-                sb.AppendLine($"{Resources.ActionDialog_Scope_Label} {ScopeText(status.RemovalType)}");
+                sb.AppendLine($"{Properties.Resources.ActionDialog_Scope_Label} {ScopeText(status.RemovalType)}");
             }
 
             sb.AppendLine();
@@ -629,7 +629,7 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
 
             if (status.RebootNames?.Count > 0)
             {
-                sb.AppendLine(Resources.ActionDialog_Reboot_Label);
+                sb.AppendLine(Properties.Resources.ActionDialog_Reboot_Label);
                 foreach (var name in status.RebootNames)
                 {
                     sb.AppendLine("  - " + name);
@@ -843,7 +843,7 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
 
                 ShouldAskUserToCancel = false;
 
-                if (MessageBoxEx.Show(Resources.ActionDialog_Cancel_Msg, Resources.ActionDialog_Cancel_Title, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+                if (MessageBoxEx.Show(Properties.Resources.ActionDialog_Cancel_Msg, Properties.Resources.ActionDialog_Cancel_Title, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
                     // On Yes, cancellation is requested and the cancelled text is shown at once,
                     // without waiting for the worker to report it.
@@ -875,7 +875,7 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
             // The cancel button becomes the close button, and from now on its click runs
             // RunFinishProgressOnce.
             CancelButton.IsEnabled = true;
-            CancelButton.Content = Resources.Button_Close;
+            CancelButton.Content = Properties.Resources.Button_Close;
             // From here on, Window_Closing no longer vetoes, so the window can close.
             Finished = true;
             AutomationHelper.SetState(this, "Finished");

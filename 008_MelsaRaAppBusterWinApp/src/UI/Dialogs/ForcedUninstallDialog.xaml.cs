@@ -158,7 +158,7 @@ namespace MelsaRa.AppBuster.WinApp.UI.Dialogs {
 
         private void BrowseButton_Click(object sender, RoutedEventArgs e) {
             OpenFolderDialog dialog = new() {
-                Title = Resources.Forced_BrowseTitle,
+                Title = Properties.Resources.Forced_BrowseTitle,
             };
 
             // Cancelling leaves the text, the list and _Query as they were.
@@ -192,7 +192,7 @@ namespace MelsaRa.AppBuster.WinApp.UI.Dialogs {
                 Logging.Internals.Log?.Error("Forced uninstall: search for {0} failed: {1}", query, e.ToString());
                 // Only the status line changes; _Rows, the list and _Query keep the previous
                 // search's state.
-                ShowStatus(string.Format(CultureInfo.CurrentCulture, Resources.Forced_Error, e.Message));
+                ShowStatus(string.Format(CultureInfo.CurrentCulture, Properties.Resources.Forced_Error, e.Message));
             } finally {
                 SetBusy(false);
             }
@@ -216,9 +216,9 @@ namespace MelsaRa.AppBuster.WinApp.UI.Dialogs {
             if(result.Problem != ForcedQueryProblem.None) {
                 ShowStatus(ProblemText(result.Problem, text));
             } else if(_Rows.Count == 0) {
-                ShowStatus(Resources.Forced_Status_None);
+                ShowStatus(Properties.Resources.Forced_Status_None);
             } else {
-                ShowStatus(string.Format(CultureInfo.CurrentCulture, Resources.Forced_Status_Summary, _Rows.Count, _Rows.Count(r => r.IsChecked)));
+                ShowStatus(string.Format(CultureInfo.CurrentCulture, Properties.Resources.Forced_Status_Summary, _Rows.Count, _Rows.Count(r => r.IsChecked)));
             }
 
             UpdateRemoveButton();
@@ -250,9 +250,9 @@ namespace MelsaRa.AppBuster.WinApp.UI.Dialogs {
 
             if(query is null || selected.Count == 0) return;
 
-            string message = string.Format(CultureInfo.CurrentCulture, Resources.Forced_Confirm, selected.Count);
+            string message = string.Format(CultureInfo.CurrentCulture, Properties.Resources.Forced_Confirm, selected.Count);
 
-            MessageBoxResult answer = MessageBoxEx.Show(message, Resources.Forced_Title, MessageBoxButton.YesNo, MessageBoxImage.Warning);
+            MessageBoxResult answer = MessageBoxEx.Show(message, Properties.Resources.Forced_Title, MessageBoxButton.YesNo, MessageBoxImage.Warning);
             if(answer != MessageBoxResult.Yes) return;
 
             // A false answer ends here, before anything is removed.
@@ -270,17 +270,17 @@ namespace MelsaRa.AppBuster.WinApp.UI.Dialogs {
                 RemovedSomething |= result.Removed.Count > 0;
 
                 // Any failed or skipped item turns the icon into a warning.
-                MessageBoxEx.Show(ResultText(result, selected), Resources.Forced_Title, MessageBoxButton.OK, result.Failed.Count > 0 || result.Skipped.Count > 0 ? MessageBoxImage.Warning : MessageBoxImage.Information);
+                MessageBoxEx.Show(ResultText(result, selected), Properties.Resources.Forced_Title, MessageBoxButton.OK, result.Failed.Count > 0 || result.Skipped.Count > 0 ? MessageBoxImage.Warning : MessageBoxImage.Information);
             } catch(ElevationDeclinedException) {
                 // The user said no to Windows asking for permission.
                 Logging.Internals.Log?.Info("Forced uninstall of {0}: the UAC prompt was declined.", query);
             } catch(MelsaRa.AppBuster.LibEngine.Undo.RemovalBackupFailedException backupError) {
                 // The current backup, if there is one, describes the failure; otherwise the raw
                 // exception message is shown.
-                MessageBoxEx.Show(MelsaRa.AppBuster.LibEngine.Undo.RemovalBackup.Current?.DescribeFailure(backupError) ?? backupError.Message, Resources.Forced_Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBoxEx.Show(MelsaRa.AppBuster.LibEngine.Undo.RemovalBackup.Current?.DescribeFailure(backupError) ?? backupError.Message, Properties.Resources.Forced_Title, MessageBoxButton.OK, MessageBoxImage.Warning);
             } catch(Exception exception) {
                 Logging.Internals.Log?.Error("Forced uninstall of {0} failed: {1}", query, exception.ToString());
-                MessageBoxEx.Show(string.Format(CultureInfo.CurrentCulture, Resources.Forced_Error, exception.Message), Resources.Forced_Title, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBoxEx.Show(string.Format(CultureInfo.CurrentCulture, Properties.Resources.Forced_Error, exception.Message), Properties.Resources.Forced_Title, MessageBoxButton.OK, MessageBoxImage.Error);
             } finally {
                 // All catches swallow their exception, so the fresh Search below runs after every
                 // attempt, even a declined prompt; only the early returns above skip it.
@@ -289,6 +289,23 @@ namespace MelsaRa.AppBuster.WinApp.UI.Dialogs {
 
             // What is still there after a removal, is — after a fresh search.
             Search();
+        }
+
+        /// <summary>
+        /// Removes the findings with the given IDs. While a removal backup is active, the chosen
+        /// findings still found are saved first; a backup that fails throws
+        /// RemovalBackupFailedException and nothing is removed.
+        /// </summary>
+        private static ForcedRemovalResult RemoveAskingAboutBackup(ForcedQuery query, List<string> ids) {
+            var sources = new SystemForcedSources();
+            if(MelsaRa.AppBuster.LibEngine.Undo.RemovalBackup.Current is { } backup) {
+                List<ForcedFinding> chosen = ForcedSearch.Search(query, sources).Findings.Where(f => ids.Contains(f.Id) && !f.IsBlocked).ToList();
+                if(chosen.Count > 0) {
+                    backup.Save(query.Text, null, null, MelsaRa.AppBuster.LibEngine.Undo.RemovalKind.Leftover, true,
+                        chosen.Where(f => f.Key is null).Select(f => f.Target), chosen.Where(f => f.Key is not null).Select(f => f.Key!));
+                }
+            }
+            return ForcedSearch.Remove(query, ids, sources);
         }
 
         /// <summary>

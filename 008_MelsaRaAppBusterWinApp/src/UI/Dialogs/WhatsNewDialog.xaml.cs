@@ -129,7 +129,7 @@ namespace MelsaRa.AppBuster.WinApp.UI.Dialogs
         private void AllChangesLink_Click(object sender, RoutedEventArgs e)
         {
             // Opens the change log but leaves the dialog open.
-            Configuration.SharedGlobals.OpenChangeLog();
+            Globals.SharedGlobals.OpenChangeLog();
         }
     }
 }

@@ -1613,8 +1613,8 @@ namespace MelsaRa.AppBuster.WinApp {
                         var message = result.Output ?? result.Error;
 
                         // The history is recorded here, synchronously, with the values of this run.
-                        ActionHistory.Record(HistoryAction.Update,
-                            updateSucceeded ? HistoryOutcome.Success : HistoryOutcome.Failure,
+                        ActionHistory.Record(HistoryAction.Updated,
+                            updateSucceeded ? HistoryOutcome.Succeeded : HistoryOutcome.Failed,
                             name: nameOfApp,
                             version: package?.AppPackageModel?.VersionText,
                             publisher: package?.AppPackageModel?.Publisher,

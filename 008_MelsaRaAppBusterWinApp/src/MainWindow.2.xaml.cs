@@ -273,8 +273,8 @@ public partial class MainWindow : Window, IPremiumMainWindow, ISecurityMainWindo
 
     private void InstalledApps_SmartViewChanged(object? sender, SmartViewChangedEventArgs e)
     {
-        // force: true is passed on every chip change from the filter control.
-        NavigateToInstalled(e.View, force: true);
+        // true is passed on every chip change from the filter control.
+        NavigateToInstalled(e.View, true);
     }
 
     #endregion

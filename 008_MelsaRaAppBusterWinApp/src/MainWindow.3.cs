@@ -77,11 +77,11 @@ public partial class MainWindow : Window, ISecurityMainWindow, IPremiumMainWindo
     private void UpdateStatusBarSecurity()
     {
         var scan = SecurityScanService.Instance;
-        // The busy text depends on the scan state: LoadAssessment shows the libraries text, and
+        // The busy text depends on the scan state: LibrariesPending shows the libraries text, and
         // any other assessing state shows the security text.
-        if (scan.Assessing && scan.State != SecurityScanState.NotAvailable)
+        if (scan.Assessing && scan.State != SecurityScanState.NoDatabase)
             MainStatusBar.BeginActivity(ActivitySecurity,
-                scan.State == SecurityScanState.LoadAssessment
+                scan.State == SecurityScanState.LibrariesPending
                     ? Properties.Resources.StatusBar_Busy_Libraries
                     : Properties.Resources.StatusBar_Busy_Security);
         else
@@ -627,7 +627,7 @@ public partial class MainWindow : Window, ISecurityMainWindow, IPremiumMainWindo
 
         // The no-match text replaces the area default only in the installed area and only when
         // CurrentSearchText returns a value.
-        var search = _ActiveArea == AppArea.Installed ? CurrentSearchText() : null;
+        var search = _ActiveArea == AppArea.Apps ? CurrentSearchText() : null;
         if (search is not null)
         {
             title = string.Format(CultureInfo.CurrentCulture, Properties.Resources.Identify_NoMatch_Title, search);

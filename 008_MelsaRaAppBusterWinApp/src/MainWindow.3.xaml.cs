@@ -137,7 +137,7 @@ namespace MelsaRa.AppBuster.WinApp
             {
                 view = SmartView.Cleanup;
             }
-            if (area == AppArea.MyComputer)
+            if (area == AppArea.Apps)
             {
                 _AppsAreaView = view;
             }
@@ -145,7 +145,7 @@ namespace MelsaRa.AppBuster.WinApp
             {
                 SelectListAreaTab(area);
             }
-            AppsFilter.SetSelectedViewSilent(area == AppArea.MyComputer ? view : _AppsAreaView);
+            AppsFilter.SetSelectedViewSilent(area == AppArea.Apps ? view : _AppsAreaView);
             ApplySmartView(view);
             ApplySort();
             UpdateNoAppsHint();
@@ -676,7 +676,7 @@ namespace MelsaRa.AppBuster.WinApp
                         icon: MessageBoxImage.Question))
                 {
                     // Declining or cancelling at the restore-point step abandons the whole batch.
-                    if (!SystemRestorePoint.AskUserToCreateSystemRestorePoint())
+                    if (!SystemRestorePoint.AskUserToCreateSystemRestorePoint(false))
                     {
                         return;
                     }
@@ -709,7 +709,7 @@ namespace MelsaRa.AppBuster.WinApp
             // nothing is removed.
             if (packageDialog.DialogResult.HasValue && packageDialog.DialogResult.Value)
             {
-                if (!SystemRestorePoint.AskUserToCreateSystemRestorePoint())
+                if (!SystemRestorePoint.AskUserToCreateSystemRestorePoint(false))
                 {
                     return;
                 }

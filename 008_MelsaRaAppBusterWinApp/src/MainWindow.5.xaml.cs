@@ -389,7 +389,7 @@ public partial class MainWindow : IPremiumMainWindow, ISecurityMainWindow
                     && _ActiveArea == AppArea.Updates
                     && (UpdatesAvailableItemsView?.Count ?? 0) > 0;
                 bool applyToCurrent = IsListAreaShown
-                    && _ActiveArea == AppArea.Software
+                    && _ActiveArea == AppArea.Apps
                     && ActiveViewHasItems();
 
                 // 1. The updates, while they are shown and have a result.
@@ -403,9 +403,9 @@ public partial class MainWindow : IPremiumMainWindow, ISecurityMainWindow
                 // Hidden, switches to Hidden; with no match anywhere while Software is shown, the
                 // view stays.
                 if (target is not null)
-                    NavigateToInstalled(target.Value, forceReload: true);
-                else if (!IsListAreaShown || _ActiveArea != AppArea.Software)
-                    NavigateToInstalled(SmartView.All, forceReload: true);
+                    NavigateToInstalled(target.Value, true);
+                else if (!IsListAreaShown || _ActiveArea != AppArea.Apps)
+                    NavigateToInstalled(SmartView.All, true);
             }
             // The hint is refreshed for both empty and non-empty search text.
             UpdateNoAppsHint();

@@ -392,9 +392,9 @@ public partial class MainWindow : Window, IPremiumMainWindow, ISecurityMainWindo
 	/// </summary>
 	private static void TakeOverRecordingConsent()
 	{
-		// Acts only while consent is still Unknown, so existing logs never override an explicit
+		// Acts only while consent is still Open, so existing logs never override an explicit
 		// Yes or No.
-		if (AppConfig.UserSettings.RecordingConsent != MelsaRa.AppBuster.WinApp.Configuration.RecordingConsent.Unknown)
+		if (AppConfig.UserSettings.RecordingConsent != MelsaRa.AppBuster.WinApp.Configuration.RecordingConsent.Open)
 			return;
 
 		try
@@ -807,7 +807,7 @@ public partial class MainWindow : Window, IPremiumMainWindow, ISecurityMainWindo
 
 		Log?.Info("Installation recording of {0}: the user answered {1}.", session.Setup, answer);
 
-		if (answer == MelsaRa.AppBuster.WinApp.UI.Dialogs.RecordingAnswer.Yes)
+		if (answer == MelsaRa.AppBuster.WinApp.UI.Dialogs.RecordingAnswer.Record)
 		{
 			SetRecordingConsent(RecordingConsent.Yes);
 			// On Yes the session now stores its log. If it already finished while waiting, its

@@ -103,9 +103,9 @@ namespace MelsaRa.AppBuster.WinApp.Logic
         {
             Key = key;
 
-            // A None key keeps Name and Label null. Otherwise a key such as VersionText gets the
+            // A Separator key keeps Name and Label null. Otherwise a key such as VersionText gets the
             // name "VersionText" and the label from resource "Details_VersionText".
-            if (Key != ProfileItemKey.None)
+            if (Key != ProfileItemKey.Separator)
             {
                 Name = Enum.GetName(typeof(ProfileItemKey), key);
                 Label = resourceManager.GetString("Details_" + Name)!;

@@ -256,7 +256,7 @@ namespace MelsaRa.AppBuster.WinApp.UI.Dialogs {
             if(answer != MessageBoxResult.Yes) return;
 
             // A false answer ends here, before anything is removed.
-            if(!SystemRestorePoint.AskUserToCreateSystemRestorePoint(ignoreIfPossible: false)) return;
+            if(!SystemRestorePoint.AskUserToCreateSystemRestorePoint(false)) return;
 
             // Only the IDs go to the worker thread; the rows stay on the UI thread, and removal is
             // keyed by Finding.Id within the query.

@@ -358,9 +358,9 @@ public partial class MainWindow : Window, IPremiumMainWindow, ISecurityMainWindo
 		try
 		{
 			_SetupDetector = new MelsaRa.AppBuster.LibEngine.Recording.SetupDetector();
-			// A detected setup is handed to OnSetupDetected through the window's dispatcher, so
+			// A detected setup is handed to RecordDetectedSetup through the window's dispatcher, so
 			// the handler runs on the UI thread.
-			_SetupDetector.SetupStarted += (pid, name) => Dispatcher.BeginInvoke(() => OnSetupDetected(pid, name));
+			_SetupDetector.SetupStarted += (pid, name) => Dispatcher.BeginInvoke(() => RecordDetectedSetup(pid, name));
 			_SetupDetector.Start();
 		}
 		catch (Exception ex)
@@ -588,7 +588,7 @@ public partial class MainWindow : Window, IPremiumMainWindow, ISecurityMainWindo
 		// Only a confirmed file choice starts the recorded install, and cancelling the picker does
 		// nothing.
 		if (dlg.ShowDialog(this) == true)
-			StartRecordedInstall(dlg.FileName);
+			RecordInstallation(dlg.FileName);
 	}
 
 	/// <summary>
@@ -610,7 +610,7 @@ public partial class MainWindow : Window, IPremiumMainWindow, ISecurityMainWindo
 		// The second button carries the install label and is the default. Only a Yes result starts
 		// the recording, and cancel or any other result leaves the setup unrecorded.
 		if (MessageBoxEx.Show(message, MenuLabel(Properties.Resources.Recording_Menu), buttons, MessageBoxImage.Question).Result == MessageBoxResult.Yes)
-			StartRecordedInstall(setup);
+			RecordInstallation(setup);
 	}
 
 	/// <summary>

@@ -162,6 +162,9 @@ public partial class MainWindow : Window, IPremiumMainWindow, ISecurityMainWindo
         }
     }
 
+    /// <summary>Help, check for a newer version: one check with its result shown.</summary>
+    private async void Menu_Help_CheckUpdate_Click(object sender, RoutedEventArgs e) => await CheckWithLiveUpdateAsync(report: true);
+
     /// <summary>
     /// Runs one update check and, when report is true, shows the result.
     /// </summary>

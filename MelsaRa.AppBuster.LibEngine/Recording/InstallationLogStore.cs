@@ -30,6 +30,9 @@ public sealed class InstallationLogStore
         File.WriteAllText(FileOf(name), JsonSerializer.Serialize(log, Options));
     }
 
+    ///<summary>True when at least one log file is stored.</summary>
+    public bool HasLogs() => Directory.Exists(Root) && Directory.EnumerateFiles(Root, "*.json").Any();
+
     ///<summary>All readable logs, newest first.</summary>
     public List<InstallationLog> List()
     {

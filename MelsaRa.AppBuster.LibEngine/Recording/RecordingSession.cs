@@ -21,7 +21,7 @@ public sealed class RecordingSession : IDisposable
     public string Setup { get; }
 
     ///<summary>Whether Finish stores the log itself; when off, the owner calls Store.</summary>
-    public bool StoreOnFinish { get; init; } = true;
+    public bool StoreOnFinish { get; set; } = true;
 
     public bool IsStored { get; private set; }
 
@@ -56,6 +56,14 @@ public sealed class RecordingSession : IDisposable
         if (StoreOnFinish && !log.IsEmpty)
             Store(log);
         Finished?.Invoke(log);
+    }
+
+    ///<summary>Ends the session without collecting, storing or raising Finished.</summary>
+    public void Discard()
+    {
+        lock (_Sync)
+            _Done = true;
+        _Timer.Dispose();
     }
 
     public void Store(InstallationLog log)

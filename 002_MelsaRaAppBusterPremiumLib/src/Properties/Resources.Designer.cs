@@ -1618,5 +1618,95 @@ namespace MelsaRa.AppBuster.Premium.Lib.Properties {
                 return ResourceManager.GetString("Tray_Tooltip_Recording", resourceCulture);
             }
         }
+            
+        public static string Recording_Consent_Benefit_Rollback {
+            get {
+                return ResourceManager.GetString("Recording_Consent_Benefit_Rollback", resourceCulture);
+            }
+        }
+        
+        public static string Rollback_Button {
+            get {
+                return ResourceManager.GetString("Rollback_Button", resourceCulture);
+            }
+        }
+        
+        public static string Rollback_UninstallFirst {
+            get {
+                return ResourceManager.GetString("Rollback_UninstallFirst", resourceCulture);
+            }
+        }
+        
+        public static string Settings_Autostart_ApplyFailed {
+            get {
+                return ResourceManager.GetString("Settings_Autostart_ApplyFailed", resourceCulture);
+            }
+        }
+        
+        public static string Settings_Autostart_Enabled {
+            get {
+                return ResourceManager.GetString("Settings_Autostart_Enabled", resourceCulture);
+            }
+        }
+        
+        public static string Settings_Autostart_Enabled_Hint {
+            get {
+                return ResourceManager.GetString("Settings_Autostart_Enabled_Hint", resourceCulture);
+            }
+        }
+        
+        public static string Settings_Autostart_Info {
+            get {
+                return ResourceManager.GetString("Settings_Autostart_Info", resourceCulture);
+            }
+        }
+        
+        public static string Settings_Autostart_Title {
+            get {
+                return ResourceManager.GetString("Settings_Autostart_Title", resourceCulture);
+            }
+        }
+        
+        public static string Tray_Close_Setting {
+            get {
+                return ResourceManager.GetString("Tray_Close_Setting", resourceCulture);
+            }
+        }
+        
+        public static string Tray_Close_Setting_Hint {
+            get {
+                return ResourceManager.GetString("Tray_Close_Setting_Hint", resourceCulture);
+            }
+        }
+        
+        public static string Tray_Recording_ApplyFailed {
+            get {
+                return ResourceManager.GetString("Tray_Recording_ApplyFailed", resourceCulture);
+            }
+        }
+        
+        public static string Tray_Recording_NeedsPremium {
+            get {
+                return ResourceManager.GetString("Tray_Recording_NeedsPremium", resourceCulture);
+            }
+        }
+        
+        public static string Tray_Recording_NeedsRecording {
+            get {
+                return ResourceManager.GetString("Tray_Recording_NeedsRecording", resourceCulture);
+            }
+        }
+        
+        public static string Tray_Recording_Setting {
+            get {
+                return ResourceManager.GetString("Tray_Recording_Setting", resourceCulture);
+            }
+        }
+        
+        public static string Tray_Recording_Setting_Hint {
+            get {
+                return ResourceManager.GetString("Tray_Recording_Setting_Hint", resourceCulture);
+            }
+        }
     }
 }

@@ -172,7 +172,7 @@ public partial class App : Application
         string file = Path.Combine(Environment.CurrentDirectory, SharedGlobals.AppBaseName + ".lng");
         try
         {
-            ResourceSet? texts = Properties.Resources.ResourceManager.GetResourceSet(CultureInfo.CurrentUICulture, true, true);
+            ResourceSet? texts = WinApp.Properties.Resources.ResourceManager.GetResourceSet(CultureInfo.CurrentUICulture, true, true);
             File.WriteAllLines(file, (texts?.Cast<DictionaryEntry>() ?? [])
                 .Select(entry => entry.Key + "=" + (entry.Value as string)?.Replace("\r", "\\r").Replace("\n", "\\n"))
                 .OrderBy(line => line, StringComparer.Ordinal));

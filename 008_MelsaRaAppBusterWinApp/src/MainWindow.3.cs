@@ -571,7 +571,7 @@ public partial class MainWindow : Window, ISecurityMainWindow, IPremiumMainWindo
     {
         // Manual recheck of the available updates.
         if (!_WingetCheckRunning && AppConfig.WingetFeatureUsable)
-            _ = CheckForWingetUpdatesAsync();
+            CheckForWingetUpdatesAsync();
     }
 
     // Shows "last checked" once a check has run, "checking for updates..." while

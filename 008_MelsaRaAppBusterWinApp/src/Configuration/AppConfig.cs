@@ -12,6 +12,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using Microsoft.Win32;
 using MelsaRa.AppBuster.LibEngine.App;
+using MelsaRa.AppBuster.LibEngine.Winget;
 using MelsaRa.AppBuster.Premium.Lib.Licensing;
 using MelsaRa.AppBuster.WinApp.Globals;
 using MelsaRa.Shared.Lib.Base.Config;

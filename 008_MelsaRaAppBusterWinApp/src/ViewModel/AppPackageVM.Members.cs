@@ -1,0 +1,234 @@
+using System.Collections.Generic;
+using System.ComponentModel;
+using MelsaRa.AppBuster.LibEngine.App;
+using MelsaRa.AppBuster.LibEngine.Elevation;
+using MelsaRa.AppBuster.LibEngine.Winget;
+
+namespace MelsaRa.AppBuster.WinApp.ViewModel {
+    /// <summary>
+    /// The row's pass-throughs to its package, the flags derived from it and the row actions.
+    /// </summary>
+    public partial class AppPackageVM {
+        #region Package
+        /// <summary>The wrapped package; RebindModel replaces it.</summary>
+        public AppPackage AppPackageModel => _package;
+
+        /// <summary>The wrapped package, as AppPackageModel.</summary>
+        public AppPackage AppPackage => _package;
+
+        /// <summary>Points the row at a freshly scanned instance of the same package and refreshes every binding.</summary>
+        public void RebindModel(AppPackage package) {
+            _package = package;
+            RaisePropertyChanged(string.Empty);
+        }
+        #endregion
+
+        #region Pass-throughs
+        public string Name => Package.DisplayName;
+        public string Publisher => Package.Publisher;
+        public string VersionText => Package.VersionText;
+        public string Fullname => Package.Fullname;
+        public ComponentType ComponentType => Package.ComponentType;
+        public RecommendationType Recommendation => Package.Recommendation;
+        public string InstalledLocation => Package.InstalledLocation;
+        public bool IsDesktopApp => Package.IsDesktopApp;
+        public bool IsDefectApp => Package.IsDefectApp;
+        public bool IsOrphanedApp => Package.IsOrphanedApp;
+        public bool IsOrphanedDesktopApp => Package.IsOrphanedDesktopApp;
+        public bool IsNewOrChanged => Package.IsNewOrChanged;
+        public string WingetPackageId => Package.WingetPackageId;
+        public string WingetAvailableVersion => Package.WingetAvailableVersion;
+        public bool IsWingetUpdateAvailable => Package.IsWingetUpdateAvailable;
+        public bool? IsInstalledForCurrentUser => Package.IsInstalledForCurrentUser;
+        public bool RestartRequired => Package.RestartRequired;
+
+        /// <summary>Size of the app in bytes; 0 when unknown.</summary>
+        public long TotalSize => Package.FileSizeApp;
+
+        /// <summary>Number of users the Store app is installed for; 0 when not read.</summary>
+        public int PackageUsersCount => Package.PackageUsers?.Count ?? 0;
+
+        /// <summary>Second search field next to the name: the publisher, empty when unknown.</summary>
+        public string Description => Package.Publisher ?? string.Empty;
+
+        /// <summary>The component type as text, used to group rows into category tabs.</summary>
+        public string ComponentTypeText => Package.ComponentType.ToString();
+        #endregion
+
+        #region Derived flags
+        /// <summary>A Store (AppX) app.</summary>
+        public bool IsWindowsApp => ComponentType.HasFlag(ComponentType.AppX);
+
+        public bool IsSystemApp => ComponentType.HasFlag(ComponentType.System);
+
+        /// <summary>Published by Microsoft, going by the publisher name.</summary>
+        public bool IsMicrosoftApp => Package.Publisher?.Contains("Microsoft", StringComparison.OrdinalIgnoreCase) == true;
+
+        public bool HasNoRecommendation => Recommendation == RecommendationType.None;
+
+        /// <summary>An orphaned entry whose app is gone: removing it only deletes what was left behind.</summary>
+        public bool IsLeftover => IsOrphanedApp || IsOrphanedDesktopApp;
+
+        /// <summary>A staged Store package left over without an installation (AppXRemnant).</summary>
+        public bool IsStagedRemnant => ComponentType.HasFlag(ComponentType.AppXRemnant);
+
+        /// <summary>A defect entry of an app that is still installed as a program or Store app.</summary>
+        public bool IsBrokenInstalledApp => IsDefectApp && (IsDesktopApp || IsWindowsApp);
+
+        /// <summary>A Store, system or framework package that is not installed for the current user.</summary>
+        public bool IsAvailableForInstall => !IsDesktopApp
+            && (ComponentType.HasFlag(ComponentType.AppX) || ComponentType.HasFlag(ComponentType.System) || ComponentType.HasFlag(ComponentType.Framework))
+            && IsInstalledForCurrentUser != true;
+
+        /// <summary>Same as IsAvailableForInstall: the row can be selected for install.</summary>
+        public bool CanBeInstalled => IsAvailableForInstall;
+
+        /// <summary>As its callers use it: true when the package has an uninstall command, so it can be selected for uninstall.</summary>
+        public bool IsNotUninstallable => Package.UninstallCommandFor(AppPackage.RemovalType.ForCurrentUser, false) != null;
+
+        /// <summary>As its callers use it (CountCannotBeUninstalled): true when the package has no uninstall command.</summary>
+        public bool IsUninstallable => !IsNotUninstallable;
+        #endregion
+
+        #region Row state
+        private bool _isHidden;
+        /// <summary>Hidden by the list's filters.</summary>
+        public bool IsHidden {
+            get => _isHidden;
+            set {
+                if (_isHidden != value) {
+                    _isHidden = value;
+                    RaisePropertyChanged(nameof(IsHidden));
+                }
+            }
+        }
+
+        private string _searchText = string.Empty;
+        /// <summary>The search text the row matched, for highlighting; empty when none.</summary>
+        public string SearchText {
+            get => _searchText;
+            set {
+                if (_searchText != value) {
+                    _searchText = value;
+                    RaisePropertyChanged(nameof(SearchText));
+                }
+            }
+        }
+
+        private int _updateRank;
+        /// <summary>Sort rank in the updates view; 0 when not ranked.</summary>
+        public int UpdateRank {
+            get => _updateRank;
+            set {
+                if (_updateRank != value) {
+                    _updateRank = value;
+                    RaisePropertyChanged(nameof(UpdateRank));
+                }
+            }
+        }
+
+        private string _wingetUpdateStatus;
+        /// <summary>Result text of the last winget update of this row.</summary>
+        public string WingetUpdateStatus {
+            get => _wingetUpdateStatus;
+            set {
+                if (_wingetUpdateStatus != value) {
+                    _wingetUpdateStatus = value;
+                    RaisePropertyChanged(nameof(WingetUpdateStatus));
+                }
+            }
+        }
+
+        private object _extraBadge;
+        /// <summary>Extra badge shown on the row; null for none (object, as the AppBadge type its caller creates does not exist).</summary>
+        public object ExtraBadge {
+            get => _extraBadge;
+            set {
+                if (!Equals(_extraBadge, value)) {
+                    _extraBadge = value;
+                    RaisePropertyChanged(nameof(ExtraBadge));
+                }
+            }
+        }
+
+        private int _orphanedDuplicateIndex;
+        /// <summary>1..N among orphaned rows sharing one classification; 0 when the row has no duplicate.</summary>
+        public int OrphanedDuplicateIndex {
+            get => _orphanedDuplicateIndex;
+            set {
+                if (_orphanedDuplicateIndex != value) {
+                    _orphanedDuplicateIndex = value;
+                    RaisePropertyChanged(nameof(OrphanedDuplicateIndex));
+                }
+            }
+        }
+        #endregion
+
+        #region Actions
+        /// <summary>Removes the app through its package, passing the progress on.</summary>
+        public void Uninstall(AppPackage.RemovalType removalType, IElevationService elevation, IProgress<AppActionProgress> progress = null) {
+            Package.Uninstall(removalType, elevation, progress);
+        }
+
+        /// <summary>Takes the row out of its grid's selection.</summary>
+        public void Deselect() {
+            _grid?.SelectedItems.Remove(this);
+        }
+
+        /// <summary>Refreshes every binding of the row, e.g. after an action on it finished.</summary>
+        public void Refresh() => RaisePropertyChanged(string.Empty);
+
+        /// <summary>Refreshes every binding of the row after a scan.</summary>
+        public void RefreshAfterScan() => RaisePropertyChanged(string.Empty);
+
+        /// <summary>Refreshes the icon binding, e.g. after the icon style changed.</summary>
+        public void RefreshIconSource() => RaisePropertyChanged(nameof(Icon));
+
+        /// <summary>Refreshes the bindings of the package's information.</summary>
+        public void RaiseAppInfoChanged() => RaisePropertyChanged(string.Empty);
+
+        /// <summary>Refreshes the winget bindings after winget data was written onto the package.</summary>
+        public void RefreshWingetProperties() {
+            RaisePropertyChanged(nameof(WingetPackageId));
+            RaisePropertyChanged(nameof(WingetAvailableVersion));
+            RaisePropertyChanged(nameof(IsWingetUpdateAvailable));
+        }
+
+        private void RaisePropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        #endregion
+
+        #region Infos
+        /// <summary>One label and value of the package's information; an empty label separates groups.</summary>
+        public class Info {
+            public Info(string label, string value) {
+                Label = label;
+                Value = value;
+            }
+
+            public string Label { get; }
+            public string Value { get; }
+
+            /// <summary>"Label: value", the value moved right by padding spaces; null when the value is empty.</summary>
+            public string GetClipboardText(int padding) =>
+                string.IsNullOrEmpty(Value) ? null : Label + ": " + new string(' ', Math.Max(0, padding)) + Value;
+        }
+
+        /// <summary>The package's information as label and value pairs, for the clipboard.</summary>
+        public List<Info> GetInfos() {
+            return new List<Info> {
+                new Info("Name", Package.DisplayName),
+                new Info("Publisher", Package.Publisher),
+                new Info("Version", Package.VersionText),
+                new Info(string.Empty, string.Empty),
+                new Info("Fullname", Package.Fullname),
+                new Info("Family name", Package.FamilyName),
+                new Info("Type", ComponentTypeText),
+                new Info("Location", Package.InstalledLocation),
+                new Info("Installed", Package.InstalledDate?.ToString()),
+                new Info("Size", Package.FileSizeApp > 0 ? Package.FileSizeApp.ToString() : null),
+                new Info("Winget id", Package.WingetPackageId)
+            };
+        }
+        #endregion
+    }
+}

@@ -314,7 +314,7 @@ public partial class MainWindow : IPremiumMainWindow, ISecurityMainWindow
             }
         }
         List<AppPackageVM> markable = apps.Where(rows.ContainsKey).Select(app => rows[app]).ToList();
-        List<AppPackage> missing = this.AppPackageListVM.SelectOnly(markable, rowSelectOnly: true)
+        List<AppPackage> missing = this.AppPackageListVM.SelectOnly(markable, true)
                                                         .Select(vm => vm.AppPackageModel).OfType<AppPackage>().ToList();
         // Example: for apps A, B and C where only A and B have rows, C is appended here.
         missing.AddRange(apps.Where(app => !rows.ContainsKey(app)));

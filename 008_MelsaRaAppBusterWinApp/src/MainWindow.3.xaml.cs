@@ -673,7 +673,7 @@ namespace MelsaRa.AppBuster.WinApp
                         count == 1 ? Properties.Resources.PackageDialog_Explanation_Install_1 : Properties.Resources.PackageDialog_Explanation_Install,
                         AppsQuestionDialog.SelectedHeader(count),
                         packagesToInstall.Select(vm => AppListItem.From(vm)),
-                        icon: MessageBoxImage.Question))
+                        image: MessageBoxImage.Question))
                 {
                     // Declining or cancelling at the restore-point step abandons the whole batch.
                     if (!SystemRestorePoint.AskUserToCreateSystemRestorePoint(false))

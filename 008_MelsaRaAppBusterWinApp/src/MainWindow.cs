@@ -142,7 +142,7 @@ public partial class MainWindow : Window, IPremiumMainWindow, ISecurityMainWindo
     private SortKeepingDataGrid InstalledAppsAppPackageDataGrid => InstalledAppsDataGridControl.DataGrid;
 
     // The tab pages, keyed by their tab item
-    private readonly Dictionary<TabItem, (AreaTab Kind, FrameworkElement Page)> _AreaPages = [];
+    private readonly Dictionary<TabItem, (AreaTab Area, FrameworkElement Page)> _AreaPages = [];
 
     // Feature hints
     private readonly FeatureHintTracker _FeatureHints = new(

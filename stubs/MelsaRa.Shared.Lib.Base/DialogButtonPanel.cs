@@ -4,6 +4,13 @@ using System.Windows.Controls;
 
 namespace MelsaRa.Shared.Lib.Base.Dialogs;
 
+/// <summary>Which end of the button row a button stands at.</summary>
+public enum DialogButtonPlacement
+{
+    Left,
+    Right
+}
+
 public class DialogButtonPanel : StackPanel
 {
     public DialogButtonPanel()
@@ -11,4 +18,9 @@ public class DialogButtonPanel : StackPanel
         Orientation = Orientation.Horizontal;
         HorizontalAlignment = HorizontalAlignment.Right;
     }
+
+    public static readonly DependencyProperty PlacementProperty = DependencyProperty.RegisterAttached(
+        "Placement", typeof(DialogButtonPlacement), typeof(DialogButtonPanel), new PropertyMetadata(DialogButtonPlacement.Right));
+
+    public static void SetPlacement(UIElement element, DialogButtonPlacement placement) => element.SetValue(PlacementProperty, placement);
 }

@@ -139,9 +139,9 @@ namespace MelsaRa.AppBuster.WinApp.ViewModel {
             }
         }
 
-        private object _extraBadge;
-        /// <summary>Extra badge shown on the row; null for none (object, as the AppBadge type its caller creates does not exist).</summary>
-        public object ExtraBadge {
+        private AppBadge _extraBadge;
+        /// <summary>Extra badge shown on the row; null for none.</summary>
+        public AppBadge ExtraBadge {
             get => _extraBadge;
             set {
                 if (!Equals(_extraBadge, value)) {

@@ -21,6 +21,7 @@ using MelsaRa.AppBuster.Premium.Lib.Profiles;
 using MelsaRa.AppBuster.Premium.Lib.Setup;
 using MelsaRa.AppBuster.WinApp.Configuration;
 using MelsaRa.AppBuster.WinApp.Globals;
+using MelsaRa.AppBuster.WinApp.Promotion;
 using MelsaRa.AppBuster.WinApp.Support;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Base.Security;

@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using MelsaRa.AppBuster.LibEngine.Elevation;
 using MelsaRa.AppBuster.LibEngine.MSI.ProductBuilder;
 using MelsaRa.AppBuster.LibEngine.Uninstall;
+using MelsaRa.AppBuster.LibEngine.Undo;
 using MelsaRa.AppBuster.LibEngine.Winget;
 
 namespace MelsaRa.AppBuster.LibEngine.App;
@@ -53,6 +54,23 @@ public class AppPackage
     ///<summary>Not in the baseline of known apps given to the scan.</summary>
     public bool IsNewOrChanged { get; set; }
 
+    ///<summary>The program's change command (ModifyPath of its uninstall key); null when it offers none.</summary>
+    public string? ModifyPath { get; set; }
+
+    ///<summary>What an orphaned entry was found to be; null while it is not classified.</summary>
+    public OrphanedClassification? OrphanedClassification { get; set; }
+
+    ///<summary>What a removal of this package takes away, which decides what a backup can hold.</summary>
+    public RemovalDescription DescribeRemoval() => new(
+        IsOrphanedApp || IsOrphanedDesktopApp ? RemovalKind.Leftover
+        : !IsDesktopApp ? RemovalKind.PackageState
+        : UninstallCommand.Parse(UninstallString)?.ProductCode != null ? RemovalKind.MsiProgram
+        : RemovalKind.ExeProgram);
+
+    ///<summary>True when the removal stays within the current user: a program installed for this user, or a Store app removed for this user only.</summary>
+    public bool RunsWithoutElevation(RemovalType removalType)
+        => IsDesktopApp ? IsInstalledForCurrentUser : (removalType & ~RemovalType.CurrentUser) == RemovalType.None;
+
     public bool IsDesktopApp => ComponentType.HasFlag(ComponentType.DesktopApp);
     public bool IsDefectApp => ComponentType.HasFlag(ComponentType.DefectApp);
     public bool IsOrphanedApp => ComponentType.HasFlag(ComponentType.OrphanedApp);
@@ -97,6 +115,29 @@ public class AppPackage
     {
         progress?.Report(new AppActionProgress { StatusText = DisplayName });
         Uninstall(removalType);
+    }
+
+    ///<summary>
+    /// Installs a Store package for the current user from the files already on the machine (its
+    /// manifest in the install folder), as when it is installed for another user only.
+    ///</summary>
+    public void Install(IElevationService? elevation, IProgress<AppActionProgress>? progress = null)
+    {
+        progress?.Report(new AppActionProgress { StatusText = DisplayName });
+        string manifest = Path.Combine(InstalledLocation ?? string.Empty, "AppxManifest.xml");
+        if (string.IsNullOrEmpty(InstalledLocation) || !File.Exists(manifest))
+            throw new PackageInstallFailedException("The files of '" + DisplayName + "' are missing.", 0, packageFilesMissing: true);
+        var info = new ProcessStartInfo("powershell.exe", "-NoProfile -NonInteractive -Command \"Add-AppxPackage -Register '"
+            + manifest.Replace("'", "''") + "' -DisableDevelopmentMode\"")
+        {
+            UseShellExecute = false,
+            CreateNoWindow = true,
+        };
+        using Process process = Process.Start(info)!;
+        process.WaitForExit();
+        if (process.ExitCode != 0)
+            throw new PackageInstallFailedException("Installing '" + DisplayName + "' ended with exit code " + process.ExitCode + ".", process.ExitCode, packageFilesMissing: false);
+        IsInstalledForCurrentUser = true;
     }
 
     ///<summary>Asks each locking process that can be closed to close, and ends it when it does not within five seconds.</summary>

@@ -104,6 +104,7 @@ public class AppPackageList : List<AppPackage>
             IsInstalledForCurrentUser = hive == RegistryHive.CurrentUser,
             UninstallString = uninstall,
             QuietUninstallString = value("QuietUninstallString") as string,
+            ModifyPath = value("NoModify") is 1 ? null : value("ModifyPath") as string,
             ProductProperties = [new ProductProperties
             {
                 Version = version,

@@ -1,7 +1,10 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.ComponentModel;
 using MelsaRa.AppBuster.LibEngine.App;
 using MelsaRa.AppBuster.LibEngine.Elevation;
+using MelsaRa.AppBuster.LibEngine.Uninstall;
 using MelsaRa.AppBuster.LibEngine.Winget;
 
 namespace MelsaRa.AppBuster.WinApp.ViewModel {
@@ -88,6 +91,12 @@ namespace MelsaRa.AppBuster.WinApp.ViewModel {
 
         /// <summary>As its callers use it (CountCannotBeUninstalled): true when the package has no uninstall command.</summary>
         public bool IsUninstallable => !IsNotUninstallable;
+
+        /// <summary>True when the program offers a change command.</summary>
+        public bool IsModifiable => IsDesktopApp && !string.IsNullOrWhiteSpace(Package.ModifyPath);
+
+        /// <summary>The order of an uninstall run: programs first, then Store apps, leftovers last.</summary>
+        public int SortPriority => IsLeftover ? 2 : IsDesktopApp ? 0 : 1;
         #endregion
 
         #region Row state
@@ -168,6 +177,19 @@ namespace MelsaRa.AppBuster.WinApp.ViewModel {
         /// <summary>Removes the app through its package, passing the progress on.</summary>
         public void Uninstall(AppPackage.RemovalType removalType, IElevationService elevation, IProgress<AppActionProgress> progress = null) {
             Package.Uninstall(removalType, elevation, progress);
+        }
+
+        /// <summary>Installs the app for the current user through its package, passing the progress on.</summary>
+        public void Install(IElevationService elevation, IProgress<AppActionProgress> progress = null) {
+            Package.Install(elevation, progress);
+            RaisePropertyChanged(string.Empty);
+        }
+
+        /// <summary>Starts the program's change command; it asks for the rights it needs itself.</summary>
+        public void Modify() {
+            if (UninstallCommand.Parse(Package.ModifyPath) is UninstallCommand command) {
+                Process.Start(new ProcessStartInfo(Environment.ExpandEnvironmentVariables(command.FileName), command.Arguments) { UseShellExecute = true })?.Dispose();
+            }
         }
 
         /// <summary>Takes the row out of its grid's selection.</summary>

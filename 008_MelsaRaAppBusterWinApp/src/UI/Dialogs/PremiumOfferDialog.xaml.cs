@@ -200,6 +200,27 @@ namespace MelsaRa.AppBuster.WinApp.UI.Dialogs
         }
 
         /// <summary>
+        /// Runs the MSI installation, through the elevated broker unless this process is an
+        /// administrator; null when the user declined the UAC prompt.
+        /// </summary>
+        private static async Task<MsiInstallResult?> RunMsiexecAsync(string msi)
+        {
+            var command = new InstallUpgradeOfferCommand { Package = msi };
+            ResultResponse response;
+            try
+            {
+                response = App.ElevationService is { } elevation
+                    ? await elevation.ExecuteAsync(command)
+                    : await Task.Run(() => UpgradeOfferBrokerInstall.HandleInBroker(command));
+            }
+            catch (ElevationDeclinedException)
+            {
+                return null;
+            }
+            return new MsiInstallResult { Success = response.Success, ExitCode = response.ExitCode, RebootRequired = response.RestartRequired, LogFilePath = response.Output };
+        }
+
+        /// <summary>
         /// Installs the verified MSI, checks the installation and starts Premium.
         /// </summary>
         private async Task InstallPremiumAsync(string msi, UpgradeDownloadService service)

@@ -78,4 +78,22 @@ public sealed class InstallationLogTests : IDisposable
     [InlineData("notepad", false)]
     public void SetupNamesAreRecognised(string name, bool setup)
         => Assert.Equal(setup, SetupDetector.IsSetupName(name));
+
+    [Fact]
+    public void ProgramFindsTheNewestLogThatCreatedItsUninstallEntry()
+    {
+        static InstallationLog Log(string name, int day, string key) => new()
+        {
+            Name = name,
+            StartedUtc = new DateTime(2026, 12, day, 0, 0, 0, DateTimeKind.Utc),
+            Entries = { new InstallationLogEntry { Kind = LogEntryKind.UninstallEntry, Action = LogAction.Created, Path = @"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + key } },
+        };
+        var app = new App.AppPackage { DisplayName = "Tool", Fullname = @"HKLM32\{ABC}", ComponentType = App.ComponentType.DesktopApp };
+        string identity = InstallationLogMatcher.IdentityOf(app);
+
+        InstallationLog? newest = InstallationLogMatcher.NewestFor([Log("old", 1, "{abc}"), Log("new", 5, "{ABC}"), Log("other", 9, "{ABCD}")], identity);
+
+        Assert.Equal("new", newest?.Name);
+        Assert.Empty(InstallationLogMatcher.IdentityOf(new App.AppPackage { Fullname = "Store.App_1.0_x64__id", ComponentType = App.ComponentType.AppX }));
+    }
 }

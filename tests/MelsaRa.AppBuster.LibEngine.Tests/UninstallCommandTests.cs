@@ -1,3 +1,5 @@
+using MelsaRa.AppBuster.LibEngine.App;
+using MelsaRa.AppBuster.LibEngine.Undo;
 using MelsaRa.AppBuster.LibEngine.Uninstall;
 
 namespace MelsaRa.AppBuster.LibEngine.Tests;
@@ -27,5 +29,25 @@ public class UninstallCommandTests
         Assert.Equal("/S", cmd.Arguments);
         Assert.True(UninstallCommand.IsSuccess(3010));
         Assert.False(UninstallCommand.IsSuccess(1603));
+    }
+
+    [Fact]
+    public void RemovalIsDescribedForTheBackupAndTheElevationShield()
+    {
+        AppPackage Program(string uninstall, bool user = false) => new() { ComponentType = ComponentType.DesktopApp, UninstallString = uninstall, IsInstalledForCurrentUser = user };
+        var store = new AppPackage { ComponentType = ComponentType.AppX };
+
+        Assert.Equal(RemovalKind.MsiProgram, Program("MsiExec.exe /X{12345678-1234-1234-1234-123456789ABC}").DescribeRemoval().Kind);
+        Assert.Equal(RemovalKind.ExeProgram, Program("\"C:\\Tool\\unins000.exe\"").DescribeRemoval().Kind);
+        Assert.Equal(RemovalKind.Leftover, new AppPackage { ComponentType = ComponentType.DesktopApp | ComponentType.OrphanedDesktopApp }.DescribeRemoval().Kind);
+        Assert.Equal(RemovalKind.PackageState, store.DescribeRemoval().Kind);
+
+        Assert.True(Program("x.exe", user: true).RunsWithoutElevation(AppPackage.RemovalType.ForCurrentUser));
+        Assert.False(Program("x.exe").RunsWithoutElevation(AppPackage.RemovalType.ForCurrentUser));
+        Assert.True(store.RunsWithoutElevation(AppPackage.RemovalType.ForCurrentUser));
+        Assert.False(store.RunsWithoutElevation(AppPackage.RemovalType.ForAllUsers));
+
+        Assert.False(UninstallerFailedException.IsRealFailure(new UninstallerFailedException("cancelled", UninstallerFailedException.UserCancelled)));
+        Assert.True(UninstallerFailedException.IsRealFailure(new InvalidOperationException("wrapped", new UninstallerFailedException("failed", 5))));
     }
 }

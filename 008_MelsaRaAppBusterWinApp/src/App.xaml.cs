@@ -95,6 +95,7 @@ public partial class App : Application
         ElevationService = UserRole.IsAdministrator ? null : new ElevationService();
         ServiceLocator.Initialize(ElevationService);
         PremiumIntegration.Initialize(new PremiumHost());
+        PremiumIntegration.ConfigurePremiumLicensing();
 
         switch (path)
         {

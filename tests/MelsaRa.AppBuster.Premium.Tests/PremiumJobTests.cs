@@ -57,6 +57,11 @@ public sealed class PremiumJobTests : IDisposable
         LicenseStatus expired = LicenseStatus.Evaluate(ended, () => "M1", now);
         Assert.Equal(LicenseState.TrialExpired, expired.State);
         Assert.False(expired.IsLicenseValid);
+
+        // As the start joins it: the licence server stand-in refuses, so premium stays locked.
+        MelsaRa.AppBuster.Premium.Lib.Integration.PremiumIntegration.ConfigurePremiumLicensing();
+        Assert.False(PremiumLicense.IsLicensed);
+        Assert.False(PremiumLicensing.Status.IsLicenseValid);
     }
 
     private sealed class RecordingActions : IProfileApplyActions

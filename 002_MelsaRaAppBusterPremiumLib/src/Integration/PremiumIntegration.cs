@@ -3,6 +3,7 @@
  * layer. Initialize must run before Host is read, otherwise Host throws. Reset undoes both steps
  * so initialization can run again.
  */
+using MelsaRa.AppBuster.Premium.Lib.Licensing;
 using MelsaRa.AppBuster.Security;
 using MelsaRa.Shared.Lib.Base;
 using MelsaRa.Shared.Lib.Base.Logging;
@@ -43,6 +44,13 @@ namespace MelsaRa.AppBuster.Premium.Lib.Integration
 
             Logging.Internals.Log?.Info("Premium integration initialized ({0} {1}).", host.ProductNameLong, host.ProductVersion);
         }
+
+        /// <summary>
+        /// Fills PremiumLicense from PremiumLicensing.Status, so the Premium functions run only
+        /// while the licence state is valid, and the About dialog shows that state.
+        /// </summary>
+        public static void ConfigurePremiumLicensing()
+            => PremiumLicense.Configure(() => PremiumLicensing.Status.IsLicenseValid, () => PremiumLicensing.Status.Describe());
 
         /// <summary>
         /// Restores the original state, so the integration can be initialized again.

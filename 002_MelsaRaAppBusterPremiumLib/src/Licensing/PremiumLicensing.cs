@@ -106,8 +106,8 @@ public static class PremiumLicensing
     }
 
     /// <summary>
-    /// Connects PremiumLicense to this licensing, so the About dialog shows the Premium license state. Called once from
-    /// PremiumIntegration.ConfigurePremiumLicensing during app start.
+    /// Connects PremiumLicense to this licensing, so the About dialog shows the Premium license state. The start uses
+    /// PremiumIntegration.ConfigurePremiumLicensing instead, which keeps the Premium functions behind the license state.
     /// </summary>
     public static void ConnectPremiumLicense()
     {

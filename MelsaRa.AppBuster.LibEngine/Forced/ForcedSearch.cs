@@ -60,11 +60,18 @@ public static class ForcedSearch
         return new(query, ForcedQueryProblem.None, findings.DistinctBy(f => f.Id, StringComparer.OrdinalIgnoreCase).ToList());
     }
 
-    ///<summary>Searches again and removes the findings with the given ids that are still found and not blocked.</summary>
-    public static ForcedRemovalResult Remove(ForcedQuery query, IReadOnlyCollection<string> ids, IForcedSources sources)
+    ///<summary>
+    ///Searches again and removes the findings with the given ids that are still found and not blocked;
+    ///beforeRemoval receives those findings first (e.g. to back them up) and may stop the removal by throwing.
+    ///</summary>
+    public static ForcedRemovalResult Remove(ForcedQuery query, IReadOnlyCollection<string> ids, IForcedSources sources,
+        Action<IReadOnlyList<ForcedFinding>>? beforeRemoval = null)
     {
         var result = new ForcedRemovalResult();
         Dictionary<string, ForcedFinding> current = Search(query, sources).Findings.ToDictionary(f => f.Id, StringComparer.OrdinalIgnoreCase);
+        if (beforeRemoval != null
+            && ids.Select(id => current.GetValueOrDefault(id)).OfType<ForcedFinding>().Where(f => !f.IsBlocked).ToList() is { Count: > 0 } chosen)
+            beforeRemoval(chosen);
         foreach (string id in ids)
         {
             if (!current.TryGetValue(id, out ForcedFinding? finding) || finding.IsBlocked)

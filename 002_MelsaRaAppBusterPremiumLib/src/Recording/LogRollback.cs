@@ -22,6 +22,9 @@ public static class LogRollback
     public static RollbackPlan Plan(InstallationLog log, IRollbackSystem system)
     {
         var plan = new RollbackPlan(log);
+        // Read once per plan: the install locations come from every uninstall entry of the machine.
+        IReadOnlyList<KeyValuePair<RegistryKeyRef, string>> locations = system.InstallLocations();
+        string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
         foreach (InstallationLogEntry entry in log.Entries)
         {
             if (entry.Action != LogAction.Created)
@@ -39,7 +42,7 @@ public static class LogRollback
                 Files = entry.Files,
                 SubKeys = entry.SubKeys,
             };
-            Classify(target, system);
+            Classify(target, system, locations, windows);
             plan.Targets.Add(target);
         }
         return plan;
@@ -97,15 +100,15 @@ public static class LogRollback
         _ => entry.Value != null && system.RunValues(KeyOf(entry.Path)).ContainsKey(entry.Value),
     };
 
-    private static void Classify(RollbackTarget target, IRollbackSystem system)
+    private static void Classify(RollbackTarget target, IRollbackSystem system,
+        IReadOnlyList<KeyValuePair<RegistryKeyRef, string>> locations, string windows)
     {
-        string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
         switch (target.Kind)
         {
             case LogRollbackTargetKind.Folder:
             case LogRollbackTargetKind.File:
             case LogRollbackTargetKind.Shortcut:
-                KeyValuePair<RegistryKeyRef, string> other = system.InstallLocations()
+                KeyValuePair<RegistryKeyRef, string> other = locations
                     .FirstOrDefault(l => ForcedSafety.IsSameOrBelow(l.Value, target.Path) && !ForcedSafety.IsSameOrBelow(target.Path, l.Value));
                 bool inProfile = system.UserProfile.Length > 0 && ForcedSafety.IsSameOrBelow(target.Path, system.UserProfile);
                 target.Block =

@@ -104,72 +104,42 @@ namespace MelsaRa.AppBuster.WinApp.ViewModel {
         /// <summary>Hidden by the list's filters.</summary>
         public bool IsHidden {
             get => _isHidden;
-            set {
-                if (_isHidden != value) {
-                    _isHidden = value;
-                    RaisePropertyChanged(nameof(IsHidden));
-                }
-            }
+            set => SetField(ref _isHidden, value, nameof(IsHidden));
         }
 
         private string _searchText = string.Empty;
         /// <summary>The search text the row matched, for highlighting; empty when none.</summary>
         public string SearchText {
             get => _searchText;
-            set {
-                if (_searchText != value) {
-                    _searchText = value;
-                    RaisePropertyChanged(nameof(SearchText));
-                }
-            }
+            set => SetField(ref _searchText, value, nameof(SearchText));
         }
 
         private int _updateRank;
         /// <summary>Sort rank in the updates view; 0 when not ranked.</summary>
         public int UpdateRank {
             get => _updateRank;
-            set {
-                if (_updateRank != value) {
-                    _updateRank = value;
-                    RaisePropertyChanged(nameof(UpdateRank));
-                }
-            }
+            set => SetField(ref _updateRank, value, nameof(UpdateRank));
         }
 
         private string _wingetUpdateStatus;
         /// <summary>Result text of the last winget update of this row.</summary>
         public string WingetUpdateStatus {
             get => _wingetUpdateStatus;
-            set {
-                if (_wingetUpdateStatus != value) {
-                    _wingetUpdateStatus = value;
-                    RaisePropertyChanged(nameof(WingetUpdateStatus));
-                }
-            }
+            set => SetField(ref _wingetUpdateStatus, value, nameof(WingetUpdateStatus));
         }
 
         private AppBadge _extraBadge;
         /// <summary>Extra badge shown on the row; null for none.</summary>
         public AppBadge ExtraBadge {
             get => _extraBadge;
-            set {
-                if (!Equals(_extraBadge, value)) {
-                    _extraBadge = value;
-                    RaisePropertyChanged(nameof(ExtraBadge));
-                }
-            }
+            set => SetField(ref _extraBadge, value, nameof(ExtraBadge));
         }
 
         private int _orphanedDuplicateIndex;
         /// <summary>1..N among orphaned rows sharing one classification; 0 when the row has no duplicate.</summary>
         public int OrphanedDuplicateIndex {
             get => _orphanedDuplicateIndex;
-            set {
-                if (_orphanedDuplicateIndex != value) {
-                    _orphanedDuplicateIndex = value;
-                    RaisePropertyChanged(nameof(OrphanedDuplicateIndex));
-                }
-            }
+            set => SetField(ref _orphanedDuplicateIndex, value, nameof(OrphanedDuplicateIndex));
         }
         #endregion
 
@@ -217,6 +187,14 @@ namespace MelsaRa.AppBuster.WinApp.ViewModel {
         }
 
         private void RaisePropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+
+        /// <summary>Stores a row state value and raises its change, only when it changed.</summary>
+        private void SetField<T>(ref T field, T value, string propertyName) {
+            if (!EqualityComparer<T>.Default.Equals(field, value)) {
+                field = value;
+                RaisePropertyChanged(propertyName);
+            }
+        }
         #endregion
 
         #region Infos

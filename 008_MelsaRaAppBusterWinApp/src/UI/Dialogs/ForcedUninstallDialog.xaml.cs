@@ -296,17 +296,10 @@ namespace MelsaRa.AppBuster.WinApp.UI.Dialogs {
         /// findings still found are saved first; a backup that fails throws
         /// RemovalBackupFailedException and nothing is removed.
         /// </summary>
-        private static ForcedRemovalResult RemoveAskingAboutBackup(ForcedQuery query, List<string> ids) {
-            var sources = new SystemForcedSources();
-            if(MelsaRa.AppBuster.LibEngine.Undo.RemovalBackup.Current is { } backup) {
-                List<ForcedFinding> chosen = ForcedSearch.Search(query, sources).Findings.Where(f => ids.Contains(f.Id) && !f.IsBlocked).ToList();
-                if(chosen.Count > 0) {
-                    backup.Save(query.Text, null, null, MelsaRa.AppBuster.LibEngine.Undo.RemovalKind.Leftover, true,
-                        chosen.Where(f => f.Key is null).Select(f => f.Target), chosen.Where(f => f.Key is not null).Select(f => f.Key!));
-                }
-            }
-            return ForcedSearch.Remove(query, ids, sources);
-        }
+        private static ForcedRemovalResult RemoveAskingAboutBackup(ForcedQuery query, List<string> ids) =>
+            ForcedSearch.Remove(query, ids, new SystemForcedSources(), chosen =>
+                MelsaRa.AppBuster.LibEngine.Undo.RemovalBackup.Current?.Save(query.Text, null, null, MelsaRa.AppBuster.LibEngine.Undo.RemovalKind.Leftover, true,
+                    chosen.Where(f => f.Key is null).Select(f => f.Target), chosen.Where(f => f.Key is not null).Select(f => f.Key!)));
 
         /// <summary>
         /// Builds the report: the removed count, then a bullet per failed or skipped ID with its

@@ -2,7 +2,7 @@
  * The start of the program. It parses the command line, loads the settings and the log, and then
  * runs one of the ways AppStart.Choose picks: the elevated broker, a setup cleanup, the language
  * export, an unattended command or profile, the tray, or the main window. A start meant for the
- * window first offers its request to an instance already running and ends when that one takes it.
+ * window (unless /force) hands over to an instance already running and ends when that one takes it.
  * Every way without a window ends the process with its own exit code.
  */
 using System.Collections;
@@ -123,10 +123,11 @@ public partial class App : Application
                 return;
         }
 
-        // A request for the window goes to the window already open, if there is one.
-        if (StartParameters.ForwardedRequest != StartRequest.None && StartRequestRelay.Send(StartParameters.ForwardedRequest))
+        // A start for the window goes to the window already open, if there is one; /force opens
+        // another window.
+        if (AppStart.HandsOver(StartParameters, StartRequestRelay.HandOver))
         {
-            Internals.Log?.Info("Start request {0} handed to the running instance.", StartParameters.ForwardedRequest);
+            Internals.Log?.Info("Start (request {0}) handed to the running instance.", StartParameters.ForwardedRequest);
             Shutdown(AppExitCode.Success);
             return;
         }
@@ -220,7 +221,8 @@ public partial class App : Application
 
     private static bool Start(IEnumerable<string> arguments, bool elevated)
     {
-        ProcessStartInfo startInfo = new(Environment.ProcessPath!, arguments) { UseShellExecute = true };
+        // With /force: this process's window still takes hand-overs while it closes.
+        ProcessStartInfo startInfo = new(Environment.ProcessPath!, arguments.Append("/force")) { UseShellExecute = true };
         if (elevated)
         {
             startInfo.Verb = "runas";

@@ -67,9 +67,9 @@ public partial class MainWindow : IPremiumMainWindow, ISecurityMainWindow
             }
             return;
         }
-        // A session that was stored already is not stored twice; a failed store is only logged,
-        // and teardown below still runs.
-        if (!session.IsStored)
+        // A session that was stored already is not stored twice, nor is a log without entries; a
+        // failed store is only logged, and teardown below still runs.
+        if (!session.IsStored && !log.IsEmpty)
         {
             // The default is to store it - a failure here must not lose the changes.
             try

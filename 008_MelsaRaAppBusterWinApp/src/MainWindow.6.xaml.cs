@@ -334,6 +334,21 @@ public partial class MainWindow : Window, IPremiumMainWindow, ISecurityMainWindo
 	}
 
 
+	/// <summary>
+	/// Offers the paid edition; a ticked "do not show this again" is saved.
+	/// </summary>
+	private void ShowPremiumOfferDialog()
+	{
+		var dialog = new PremiumOfferDialog();
+		dialog.ShowDialog();
+		if (dialog.DoNotShowAgain.IsChecked == true)
+		{
+			AppConfig.UserSettings.DoNotShowPremiumOffer = true;
+			AppConfig.SaveUserSettings();
+		}
+	}
+
+
 	private void OnNewsletterSubscribed()
 	{
 		// Called by the cards dialog. The subscription flag is saved at once.

@@ -343,6 +343,8 @@ public partial class MainWindow : Window, IPremiumMainWindow, ISecurityMainWindo
 
         Init_Automation();
         Init_FeatureHints();
+        // The update service honours the setting and the special modes itself.
+        StartLiveUpdate();
         // Started last, after the initial scan has been launched by InitAppPackageList.
         StartInstallationMonitor();
     }
@@ -782,6 +784,14 @@ public partial class MainWindow : Window, IPremiumMainWindow, ISecurityMainWindo
         if (!App.StartParameters.Quiet && !_closingForUpdate)
         {
             OnPremiumClosing();
+
+            // Without a licence the paid edition is offered, after the window is hidden, until the
+            // user asks not to see the offer again.
+            if (AppConfig.Hosting.PromotionsAllowed && !AppConfig.UserSettings.DoNotShowPremiumOffer && !PremiumLicense.IsLicensed)
+            {
+                Hide();
+                ShowPremiumOfferDialog();
+            }
 
             // Product cards are shown once per session, after the window is hidden.
             if (!_closingForUpdate && AppConfig.Hosting.PromotionsAllowed &&

@@ -66,4 +66,5 @@ public sealed class LogRollbackTargetDto
     public LogRollbackTargetKind Kind { get; set; }
     public string Path { get; set; } = string.Empty;
     public string? Value { get; set; }
+    public Microsoft.Win32.RegistryView View { get; set; }
 }

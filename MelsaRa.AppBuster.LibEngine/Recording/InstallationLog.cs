@@ -1,3 +1,5 @@
+using Microsoft.Win32;
+
 namespace MelsaRa.AppBuster.LibEngine.Recording;
 
 ///<summary>What a recorded entry is.</summary>
@@ -28,6 +30,8 @@ public sealed class InstallationLogEntry
     public string Path { get; set; } = string.Empty;
     ///<summary>The value name of an autostart entry.</summary>
     public string? Value { get; set; }
+    ///<summary>The registry view the key was recorded in: the 32-bit keys share their path with the 64-bit ones.</summary>
+    public RegistryView View { get; set; }
     ///<summary>Files below a folder.</summary>
     public int Files { get; set; }
     public int SubKeys { get; set; }

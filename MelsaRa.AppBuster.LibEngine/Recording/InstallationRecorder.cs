@@ -96,7 +96,7 @@ public sealed class InstallationRecorder : IDisposable
                 foreach (string name in key?.GetSubKeyNames() ?? [])
                 {
                     string path = prefix + uninstall + "\\" + name;
-                    items[path] = new InstallationLogEntry { Kind = LogEntryKind.UninstallEntry, Action = LogAction.Created, Path = path };
+                    items[view + "|" + path] = new InstallationLogEntry { Kind = LogEntryKind.UninstallEntry, Action = LogAction.Created, Path = path, View = view };
                 }
             }
             using (RegistryKey? key = baseKey.OpenSubKey(run))
@@ -104,7 +104,7 @@ public sealed class InstallationRecorder : IDisposable
                 foreach (string name in key?.GetValueNames() ?? [])
                 {
                     string path = prefix + run;
-                    items[path + "|" + name] = new InstallationLogEntry { Kind = LogEntryKind.Autostart, Action = LogAction.Created, Path = path, Value = name };
+                    items[view + "|" + path + "|" + name] = new InstallationLogEntry { Kind = LogEntryKind.Autostart, Action = LogAction.Created, Path = path, Value = name, View = view };
                 }
             }
         }

@@ -97,6 +97,26 @@ public class StartTests
         Assert.False(cleanup.SetupCleanup);
         Assert.Equal(StartPath.SetupCleanup, AppStart.Choose(cleanup, cleanupParsed));
     }
+
+    [Fact]
+    public void AWindowStartHandsOverToTheRunningWindowUnlessForced()
+    {
+        List<StartRequest> handed = [];
+        bool running(StartRequest request) { handed.Add(request); return true; }
+
+        var (plain, _) = Parse();
+        var (about, _) = Parse("/about");
+        Assert.True(AppStart.HandsOver(plain, running));
+        Assert.True(AppStart.HandsOver(about, running));
+        Assert.Equal([StartRequest.None, StartRequest.About], handed);
+        Assert.False(AppStart.HandsOver(plain, _ => false));
+
+        // /force opens a window of its own and asks no running window.
+        var (forced, forcedParsed) = Parse("/force", "/about");
+        Assert.Equal(StartPath.Window, AppStart.Choose(forced, forcedParsed));
+        Assert.False(AppStart.HandsOver(forced, running));
+        Assert.Equal(2, handed.Count);
+    }
 }
 
 public class FeatureHintTests

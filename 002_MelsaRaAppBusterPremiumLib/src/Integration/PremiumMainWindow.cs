@@ -244,8 +244,14 @@ public sealed class PremiumMainWindow
         overview.CheckStateChanged += () => security.SetCheckState(overview.Checking, overview.CheckedAt);
         // The handler fires only on later changes, so the current state is copied once right away.
         security.SetCheckState(overview.Checking, overview.CheckedAt);
-        // The background functions run in the tray, even with the window closed.
-        Task.Run(Enforcement.EnsureTrayRunning);
+        // The background functions run in the tray, even with the window closed. A lapsed licence
+        // turns them off first, and a stale logon task is repaired before the tray is started.
+        Task.Run(() =>
+        {
+            Enforcement.CleanUpWithoutPremium();
+            Enforcement.AlignTask();
+            Enforcement.EnsureTrayRunning();
+        });
     }
 
     /// <summary>

@@ -88,11 +88,10 @@ namespace MelsaRa.AppBuster.Premium.Lib.KeepRemoved
             // Only enforced entries are matched, so apps the profile lists without enforcement are
             // never reported.
             ProfileMatchResult matched = ProfileMatcher.Match(EnforcedOnly(profile), installed);
-            // A null state counts as unknown and never as a relapse; any value other than Absent
-            // counts when ads are enforced.
+            // A null state counts as unknown and never as a relapse; ads that are not, or only
+            // partly, blocked count when ads are enforced.
             bool adsRelapse = EnforcesStartMenuAds(profile)
-                              && startMenuAdsState.HasValue
-                              && startMenuAdsState.Value != StartMenuAdsState.Absent;
+                              && startMenuAdsState is StartMenuAdsState.NotBlocked or StartMenuAdsState.PartiallyBlocked;
             return new EnforcementCheckResult(matched.Matches, adsRelapse);
         }
 

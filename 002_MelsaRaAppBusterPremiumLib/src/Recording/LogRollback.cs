@@ -41,6 +41,7 @@ public static class LogRollback
             {
                 Files = entry.Files,
                 SubKeys = entry.SubKeys,
+                View = entry.View,
             };
             Classify(target, system, locations, windows);
             plan.Targets.Add(target);
@@ -73,12 +74,12 @@ public static class LogRollback
         return result;
     }
 
-    /// <summary>"HKLM\path" or "HKCU\path" as a key of the default view.</summary>
-    public static RegistryKeyRef KeyOf(string path)
+    /// <summary>"HKLM\path" or "HKCU\path" as a key of the view it was recorded in.</summary>
+    public static RegistryKeyRef KeyOf(string path, RegistryView view = RegistryView.Default)
     {
         int slash = path.IndexOf('\\');
         RegistryHive hive = path.StartsWith("HKLM", StringComparison.OrdinalIgnoreCase) ? RegistryHive.LocalMachine : RegistryHive.CurrentUser;
-        return new RegistryKeyRef(hive, RegistryView.Default, slash < 0 ? string.Empty : path[(slash + 1)..]);
+        return new RegistryKeyRef(hive, view, slash < 0 ? string.Empty : path[(slash + 1)..]);
     }
 
     private static LogRollbackTargetKind KindOf(LogEntryKind kind) => kind switch
@@ -95,9 +96,9 @@ public static class LogRollback
     {
         LogEntryKind.Folder => system.DirectoryExists(entry.Path),
         LogEntryKind.File or LogEntryKind.Shortcut => system.FileExists(entry.Path),
-        LogEntryKind.UninstallEntry => system.KeyExists(KeyOf(entry.Path)),
+        LogEntryKind.UninstallEntry => system.KeyExists(KeyOf(entry.Path, entry.View)),
         LogEntryKind.Service => system.ServiceImagePath(entry.Value ?? string.Empty) != null,
-        _ => entry.Value != null && system.RunValues(KeyOf(entry.Path)).ContainsKey(entry.Value),
+        _ => entry.Value != null && system.RunValues(KeyOf(entry.Path, entry.View)).ContainsKey(entry.Value),
     };
 
     private static void Classify(RollbackTarget target, IRollbackSystem system,
@@ -121,7 +122,7 @@ public static class LogRollback
                 target.NeedsAdministrator = !inProfile;
                 break;
             case LogRollbackTargetKind.UninstallEntry:
-                RegistryKeyRef key = KeyOf(target.Path);
+                RegistryKeyRef key = KeyOf(target.Path, target.View);
                 target.Block = key.Path.Contains(@"\Uninstall\", StringComparison.OrdinalIgnoreCase) ? RollbackBlock.None : RollbackBlock.SystemKey;
                 target.NeedsAdministrator = key.Hive == RegistryHive.LocalMachine;
                 break;
@@ -131,7 +132,7 @@ public static class LogRollback
                 target.NeedsAdministrator = true;
                 break;
             default:
-                target.NeedsAdministrator = KeyOf(target.Path).Hive == RegistryHive.LocalMachine;
+                target.NeedsAdministrator = KeyOf(target.Path, target.View).Hive == RegistryHive.LocalMachine;
                 break;
         }
     }
@@ -159,7 +160,7 @@ public static class LogRollback
                 }
                 break;
             default:
-                RegistryKeyRef key = KeyOf(target.Path);
+                RegistryKeyRef key = KeyOf(target.Path, target.View);
                 using (RegistryKey root = RegistryKey.OpenBaseKey(key.Hive, key.View))
                 {
                     if (target.Kind == LogRollbackTargetKind.Autostart)

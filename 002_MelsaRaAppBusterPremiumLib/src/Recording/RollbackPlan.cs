@@ -2,7 +2,7 @@
  * Holds the result of planning the undo of one installation log: counts of operations already gone
  * or left alone, and the targets to remove, each carrying its own block verdict. Each target
  * exposes a hash-based id that the UI and the elevated helper can both compute. It also converts
- * to a DTO that carries only its kind, path and value.
+ * to a DTO that carries only its kind, path, value and registry view.
  */
 using MelsaRa.AppBuster.LibEngine.Elevation;
 using MelsaRa.AppBuster.LibEngine.Recording;
@@ -55,6 +55,8 @@ public sealed class RollbackTarget
     public LogRollbackTargetKind Kind { get; }
     public String Path { get; }
     public String? Value { get; }
+    /// <summary>The registry view of a key target, as recorded.</summary>
+    public Microsoft.Win32.RegistryView View { get; init; }
 
     /// <summary>
     /// For <see cref="LogRollbackTargetKind.Directory"/>: how many files the removal will delete in total.
@@ -104,6 +106,7 @@ public sealed class RollbackTarget
         Kind = Kind,
         Path = Path,
         Value = Value,
+        View = View,
     };
 
     public override String ToString()

@@ -4,6 +4,8 @@
  * elevated broker and the setup cleanups are helper processes that never open a window, and the
  * unattended commands run without one.
  */
+using MelsaRa.AppBuster.WinApp.Configuration;
+
 namespace MelsaRa.AppBuster.WinApp.Support;
 
 /// <summary>The ways a start can run.</summary>
@@ -34,4 +36,12 @@ public static class AppStart
         if (parameters.Tray) return StartPath.Tray;
         return StartPath.Window;
     }
+
+    /// <summary>
+    /// A start for the window hands its request (None: only to come forward) to the window already
+    /// running and ends then; /force opens a further window. True when the start was handed over.
+    /// </summary>
+    /// <param name="handOver">Passes the request to the running window; false when none listens.</param>
+    public static bool HandsOver(StartParameters parameters, Func<StartRequest, bool> handOver)
+        => !parameters.StartForced && handOver(parameters.ForwardedRequest);
 }

@@ -1,11 +1,12 @@
 /*
  * Carries a start request from a second start to the window of the instance already running in
- * this session: the window listens on a named pipe, a later start sends the request's name over it
- * and exits. The pipe name holds the single-instance id and the session, so users of one machine
- * never reach each other's window.
+ * this session: the window listens on a named pipe, a later start sends the request's name over it,
+ * brings that window forward and exits. The pipe name holds the single-instance id and the
+ * session, so users of one machine never reach each other's window.
  */
 using System.IO;
 using System.IO.Pipes;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
 using MelsaRa.AppBuster.WinApp.Configuration;
@@ -18,6 +19,9 @@ namespace MelsaRa.AppBuster.WinApp.Support;
 public static class StartRequestRelay
 {
     private const int ConnectTimeoutMilliseconds = 1000;
+
+    /// <summary>The pause before a pipe that could not be created is tried again.</summary>
+    private const int ListenRetryMilliseconds = 2000;
 
     private static string PipeName => "IxlaRa.StartRequest." + AppConfig.SingleInstanceGuid.ToString("N")
         + "." + System.Diagnostics.Process.GetCurrentProcess().SessionId;
@@ -32,9 +36,11 @@ public static class StartRequestRelay
         {
             while (true)
             {
+                bool created = false;
                 try
                 {
                     using NamedPipeServerStream server = new(PipeName, PipeDirection.In, 1);
+                    created = true;
                     server.WaitForConnection();
                     using StreamReader reader = new(server);
                     string? line = reader.ReadLine();
@@ -44,9 +50,14 @@ public static class StartRequestRelay
                         window.Dispatcher.BeginInvoke(() => handler(request));
                     }
                 }
-                catch (IOException)
+                catch (Exception error) when (error is IOException or UnauthorizedAccessException)
                 {
-                    // A broken connection drops that one request; the next one is waited for.
+                    // A broken connection drops that one request; the next one is waited for. A
+                    // pipe that could not be created (another window listens) is tried after a pause.
+                    if (!created)
+                    {
+                        Thread.Sleep(ListenRetryMilliseconds);
+                    }
                 }
             }
         })
@@ -67,9 +78,36 @@ public static class StartRequestRelay
             writer.WriteLine(request.ToString());
             return true;
         }
-        catch (Exception error) when (error is TimeoutException or IOException)
+        catch (Exception error) when (error is TimeoutException or IOException or UnauthorizedAccessException)
         {
             return false;
         }
     }
+
+    /// <summary>
+    /// Hands this start to the running window: sends the request and brings that window to the
+    /// front through the message SingleInstanceEx waits for. False when no window listens.
+    /// </summary>
+    public static bool HandOver(StartRequest request)
+    {
+        if (!Send(request))
+        {
+            return false;
+        }
+        AllowSetForegroundWindow(ASFW_ANY);
+        PostMessage(HWND_BROADCAST, RegisterWindowMessage("SingleInstance_" + System.Diagnostics.Process.GetCurrentProcess().ProcessName), 0, 0);
+        return true;
+    }
+
+    private const int ASFW_ANY = -1;
+    private static readonly nint HWND_BROADCAST = 0xffff;
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern uint RegisterWindowMessage(string name);
+
+    [DllImport("user32.dll")]
+    private static extern bool PostMessage(nint hwnd, uint message, nint wParam, nint lParam);
+
+    [DllImport("user32.dll")]
+    private static extern bool AllowSetForegroundWindow(int processId);
 }

@@ -316,7 +316,7 @@ namespace MelsaRa.AppBuster.Premium.Lib.UI.Dialogs
 			{
 				RemovalBackup.Current.Save ( ProgramName ( plan.Log ), plan.Log.Version, plan.Log.Publisher, RemovalKind.Leftover, chosen.Any ( t => t.NeedsAdministrator ),
 					chosen.Where ( t => t.Kind is LogRollbackTargetKind.Folder or LogRollbackTargetKind.File or LogRollbackTargetKind.Shortcut ).Select ( t => t.Path ),
-					chosen.Where ( t => t.Kind == LogRollbackTargetKind.UninstallEntry ).Select ( t => LogRollback.KeyOf ( t.Path ) ) );
+					chosen.Where ( t => t.Kind == LogRollbackTargetKind.UninstallEntry ).Select ( t => LogRollback.KeyOf ( t.Path, t.View ) ) );
 			}
 			return LogRollback.Remove ( plan, ids );
 		}

@@ -243,7 +243,7 @@ public partial class MainWindow : Window, IPremiumMainWindow, ISecurityMainWindo
     private void InitializeCategoryGridEvents()
     {
         // The flag stops a second call from subscribing the handlers again, which would make each
-        // selection change or double click run its handler twice.
+        // selection change, double click or smart view choice run its handler twice.
         if (CategoryGridEventsInitialized) return;
 
         foreach (AppPackageDataGridControl grid in GetCategoryGridControls())
@@ -251,6 +251,7 @@ public partial class MainWindow : Window, IPremiumMainWindow, ISecurityMainWindo
             grid.GridSelectionChanged += AppPackageDataGrid_SelectionChanged;
             grid.GridMouseDoubleClick += AppPackageDataGrid_MouseDoubleClick;
         }
+        AppsFilter.SmartViewChanged += InstalledApps_SmartViewChanged;
 
         CategoryGridEventsInitialized = true;
     }

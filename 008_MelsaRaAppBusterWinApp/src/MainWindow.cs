@@ -554,7 +554,7 @@ public partial class MainWindow : Window, IPremiumMainWindow, ISecurityMainWindo
             {
                 // Scans into a fresh list, so App.AppPackageList is untouched until the UI thread
                 // swaps the result in.
-                scanned.Init(userSID, null, knownApps, null);
+                scanned.Init(userSID, knownApps);
             }
             catch (Exception error)
             {
@@ -624,9 +624,9 @@ public partial class MainWindow : Window, IPremiumMainWindow, ISecurityMainWindo
 
         try
         {
-            // Progress gets the finished report, and PackageStreamProgress gets the partial
-            // snapshots as the scan proceeds.
-            App.AppPackageList.Init(userSID, Progress,
+            // PackageStreamProgress gets the partial snapshots as the scan proceeds; Progress gets
+            // the finished report from the finally block below.
+            App.AppPackageList.Init(userSID,
                 AppConfig.UserSettings.CheckForNewOrChangedApplications
                     ? AppConfig.UserSettings.InstalledApplications : null,
                 PackageStreamProgress);

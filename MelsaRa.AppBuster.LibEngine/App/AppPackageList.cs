@@ -12,11 +12,10 @@ public class AppPackageList : List<AppPackage>
 
     ///<summary>
     /// Scans the machine into this list. knownApps is the baseline of fingerprints: apps not in it
-    /// are marked new or changed. progress hears the count when the scan is done, stream gets the
-    /// programs before the Store apps are read.
+    /// are marked new or changed. stream gets the programs before the Store apps are read; the
+    /// caller reports the end of the scan.
     ///</summary>
-    public void Init(string? userSid, IProgress<(int PackageFound, bool IsInstalledPackage)>? progress = null,
-        List<string>? knownApps = null, IProgress<IReadOnlyList<AppPackage>>? stream = null)
+    public void Init(string? userSid, List<string>? knownApps = null, IProgress<IReadOnlyList<AppPackage>>? stream = null)
     {
         var scanned = new List<AppPackage>();
         if (OperatingSystem.IsWindows())
@@ -30,10 +29,9 @@ public class AppPackageList : List<AppPackage>
         }
         Clear();
         AddRange(Fill(scanned, knownApps));
-        progress?.Report((Count, true));
     }
 
-    ///<summary>Drops repeats of one program (the same entry seen in two views), marks apps not in knownApps, sorts by name.</summary>
+    ///<summary>Drops repeats of one program (the same entry seen in two views), marks apps not in knownApps, classifies orphaned entries, sorts by name.</summary>
     public static List<AppPackage> Fill(IEnumerable<AppPackage> scanned, List<string>? knownApps)
     {
         var known = knownApps is null ? null : new HashSet<string>(knownApps, StringComparer.OrdinalIgnoreCase);
@@ -44,7 +42,10 @@ public class AppPackageList : List<AppPackage>
             .ThenBy(p => p.VersionText, StringComparer.OrdinalIgnoreCase)
             .ToList();
         foreach (AppPackage p in result)
+        {
             p.IsNewOrChanged = known is not null && !known.Contains(p.FingerPrint);
+            p.OrphanedClassification = p.IsOrphanedApp || p.IsOrphanedDesktopApp ? OrphanedClassification.Of(p.DisplayName, p.Fullname) : null;
+        }
         return result;
     }
 
@@ -109,6 +110,7 @@ public class AppPackageList : List<AppPackage>
             {
                 Version = version,
                 DisplayIcon = value("DisplayIcon") as string,
+                UrlInfoAbout = value("URLInfoAbout") as string,
                 SourceHive = hive,
                 SourceKeyPath = keyPath,
                 ArchitectureType = view == RegistryView.Registry32 ? ArchitectureTypes.X86 : ArchitectureTypes.X64,

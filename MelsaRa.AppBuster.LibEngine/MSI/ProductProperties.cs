@@ -14,6 +14,8 @@ public class ProductProperties
 {
     public string? Version { get; set; }
     public string? DisplayIcon { get; set; }
+    ///<summary>The program's web page (URLInfoAbout).</summary>
+    public string? UrlInfoAbout { get; set; }
     public RegistryHive? SourceHive { get; set; }
     ///<summary>Path of the Uninstall entry below its hive, e.g. SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{GUID}.</summary>
     public string? SourceKeyPath { get; set; }

@@ -14,8 +14,9 @@ public sealed record UninstallCommand(string FileName, string Arguments)
         .Equals("msiexec", StringComparison.OrdinalIgnoreCase);
 
     ///<summary>
-    /// Splits an uninstall string: a quoted program ends at its closing quote; an unquoted one
-    /// ends after ".exe" (paths with spaces are often written unquoted), else at the first space.
+    /// Splits an uninstall string: a quoted program ends at its closing quote; an unquoted one, or
+    /// one whose quote is never closed, ends after ".exe" (paths with spaces are often written
+    /// unquoted), else at the first space.
     /// An MsiExec /I{code} becomes /X{code}, since /I would repair instead of remove. Null for an
     /// empty string.
     ///</summary>
@@ -26,14 +27,15 @@ public sealed record UninstallCommand(string FileName, string Arguments)
             return null;
 
         string file, args;
-        if (text[0] == '"')
+        int close = text[0] == '"' ? text.IndexOf('"', 1) : -1;
+        if (close > 0)
         {
-            int close = text.IndexOf('"', 1);
-            file = close < 0 ? text[1..] : text[1..close];
-            args = close < 0 ? string.Empty : text[(close + 1)..];
+            file = text[1..close];
+            args = text[(close + 1)..];
         }
         else
         {
+            text = text.TrimStart('"');
             int exe = text.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
             int end = exe >= 0 && (exe + 4 == text.Length || text[exe + 4] == ' ') ? exe + 4 : text.IndexOf(' ');
             file = end < 0 ? text : text[..end];

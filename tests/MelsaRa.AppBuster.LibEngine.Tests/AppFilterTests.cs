@@ -13,6 +13,10 @@ public class AppFilterTests
         Assert.Equal(["Acme", "zip"], list.Select(p => p.DisplayName));
         Assert.False(list[0].IsNewOrChanged);
         Assert.True(list[1].IsNewOrChanged);
+
+        AppPackage Orphan(string name, string full) => new() { DisplayName = name, Fullname = full, ComponentType = ComponentType.DesktopApp | ComponentType.OrphanedDesktopApp };
+        var orphans = AppPackageList.Fill([Orphan("Sandbox", "HKLM\\ChromiumSandbox-ODM"), Orphan("Old tool", "HKLM\\old"), Make("Viva Insights Add-in", "HKLM\\v", "1")], null);
+        Assert.Equal(["Orphaned_Default", "Orphaned_ChromiumSandboxODM", null], orphans.Select(p => p.OrphanedClassification?.ResourceKeyPrefix));
     }
 
     [Fact]

@@ -27,6 +27,9 @@ public class UninstallCommandTests
         var cmd = UninstallCommand.Parse(@"C:\Program Files\Acme Tool\uninstall.exe /S")!;
         Assert.Equal(@"C:\Program Files\Acme Tool\uninstall.exe", cmd.FileName);
         Assert.Equal("/S", cmd.Arguments);
+        var unterminated = UninstallCommand.Parse("\"C:\\Program Files\\Acme Tool\\uninstall.exe /S")!;
+        Assert.Equal(@"C:\Program Files\Acme Tool\uninstall.exe", unterminated.FileName);
+        Assert.Equal("/S", unterminated.Arguments);
         Assert.True(UninstallCommand.IsSuccess(3010));
         Assert.False(UninstallCommand.IsSuccess(1603));
     }

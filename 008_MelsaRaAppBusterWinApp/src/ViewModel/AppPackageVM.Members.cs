@@ -2,10 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.ComponentModel;
+using System.Globalization;
+using System.IO;
+using System.Linq;
 using MelsaRa.AppBuster.LibEngine.App;
 using MelsaRa.AppBuster.LibEngine.Elevation;
+using MelsaRa.AppBuster.LibEngine.Undo;
 using MelsaRa.AppBuster.LibEngine.Uninstall;
 using MelsaRa.AppBuster.LibEngine.Winget;
+using Resources = MelsaRa.AppBuster.WinApp.Properties.Resources;
 
 namespace MelsaRa.AppBuster.WinApp.ViewModel {
     /// <summary>
@@ -56,6 +61,95 @@ namespace MelsaRa.AppBuster.WinApp.ViewModel {
 
         /// <summary>The component type as text, used to group rows into category tabs.</summary>
         public string ComponentTypeText => Package.ComponentType.ToString();
+        #endregion
+
+        #region Grid columns
+        /// <summary>The version column: the package's version text.</summary>
+        public string Version => Package.VersionText;
+
+        /// <summary>The installed column and the default sort: the install date; null when the entry gives none.</summary>
+        public DateTime? InstalledDate => Package.InstalledDate;
+
+        /// <summary>The status column: a staged remnant, a leftover whose app is gone, available for install, not removable (no uninstall command) or installed.</summary>
+        public string Status => IsStagedRemnant ? Resources.AppPackage_Status_StagedRemnant
+            : IsLeftover ? Resources.AppPackage_Status_NotAvailable
+            : IsAvailableForInstall ? Resources.AppPackage_Status_AvailableForInstall
+            : IsUninstallable ? Resources.AppPackage_Status_CannotBeRemoved
+            : Resources.AppPackage_Status_Installed;
+        #endregion
+
+        #region Details
+        // The details rows (ProfileItems) look these up by name; null or empty shows no row.
+
+        /// <summary>Why a recommendation is given, from the kind of package; null without a recommendation.</summary>
+        public string RecommendationReasonText => HasNoRecommendation ? null : Resource("RecommendationReason_"
+            + (ComponentType.HasFlag(ComponentType.Framework) ? "Framework" : IsSystemApp ? "SystemComponent" : IsDesktopApp ? "DesktopProgram" : "NoKnownReason"));
+
+        public string InstalledDateText => Package.InstalledDate?.ToString("d", CultureInfo.CurrentCulture);
+
+        /// <summary>A program's bitness (the view its entry was found in) or a Store app's platforms.</summary>
+        public string PlatformText => string.Join(", ", (IsDesktopApp
+                ? Package.ProductProperties.Select(p => p.ArchitectureType.ToString())
+                : Package.PackagePlatforms.Where(p => p != PackagePlatform.None).Select(p => p.ToString()))
+            .Select(p => Resource("Platform_" + p.ToLowerInvariant())));
+
+        public string FileSizeAppText => Package.FileSizeApp > 0 ? RemovalBackupStore.FormatSize(Package.FileSizeApp) : null;
+
+        public string FileSizeDataText => DataSize is long data and > 0 ? RemovalBackupStore.FormatSize(data) : null;
+
+        public string TotalSizeText => TotalSize + DataSize is long total and > 0 ? RemovalBackupStore.FormatSize(total) : null;
+
+        /// <summary>Bytes in a Store app's data folder (Packages\&lt;family name&gt; in the local app data); 0 for a program or when it has none.</summary>
+        private long DataSize {
+            get {
+                string folder = Package.FamilyName == null ? null
+                    : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Packages", Package.FamilyName);
+                return folder != null && Directory.Exists(folder)
+                    ? new DirectoryInfo(folder).EnumerateFiles("*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true }).Sum(f => f.Length)
+                    : 0;
+            }
+        }
+
+        public string PackageFamilyNameText => Package.FamilyName;
+
+        /// <summary>A Store package's full name; a program's unique name is no package name.</summary>
+        public string PackageFullNameText => IsDesktopApp ? null : Package.Fullname;
+
+        /// <summary>MSI for a program removed through MsiExec, setup for another uninstaller; null for a Store app or no uninstall command.</summary>
+        public string InstallerTypeText => !IsDesktopApp || string.IsNullOrWhiteSpace(Package.UninstallString) ? null
+            : ProductCodeText != null ? Resources.Details_InstallerType_Msi : Resources.Details_InstallerType_Setup;
+
+        public string ProductCodeText => IsDesktopApp ? UninstallCommand.Parse(Package.UninstallString)?.ProductCode : null;
+
+        public string UninstallCommandText => Package.UninstallString;
+
+        public string WebsiteText => Package.ProductProperties.FirstOrDefault()?.UrlInfoAbout;
+
+        /// <summary>The kind's friendly name, numbered when other orphaned rows share the kind.</summary>
+        public string OrphanedFriendlyName {
+            get {
+                string name = OrphanedText("FriendlyName");
+                return name != null && OrphanedDuplicateIndex > 0 ? name + " (" + OrphanedDuplicateIndex + ")" : name;
+            }
+        }
+
+        public string OrphanedOriginalName => Package.OrphanedClassification != null ? Package.DisplayName : null;
+
+        public string OrphanedVendorProductFamily => OrphanedText("VendorProductFamily");
+
+        public string OrphanedLikelyPurpose => OrphanedText("LikelyPurpose");
+
+        /// <summary>High for an entry of a known kind, low for one classified as Default.</summary>
+        public string OrphanedConfidence => Package.OrphanedClassification is { } classification
+            ? classification.ResourceKeyPrefix == "Orphaned_Default" ? Resources.Orphaned_Confidence_Low : Resources.Orphaned_Confidence_High
+            : null;
+
+        public string OrphanedDescription => OrphanedText("Description");
+
+        /// <summary>The string of the orphaned entry's kind (e.g. Orphaned_ActiveSync_Description); null when not classified or the kind has none.</summary>
+        private string OrphanedText(string part) => Package.OrphanedClassification is { } classification ? Resource(classification.ResourceKeyPrefix + "_" + part) : null;
+
+        private static string Resource(string name) => Resources.ResourceManager.GetString(name, Resources.Culture);
         #endregion
 
         #region Derived flags

@@ -1,7 +1,8 @@
 /*
  * The app list grid: a SortKeepingDataGrid over AppPackageVM rows with a leading check column
- * that mirrors the row selection, the name column and one column per toggleable AppColumn. Each
- * column sorts by the row property that MainWindow maps back to its AppColumn. The grid's own
+ * that mirrors the row selection, the icon column (shown in the Card view), the name column and one
+ * column per toggleable AppColumn. Each column sorts by the row property that MainWindow maps back
+ * to its AppColumn. The grid's own
  * selection and double click are passed on as GridSelectionChanged and GridMouseDoubleClick.
  */
 using System.Collections.Generic;
@@ -37,6 +38,7 @@ public class AppPackageDataGridControl : UserControl
 
     private readonly Dictionary<AppColumn, DataGridColumn> _Columns = new();
     private readonly DataGridCheckBoxColumn _SelectionColumn;
+    private readonly DataGridTemplateColumn _IconColumn;
     private AppListViewMode _ViewMode = AppListViewMode.Details;
 
     public AppPackageDataGridControl()
@@ -59,6 +61,13 @@ public class AppPackageDataGridControl : UserControl
             }
         };
         DataGrid.Columns.Add(_SelectionColumn);
+
+        var icon = new FrameworkElementFactory(typeof(Image));
+        icon.SetBinding(Image.SourceProperty, new Binding("Icon"));
+        icon.SetValue(Image.WidthProperty, 32.0);
+        icon.SetValue(Image.HeightProperty, 32.0);
+        _IconColumn = new DataGridTemplateColumn { CellTemplate = new DataTemplate { VisualTree = icon }, Visibility = Visibility.Collapsed };
+        DataGrid.Columns.Add(_IconColumn);
 
         foreach ((AppColumn column, string header, string path) in ColumnPaths)
         {
@@ -85,7 +94,7 @@ public class AppPackageDataGridControl : UserControl
         set => AutomationProperties.SetAutomationId(_SelectionColumn, value);
     }
 
-    /// <summary>Card shows taller rows; which columns show is left to SetColumnVisible.</summary>
+    /// <summary>Card shows taller rows with the icon column; which other columns show is left to SetColumnVisible.</summary>
     public AppListViewMode ViewMode
     {
         get => _ViewMode;
@@ -93,6 +102,7 @@ public class AppPackageDataGridControl : UserControl
         {
             _ViewMode = value;
             DataGrid.RowHeight = value == AppListViewMode.Card ? 48 : double.NaN;
+            _IconColumn.Visibility = value == AppListViewMode.Card ? Visibility.Visible : Visibility.Collapsed;
         }
     }
 

@@ -71,8 +71,9 @@ public partial class App : Application
                 ElevatedBroker.UpgradeOfferHandler = UpgradeOfferBrokerInstall.HandleInBroker;
                 ElevatedBroker.MachinePolicyHandler = Premium.Lib.Tweaks.MachinePolicies.SetInThisProcess;
                 ElevatedBroker.RestorePointHandler = SystemRestorePoint.CreateSystemRestorePointInProcess;
-                Shutdown(ElevatedBroker.Run(StartParameters.BrokerPipeName, StartParameters.BrokerParentPid,
-                    StartParameters.BrokerClientSid, StartParameters.BrokerLog));
+                ElevatedBroker.LogRollbackHandler = Premium.Lib.Recording.LogRollback.RemoveInThisProcess;
+                Shutdown(ElevatedBroker.Run(StartParameters.BrokerPipeName, StartParameters.BrokerParentPid, StartParameters.BrokerClientSid,
+                    StartParameters.BrokerLog ? Path.Combine(SharedGlobals.LoggingPath, SharedGlobals.AppBaseName + ".Broker.log") : null));
                 return;
 
             case StartPath.SetupCleanup:

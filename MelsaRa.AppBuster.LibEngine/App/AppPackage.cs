@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using MelsaRa.AppBuster.LibEngine.Elevation;
@@ -86,8 +87,10 @@ public class AppPackage
     /// Removes the app: a Store app through PowerShell's Remove-AppxPackage (for all users, and
     /// deprovisioned for the machine, as the removal type says), a program by running its
     /// uninstall command (its quiet form when asked and known) and waiting for it. A failing exit
-    /// code throws; a restart code sets RestartRequired.
+    /// code throws; a restart code sets RestartRequired. An uninstaller starts through the shell, so
+    /// one that needs administrator rights shows its own UAC prompt.
     ///</summary>
+    ///<exception cref="ElevationDeclinedException">The uninstaller's UAC prompt was declined.</exception>
     public void Uninstall(RemovalType removalType, bool quiet = false)
     {
         RestartRequired = false;
@@ -95,10 +98,19 @@ public class AppPackage
             ?? throw new InvalidOperationException("'" + DisplayName + "' has no uninstall command.");
         var info = new ProcessStartInfo(Environment.ExpandEnvironmentVariables(command.FileName), command.Arguments)
         {
-            UseShellExecute = false,
+            UseShellExecute = command.FileName != "powershell.exe",
             CreateNoWindow = command.FileName == "powershell.exe",
         };
-        using Process process = Process.Start(info) ?? throw new UninstallerFailedException("'" + command + "' did not start.", null);
+        Process? started;
+        try
+        {
+            started = Process.Start(info);
+        }
+        catch (Win32Exception ex) when (ex.NativeErrorCode == ErrorCancelled)
+        {
+            throw new ElevationDeclinedException();
+        }
+        using Process process = started ?? throw new UninstallerFailedException("'" + command + "' did not start.", null);
         process.WaitForExit();
         if (!UninstallCommand.IsSuccess(process.ExitCode))
             throw info.CreateNoWindow
@@ -109,11 +121,21 @@ public class AppPackage
 
     ///<summary>
     /// Removes the app as <see cref="Uninstall(RemovalType, bool)"/> does, reporting its start. An
-    /// uninstaller asks for the rights it needs itself, so the elevation service is not used for it.
+    /// uninstaller asks for the rights it needs itself; a Store app removed for all users or the
+    /// machine goes to the elevated broker when this process is not an administrator.
     ///</summary>
     public void Uninstall(RemovalType removalType, IElevationService? elevation, IProgress<AppActionProgress>? progress = null)
     {
         progress?.Report(new AppActionProgress { StatusText = DisplayName });
+        if (elevation is not null && !Environment.IsPrivilegedProcess && !RunsWithoutElevation(removalType)
+            && (ComponentType.HasFlag(ComponentType.AppX) || ComponentType.HasFlag(ComponentType.AppXRemnant)))
+        {
+            RestartRequired = false;
+            ResultResponse response = elevation.ExecuteAsync(new RemovePackageCommand { Fullname = Fullname, FamilyName = FamilyName, RemovalType = removalType }).GetAwaiter().GetResult();
+            if (!response.Success)
+                throw new PackageRemovalFailedException(response.Error ?? "Removing '" + DisplayName + "' failed.", response.ExitCode);
+            return;
+        }
         Uninstall(removalType);
     }
 
@@ -140,9 +162,14 @@ public class AppPackage
         IsInstalledForCurrentUser = true;
     }
 
-    ///<summary>Asks each locking process that can be closed to close, and ends it when it does not within five seconds.</summary>
+    ///<summary>
+    /// Asks each locking process that can be closed to close, and ends it when it does not within five
+    /// seconds. One this process may not end (of another user) the elevated broker ends when this
+    /// process is not an administrator.
+    ///</summary>
     public void CloseLockingProcesses(IReadOnlyList<LockerInfo> lockers, IElevationService? elevation)
     {
+        var denied = new List<int>();
         foreach (LockerInfo locker in lockers.Where(l => l.CanBeClosed))
         {
             try
@@ -156,18 +183,30 @@ public class AppPackage
             {
                 // Already gone.
             }
+            catch (Win32Exception) when (elevation is not null && !Environment.IsPrivilegedProcess)
+            {
+                denied.Add(locker.Pid);
+            }
         }
+        if (denied.Count == 0)
+            return;
+        ResultResponse response = elevation!.ExecuteAsync(new CloseProcessesCommand { Pids = denied }).GetAwaiter().GetResult();
+        if (!response.Success)
+            throw new InvalidOperationException(response.Error ?? "The locking processes were not ended.");
     }
 
     ///<summary>
     /// Queues the app's install folder, its files first, for deletion at the next restart. True when
-    /// everything was queued; this needs administrator rights.
+    /// everything was queued; this needs administrator rights, so the elevated broker queues it when this
+    /// process is not an administrator.
     ///</summary>
     public bool ScheduleRemovalOnReboot(RemovalType removalType, IElevationService? elevation, IProgress<AppActionProgress>? progress = null)
     {
         if (string.IsNullOrWhiteSpace(InstalledLocation) || !Directory.Exists(InstalledLocation))
             return false;
         progress?.Report(new AppActionProgress { StatusText = DisplayName });
+        if (elevation is not null && !Environment.IsPrivilegedProcess)
+            return elevation.ExecuteAsync(new ScheduleRemovalOnRebootCommand { Folder = InstalledLocation }).GetAwaiter().GetResult().Success;
         bool queued = true;
         foreach (string file in Directory.EnumerateFiles(InstalledLocation, "*", SearchOption.AllDirectories))
             queued &= MoveFileEx(file, null, MoveFileDelayUntilReboot);
@@ -177,6 +216,7 @@ public class AppPackage
     }
 
     private const int MoveFileDelayUntilReboot = 4;
+    private const int ErrorCancelled = 1223;
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern bool MoveFileEx(string existingFileName, string? newFileName, int flags);

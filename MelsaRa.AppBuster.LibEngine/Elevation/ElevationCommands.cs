@@ -1,4 +1,7 @@
+using System.Text.Json;
 using System.Text.Json.Serialization;
+using MelsaRa.AppBuster.LibEngine.App;
+using MelsaRa.AppBuster.LibEngine.Forced;
 
 namespace MelsaRa.AppBuster.LibEngine.Elevation;
 
@@ -7,6 +10,12 @@ namespace MelsaRa.AppBuster.LibEngine.Elevation;
 [JsonDerivedType(typeof(SetMachinePolicyCommand), "setMachinePolicy")]
 [JsonDerivedType(typeof(CreateSystemRestorePointCommand), "createSystemRestorePoint")]
 [JsonDerivedType(typeof(InstallUpgradeOfferCommand), "installUpgradeOffer")]
+[JsonDerivedType(typeof(RemoveLogRollbackTargetsCommand), "removeLogRollbackTargets")]
+[JsonDerivedType(typeof(ForcedRemovalCommand), "forcedRemoval")]
+[JsonDerivedType(typeof(RemovePackageCommand), "removePackage")]
+[JsonDerivedType(typeof(ScheduleRemovalOnRebootCommand), "scheduleRemovalOnReboot")]
+[JsonDerivedType(typeof(CloseProcessesCommand), "closeProcesses")]
+[JsonDerivedType(typeof(RestoreBackupCommand), "restoreBackup")]
 public abstract class ElevationCommand
 {
 }
@@ -29,6 +38,47 @@ public sealed class InstallUpgradeOfferCommand : ElevationCommand
     public string Package { get; set; } = string.Empty;
 }
 
+///<summary>Removes the rollback targets; the answer carries a <see cref="ForcedRemovalResult"/> by target id.</summary>
+public sealed class RemoveLogRollbackTargetsCommand : ElevationCommand
+{
+    public List<LogRollbackTargetDto> Targets { get; set; } = [];
+}
+
+///<summary>Searches the query again and removes the findings with the ids; the answer carries a <see cref="ForcedRemovalResult"/>.</summary>
+public sealed class ForcedRemovalCommand : ElevationCommand
+{
+    public string Text { get; set; } = string.Empty;
+    public bool IsFolder { get; set; }
+    public List<string> Ids { get; set; } = [];
+}
+
+///<summary>Removes a Store package for all users or the machine; a failure answers with the exit code of the removal.</summary>
+public sealed class RemovePackageCommand : ElevationCommand
+{
+    public string Fullname { get; set; } = string.Empty;
+    public string? FamilyName { get; set; }
+    public AppPackage.RemovalType RemovalType { get; set; }
+}
+
+///<summary>Queues the folder, its files first, for deletion at the next restart.</summary>
+public sealed class ScheduleRemovalOnRebootCommand : ElevationCommand
+{
+    public string Folder { get; set; } = string.Empty;
+}
+
+///<summary>Closes, or else ends, the processes with these ids.</summary>
+public sealed class CloseProcessesCommand : ElevationCommand
+{
+    public List<int> Pids { get; set; } = [];
+}
+
+///<summary>Restores the backup of this name from the machine store; a refusal answers with its reason in Output.</summary>
+public sealed class RestoreBackupCommand : ElevationCommand
+{
+    public string Name { get; set; } = string.Empty;
+    public bool ProceedWithConflicts { get; set; }
+}
+
 ///<summary>The broker's answer to a command.</summary>
 public sealed class ResultResponse
 {
@@ -37,6 +87,22 @@ public sealed class ResultResponse
     public string? Output { get; set; }
     public string? Error { get; set; }
     public bool RestartRequired { get; set; }
+
+    private static readonly JsonSerializerOptions _PopulateOptions = new() { PreferredObjectCreationHandling = JsonObjectCreationHandling.Populate };
+
+    ///<summary>The answer to a removal command: its result, by id, in Output.</summary>
+    public static ResultResponse ForRemoval(ForcedRemovalResult result) => new() { Success = true, Output = JsonSerializer.Serialize(result) };
+
+    ///<summary>The removal result in Output; when the command failed, each of the ids failed with its error.</summary>
+    public ForcedRemovalResult RemovalResult(IEnumerable<string> ids)
+    {
+        if (Success && Output is not null)
+            return JsonSerializer.Deserialize<ForcedRemovalResult>(Output, _PopulateOptions)!;
+        var result = new ForcedRemovalResult();
+        foreach (string id in ids)
+            result.Failed[id] = Error ?? "The elevated broker did not remove it.";
+        return result;
+    }
 }
 
 ///<summary>The user declined the UAC prompt that starts the elevated broker.</summary>

@@ -100,11 +100,17 @@ public static class ForcedSearch
                 result.Failed[id] = e.Message;
             }
         }
+        RecordRemoval(query, result);
+        return result;
+    }
+
+    ///<summary>Notes a removal that removed or failed anything in the action history; the elevated broker's removals are noted by the caller.</summary>
+    public static void RecordRemoval(ForcedQuery query, ForcedRemovalResult result)
+    {
         if (result.Removed.Count > 0 || result.Failed.Count > 0)
             ActionHistory.Record(HistoryAction.ForcedRemoval,
                 result.Failed.Count == 0 && result.Skipped.Count == 0 ? HistoryOutcome.Succeeded : result.Removed.Count > 0 ? HistoryOutcome.Partial : HistoryOutcome.Failed,
                 query.Text, detail: result.Removed.Count + " removed");
-        return result;
     }
 
     private static ForcedFinding Entry(ForcedUninstallEntry e, ForcedReason reason, ForcedConfidence confidence) => new()

@@ -202,4 +202,49 @@ public sealed class PremiumJobTests : IDisposable
         Assert.False(Directory.Exists(own));
         Assert.True(Directory.Exists(shared));
     }
+
+    ///<summary>The elevated broker as the window reaches it, over a named pipe of this process.</summary>
+    private sealed class PipeBroker(string logFile) : IElevationService
+    {
+        public async Task<ResultResponse> ExecuteAsync(ElevationCommand command, IProgress<string>? progress = null, CancellationToken token = default)
+        {
+            string name = "abtest" + Guid.NewGuid().ToString("N")[..8];
+            using var server = new System.IO.Pipes.NamedPipeServerStream(name, System.IO.Pipes.PipeDirection.InOut, 1, System.IO.Pipes.PipeTransmissionMode.Byte, System.IO.Pipes.PipeOptions.Asynchronous);
+            using var client = new System.IO.Pipes.NamedPipeClientStream(".", name, System.IO.Pipes.PipeDirection.InOut, System.IO.Pipes.PipeOptions.Asynchronous);
+            await Task.WhenAll(server.WaitForConnectionAsync(token), client.ConnectAsync(token));
+            Task serve = ElevatedBroker.ServeAsync(server, token, logFile);
+            ResultResponse response = await ElevationService.ExchangeAsync(client, command, token);
+            await serve;
+            return response;
+        }
+    }
+
+    [Fact]
+    public void Rollback_targets_that_need_administrator_rights_are_removed_by_the_broker_over_the_pipe()
+    {
+        string own = Directory.CreateDirectory(Path.Combine(_Dir, "Tool")).FullName;
+        File.WriteAllText(Path.Combine(own, "tool.exe"), "x");
+        string link = Path.Combine(_Dir, "Tool.lnk");
+        File.WriteAllText(link, "x");
+        var log = new InstallationLog
+        {
+            Name = "tool",
+            Entries =
+            {
+                new InstallationLogEntry { Kind = LogEntryKind.Folder, Action = LogAction.Created, Path = own, Files = 1 },
+                new InstallationLogEntry { Kind = LogEntryKind.Shortcut, Action = LogAction.Created, Path = link },
+            },
+        };
+        RollbackPlan plan = LogRollback.Plan(log, new FakeRollbackSystem(_Dir));
+        Assert.All(plan.Targets, t => Assert.True(t.NeedsAdministrator));
+        ElevatedBroker.LogRollbackHandler = LogRollback.RemoveInThisProcess;
+        string brokerLog = Path.Combine(_Dir, "broker.log");
+
+        var result = LogRollback.Remove(plan, plan.Targets.Select(t => t.Id).ToList(), new PipeBroker(brokerLog));
+
+        Assert.Equal(plan.Targets.Select(t => t.Id).Order(), result.Removed.Order());
+        Assert.False(Directory.Exists(own));
+        Assert.False(File.Exists(link));
+        Assert.Contains("removeLogRollbackTargets", File.ReadAllText(brokerLog));
+    }
 }

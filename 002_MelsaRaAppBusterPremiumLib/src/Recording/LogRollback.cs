@@ -1,7 +1,8 @@
 /*
  * Plans and carries out the undo of one installation log. Plan asks IRollbackSystem what is still
  * there and gives each remaining created item a target with its block verdict; Remove takes away
- * the chosen, unblocked targets of a plan and reports them by id like a forced removal.
+ * the chosen, unblocked targets of a plan and reports them by id like a forced removal; those that
+ * need administrator rights go to the elevated broker, whose side is RemoveInThisProcess.
  */
 using MelsaRa.AppBuster.LibEngine.Elevation;
 using MelsaRa.AppBuster.LibEngine.Forced;
@@ -68,6 +69,50 @@ public static class LogRollback
             catch (Exception ex)
             {
                 result.Failed[id] = ex.Message;
+            }
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// As <see cref="Remove(RollbackPlan, IReadOnlyCollection{string})"/>, but the chosen targets that
+    /// need administrator rights go to the elevated broker first when an elevation service is given.
+    /// </summary>
+    /// <exception cref="ElevationDeclinedException">The UAC prompt was declined; nothing was removed.</exception>
+    public static ForcedRemovalResult Remove(RollbackPlan plan, IReadOnlyCollection<string> ids, IElevationService? elevation)
+    {
+        List<RollbackTarget> elevated = elevation == null ? [] : plan.Removable.Where(t => t.NeedsAdministrator && ids.Contains(t.Id)).ToList();
+        if (elevated.Count == 0)
+        {
+            return Remove(plan, ids);
+        }
+        ForcedRemovalResult brokered = elevation!.ExecuteAsync(new RemoveLogRollbackTargetsCommand { Targets = elevated.Select(t => t.ToDto()).ToList() })
+            .GetAwaiter().GetResult().RemovalResult(elevated.Select(t => t.Id));
+        ForcedRemovalResult result = Remove(plan, ids.Except(elevated.Select(t => t.Id)).ToList());
+        result.Removed.AddRange(brokered.Removed);
+        result.Skipped.AddRange(brokered.Skipped);
+        foreach (KeyValuePair<string, string> failed in brokered.Failed)
+        {
+            result.Failed[failed.Key] = failed.Value;
+        }
+        return result;
+    }
+
+    /// <summary>The elevated broker's side: removes the targets handed over and names them by their ids.</summary>
+    public static ForcedRemovalResult RemoveInThisProcess(IReadOnlyList<LogRollbackTargetDto> targets)
+    {
+        var result = new ForcedRemovalResult();
+        foreach (LogRollbackTargetDto dto in targets)
+        {
+            var target = new RollbackTarget(dto.Kind, dto.Path, dto.Value);
+            try
+            {
+                RemoveTarget(target);
+                result.Removed.Add(target.Id);
+            }
+            catch (Exception ex)
+            {
+                result.Failed[target.Id] = ex.Message;
             }
         }
         return result;

@@ -1,4 +1,7 @@
+using MelsaRa.AppBuster.LibEngine.Elevation;
 using MelsaRa.AppBuster.LibEngine.Undo;
+using MelsaRa.AppBuster.Premium.Lib.Integration;
+using MelsaRa.Shared.Lib.Base.Security;
 
 namespace MelsaRa.AppBuster.Premium.Lib.Undo;
 
@@ -10,9 +13,23 @@ public static class RemovalRestore
         => new RemovalBackupStore(RemovalBackupStore.UserRoot, administratorsOnly: false)
             .Check(new RemovalBackupStore.Entry(manifest.App, string.Empty, manifest));
 
-    /// <summary>Puts the backup back; returns whether a restart is needed, which a direct copy never needs.</summary>
+    /// <summary>
+    /// Puts the backup back; returns whether a restart is needed, which a direct copy never needs. A
+    /// machine-wide backup is restored by the elevated broker when this process is not an administrator.
+    /// </summary>
+    /// <exception cref="ElevationDeclinedException">The UAC prompt was declined.</exception>
     public static bool Run(RemovalBackupStore store, RemovalBackupStore.Entry entry, bool proceedWithConflicts)
     {
+        IElevationService? elevation = PremiumIntegration.Host.ElevationService;
+        if (store.AdministratorsOnly && !UserRole.IsAdministrator && elevation != null)
+        {
+            ResultResponse response = elevation.ExecuteAsync(new RestoreBackupCommand { Name = entry.Name, ProceedWithConflicts = proceedWithConflicts }).GetAwaiter().GetResult();
+            if (!response.Success)
+                throw Enum.TryParse(response.Output, out LibEngine.Undo.RestoreRefusal reason)
+                    ? new RestoreRefusedException(reason, response.Error ?? string.Empty)
+                    : new InvalidOperationException(response.Error ?? "The backup was not restored.");
+            return false;
+        }
         store.Restore(entry, proceedWithConflicts);
         return false;
     }

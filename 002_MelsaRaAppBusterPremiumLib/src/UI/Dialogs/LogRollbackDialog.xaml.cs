@@ -318,7 +318,8 @@ namespace MelsaRa.AppBuster.Premium.Lib.UI.Dialogs
 					chosen.Where ( t => t.Kind is LogRollbackTargetKind.Folder or LogRollbackTargetKind.File or LogRollbackTargetKind.Shortcut ).Select ( t => t.Path ),
 					chosen.Where ( t => t.Kind == LogRollbackTargetKind.UninstallEntry ).Select ( t => LogRollback.KeyOf ( t.Path ) ) );
 			}
-			return LogRollback.Remove ( plan, ids );
+			// Without administrator rights the targets that need them go through the elevated broker.
+			return LogRollback.Remove ( plan, ids, UserRole.IsAdministrator ? null : Elevation );
 		}
 
 		/// <summary>

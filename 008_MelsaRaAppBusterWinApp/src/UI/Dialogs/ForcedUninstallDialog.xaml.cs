@@ -294,12 +294,25 @@ namespace MelsaRa.AppBuster.WinApp.UI.Dialogs {
         /// <summary>
         /// Removes the findings with the given IDs. While a removal backup is active, the chosen
         /// findings still found are saved first; a backup that fails throws
-        /// RemovalBackupFailedException and nothing is removed.
+        /// RemovalBackupFailedException and nothing is removed. Without administrator rights the
+        /// elevated broker searches again and removes; the backup is then made here from this search.
         /// </summary>
-        private static ForcedRemovalResult RemoveAskingAboutBackup(ForcedQuery query, List<string> ids) =>
-            ForcedSearch.Remove(query, ids, new SystemForcedSources(), chosen =>
-                MelsaRa.AppBuster.LibEngine.Undo.RemovalBackup.Current?.Save(query.Text, null, null, MelsaRa.AppBuster.LibEngine.Undo.RemovalKind.Leftover, true,
-                    chosen.Where(f => f.Key is null).Select(f => f.Target), chosen.Where(f => f.Key is not null).Select(f => f.Key!)));
+        private static ForcedRemovalResult RemoveAskingAboutBackup(ForcedQuery query, List<string> ids) {
+            IElevationService? elevation = App.ElevationService;
+            if(MelsaRa.Shared.Lib.Base.Security.UserRole.IsAdministrator || elevation == null)
+                return ForcedSearch.Remove(query, ids, new SystemForcedSources(), chosen => Backup(query, chosen));
+            List<ForcedFinding> chosen = ForcedSearch.Search(query, new SystemForcedSources()).Findings
+                .Where(f => !f.IsBlocked && ids.Contains(f.Id, StringComparer.OrdinalIgnoreCase)).ToList();
+            if(chosen.Count > 0) Backup(query, chosen);
+            ForcedRemovalResult result = elevation.ExecuteAsync(new ForcedRemovalCommand { Text = query.Text, IsFolder = query.IsFolder, Ids = ids })
+                .GetAwaiter().GetResult().RemovalResult(ids);
+            ForcedSearch.RecordRemoval(query, result);
+            return result;
+        }
+
+        private static void Backup(ForcedQuery query, IReadOnlyList<ForcedFinding> chosen) =>
+            MelsaRa.AppBuster.LibEngine.Undo.RemovalBackup.Current?.Save(query.Text, null, null, MelsaRa.AppBuster.LibEngine.Undo.RemovalKind.Leftover, true,
+                chosen.Where(f => f.Key is null).Select(f => f.Target), chosen.Where(f => f.Key is not null).Select(f => f.Key!));
 
         /// <summary>
         /// Builds the report: the removed count, then a bullet per failed or skipped ID with its

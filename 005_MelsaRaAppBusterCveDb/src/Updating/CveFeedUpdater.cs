@@ -102,6 +102,7 @@ public sealed class CveFeedUpdater
             {
                 ManifestUrl = uri,
                 RootPublicKey = FeedSignature.ParsePublicKey(text),
+                AllowedDomain = "melsara.com",
             };
         }
         catch (Exception exception) when (

@@ -7,6 +7,9 @@ using System;
 using System.Threading;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 
+// Burn's managed host looks this attribute up in the assembly named by BootstrapperCore.config.
+[assembly: BootstrapperApplication(typeof(MelsaRa.Setup.SetupApplication))]
+
 namespace MelsaRa.Setup
 {
     // Entry point of the bootstrapper application: Run() selects the language and hands

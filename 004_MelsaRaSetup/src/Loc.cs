@@ -76,6 +76,9 @@ namespace MelsaRa.Setup
         /// </summary>
         public static bool IsTranslated(string key)
         {
+            // Once a lookup in an untranslated culture has fallen back, the resource manager keeps
+            // the English set under that culture too, so that set does not count as a translation.
+            var neutral = Resources.GetResourceSet(CultureInfo.InvariantCulture, true, false);
             for (var culture = Culture; !String.IsNullOrEmpty(culture.Name); culture = culture.Parent)
             {
                 if (culture.TwoLetterISOLanguageName == NeutralLanguage)
@@ -83,7 +86,8 @@ namespace MelsaRa.Setup
                     return TryGet(key) != null;
                 }
 
-                if (Resources.GetResourceSet(culture, true, false)?.GetString(key) != null)
+                var set = Resources.GetResourceSet(culture, true, false);
+                if (set != null && set != neutral && set.GetString(key) != null)
                 {
                     return true;
                 }

@@ -32,6 +32,7 @@ public class RecommendationsTests
         Assert.Equal(new[] { PremiumUpgradeCode }, asked);
 
         Loc.Culture = CultureInfo.GetCultureInfo("fr-FR");
+        Loc.Get("RecommendLearnMore"); // falls back to English, which must not count as French
         Assert.Empty(Recommendations.Select("AppBusterPremium", 1, null, null, codes => throw new InvalidOperationException("not reached")));
         Loc.Culture = CultureInfo.GetCultureInfo("en-US");
     }

@@ -15,10 +15,12 @@ using System.Windows;
 using MelsaRa.AppBuster.LibEngine.App;
 using MelsaRa.AppBuster.LibEngine.Elevation;
 using MelsaRa.AppBuster.Premium.Lib.Automation;
+using MelsaRa.AppBuster.Premium.Lib.History;
 using MelsaRa.AppBuster.Premium.Lib.Integration;
 using MelsaRa.AppBuster.Premium.Lib.KeepRemoved;
 using MelsaRa.AppBuster.Premium.Lib.Profiles;
 using MelsaRa.AppBuster.Premium.Lib.Setup;
+using MelsaRa.AppBuster.Premium.Lib.Undo;
 using MelsaRa.AppBuster.WinApp.Configuration;
 using MelsaRa.AppBuster.WinApp.Globals;
 using MelsaRa.AppBuster.WinApp.Promotion;
@@ -97,6 +99,9 @@ public partial class App : Application
         ServiceLocator.Initialize(ElevationService);
         PremiumIntegration.Initialize(new PremiumHost());
         PremiumIntegration.ConfigurePremiumLicensing();
+        // The engine's actions are written to the history and backed up before removal only while licensed.
+        ActionHistoryConnector.Connect(SharedGlobals.ApplicationName);
+        RemovalRestore.ConfigureBackup();
 
         switch (path)
         {

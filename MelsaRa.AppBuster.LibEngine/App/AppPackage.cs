@@ -2,10 +2,12 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using MelsaRa.AppBuster.LibEngine.Elevation;
+using MelsaRa.AppBuster.LibEngine.History;
 using MelsaRa.AppBuster.LibEngine.MSI.ProductBuilder;
 using MelsaRa.AppBuster.LibEngine.Uninstall;
 using MelsaRa.AppBuster.LibEngine.Undo;
 using MelsaRa.AppBuster.LibEngine.Winget;
+using Microsoft.Win32;
 
 namespace MelsaRa.AppBuster.LibEngine.App;
 
@@ -120,32 +122,86 @@ public class AppPackage
     }
 
     ///<summary>
-    /// Removes the app as <see cref="Uninstall(RemovalType, bool)"/> does, reporting its start. An
-    /// uninstaller asks for the rights it needs itself; a Store app removed for all users or the
-    /// machine goes to the elevated broker when this process is not an administrator.
+    /// Removes the app as <see cref="Uninstall(RemovalType, bool)"/> does, reporting its start, and
+    /// notes the removal in the action history. An uninstaller asks for the rights it needs itself;
+    /// a Store app removed for all users or the machine, and a machine-wide leftover, go to the
+    /// elevated broker when this process is not an administrator. A leftover is removed as
+    /// <see cref="DescribeRemoval"/> describes it, without running an uninstaller.
     ///</summary>
-    public void Uninstall(RemovalType removalType, IElevationService? elevation, IProgress<AppActionProgress>? progress = null)
+    public void Uninstall(RemovalType removalType, IElevationService? elevation, IProgress<AppActionProgress>? progress = null, bool quiet = false)
     {
         progress?.Report(new AppActionProgress { StatusText = DisplayName });
-        if (elevation is not null && !Environment.IsPrivilegedProcess && !RunsWithoutElevation(removalType)
-            && (ComponentType.HasFlag(ComponentType.AppX) || ComponentType.HasFlag(ComponentType.AppXRemnant)))
+        string scope = IsDesktopApp ? (IsInstalledForCurrentUser ? "CurrentUser" : "Machine") : removalType.ToString();
+        try
         {
-            RestartRequired = false;
-            ResultResponse response = elevation.ExecuteAsync(new RemovePackageCommand { Fullname = Fullname, FamilyName = FamilyName, RemovalType = removalType }).GetAwaiter().GetResult();
-            if (!response.Success)
-                throw new PackageRemovalFailedException(response.Error ?? "Removing '" + DisplayName + "' failed.", response.ExitCode);
-            return;
+            bool brokered = elevation is not null && !Environment.IsPrivilegedProcess && !RunsWithoutElevation(removalType);
+            if (DescribeRemoval().Kind == RemovalKind.Leftover)
+            {
+                RestartRequired = false;
+                if (!brokered)
+                    RemoveLeftover(InstalledLocation, LeftoverKeys());
+                else if (elevation!.ExecuteAsync(new RemoveLeftoverCommand { Folder = InstalledLocation, Keys = LeftoverKeys() }).GetAwaiter().GetResult() is { Success: false } failed)
+                    throw new PackageRemovalFailedException(failed.Error ?? "Removing '" + DisplayName + "' failed.", failed.ExitCode);
+            }
+            else if (brokered && (ComponentType.HasFlag(ComponentType.AppX) || ComponentType.HasFlag(ComponentType.AppXRemnant)))
+            {
+                RestartRequired = false;
+                ResultResponse response = elevation!.ExecuteAsync(new RemovePackageCommand { Fullname = Fullname, FamilyName = FamilyName, RemovalType = removalType }).GetAwaiter().GetResult();
+                if (!response.Success)
+                    throw new PackageRemovalFailedException(response.Error ?? "Removing '" + DisplayName + "' failed.", response.ExitCode);
+            }
+            else
+                Uninstall(removalType, quiet);
         }
-        Uninstall(removalType);
+        catch (Exception ex)
+        {
+            ActionHistory.Record(HistoryAction.Removed, ex is ElevationDeclinedException ? HistoryOutcome.Cancelled : HistoryOutcome.Failed,
+                DisplayName, VersionText, Publisher, scope, ex.Message);
+            throw;
+        }
+        ActionHistory.Record(HistoryAction.Removed, RestartRequired ? HistoryOutcome.RestartRequired : HistoryOutcome.Succeeded,
+            DisplayName, VersionText, Publisher, scope);
+    }
+
+    ///<summary>The Uninstall entries of this package, in the view each was found in.</summary>
+    private List<RegistryKeyRef> LeftoverKeys() => ProductProperties.Where(p => p.SourceHive != null && p.SourceKeyPath != null)
+        .Select(p => new RegistryKeyRef(p.SourceHive!.Value, p.ArchitectureType == ArchitectureTypes.X86 ? RegistryView.Registry32 : RegistryView.Registry64, p.SourceKeyPath!))
+        .ToList();
+
+    ///<summary>Removes a leftover: what remains of its folder and its Uninstall entries.</summary>
+    public static void RemoveLeftover(string? folder, IEnumerable<RegistryKeyRef> keys)
+    {
+        if (!string.IsNullOrWhiteSpace(folder) && Directory.Exists(folder))
+            Directory.Delete(folder, true);
+        foreach (RegistryKeyRef key in keys)
+        {
+            using RegistryKey baseKey = RegistryKey.OpenBaseKey(key.Hive, key.View);
+            baseKey.DeleteSubKeyTree(key.Path, throwOnMissingSubKey: false);
+        }
     }
 
     ///<summary>
     /// Installs a Store package for the current user from the files already on the machine (its
-    /// manifest in the install folder), as when it is installed for another user only.
+    /// manifest in the install folder), as when it is installed for another user only, and notes the
+    /// install in the action history.
     ///</summary>
     public void Install(IElevationService? elevation, IProgress<AppActionProgress>? progress = null)
     {
         progress?.Report(new AppActionProgress { StatusText = DisplayName });
+        try
+        {
+            InstallForCurrentUser();
+        }
+        catch (Exception ex)
+        {
+            ActionHistory.Record(HistoryAction.Installed, HistoryOutcome.Failed, DisplayName, VersionText, Publisher, "CurrentUser", ex.Message);
+            throw;
+        }
+        ActionHistory.Record(HistoryAction.Installed, HistoryOutcome.Succeeded, DisplayName, VersionText, Publisher, "CurrentUser");
+    }
+
+    private void InstallForCurrentUser()
+    {
         string manifest = Path.Combine(InstalledLocation ?? string.Empty, "AppxManifest.xml");
         if (string.IsNullOrEmpty(InstalledLocation) || !File.Exists(manifest))
             throw new PackageInstallFailedException("The files of '" + DisplayName + "' are missing.", 0, packageFilesMissing: true);

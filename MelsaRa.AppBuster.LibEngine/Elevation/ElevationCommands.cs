@@ -16,6 +16,7 @@ namespace MelsaRa.AppBuster.LibEngine.Elevation;
 [JsonDerivedType(typeof(ScheduleRemovalOnRebootCommand), "scheduleRemovalOnReboot")]
 [JsonDerivedType(typeof(CloseProcessesCommand), "closeProcesses")]
 [JsonDerivedType(typeof(RestoreBackupCommand), "restoreBackup")]
+[JsonDerivedType(typeof(RemoveLeftoverCommand), "removeLeftover")]
 public abstract class ElevationCommand
 {
 }
@@ -64,6 +65,13 @@ public sealed class RemovePackageCommand : ElevationCommand
 public sealed class ScheduleRemovalOnRebootCommand : ElevationCommand
 {
     public string Folder { get; set; } = string.Empty;
+}
+
+///<summary>Removes a leftover: what remains of its folder and its Uninstall entries.</summary>
+public sealed class RemoveLeftoverCommand : ElevationCommand
+{
+    public string? Folder { get; set; }
+    public List<Undo.RegistryKeyRef> Keys { get; set; } = [];
 }
 
 ///<summary>Closes, or else ends, the processes with these ids.</summary>

@@ -247,4 +247,47 @@ public sealed class PremiumJobTests : IDisposable
         Assert.False(File.Exists(link));
         Assert.Contains("removeLogRollbackTargets", File.ReadAllText(brokerLog));
     }
+
+    private sealed class CapturedHistory : IActionHistory
+    {
+        public List<HistoryEntry> Entries { get; } = [];
+        public void Record(HistoryEntry entry) => Entries.Add(entry);
+    }
+
+    [Fact]
+    public void Leftover_removal_reaches_the_history_hook_and_the_connected_history_writes_nothing_unlicensed()
+    {
+        string folder = Directory.CreateDirectory(Path.Combine(_Dir, "Gone Tool")).FullName;
+        File.WriteAllText(Path.Combine(folder, "left.dat"), "x");
+        AppPackage Leftover() => new()
+        {
+            DisplayName = "Gone Tool", VersionText = "2.1", Publisher = "Contoso", InstalledLocation = folder,
+            ComponentType = ComponentType.DesktopApp | ComponentType.OrphanedDesktopApp, UninstallString = "\"C:\\Gone\\uninstall.exe\"",
+        };
+        var captured = new CapturedHistory();
+        ActionHistory.Current = captured;
+        try
+        {
+            // The leftover's folder is removed, not its missing uninstaller run.
+            Leftover().Uninstall(AppPackage.RemovalType.ForCurrentUser, elevation: null);
+            Assert.False(Directory.Exists(folder));
+            HistoryEntry entry = Assert.Single(captured.Entries);
+            Assert.Equal((HistoryAction.Removed, HistoryOutcome.Succeeded, "Gone Tool", "2.1", "Contoso", "Machine"),
+                (entry.Action, entry.Outcome, entry.App, entry.Version, entry.Publisher, entry.Scope));
+
+            // As the start joins it: the licence stand-in refuses, so the connected premium history writes nothing.
+            MelsaRa.AppBuster.Premium.Lib.Integration.PremiumIntegration.ConfigurePremiumLicensing();
+            MelsaRa.AppBuster.Premium.Lib.History.ActionHistoryConnector.Connect("test");
+            int written = 0;
+            Action<HistoryEntry> count = _ => written++;
+            MelsaRa.AppBuster.Premium.Lib.History.ActionHistoryConnector.Recorded += count;
+            Leftover().Uninstall(AppPackage.RemovalType.ForCurrentUser, elevation: null);
+            MelsaRa.AppBuster.Premium.Lib.History.ActionHistoryConnector.Recorded -= count;
+            Assert.Equal(0, written);
+        }
+        finally
+        {
+            ActionHistory.Current = null;
+        }
+    }
 }

@@ -198,12 +198,13 @@ public static class UnattendedApply
         public EngineActions(bool runningAsSystem) => _RunningAsSystem = runningAsSystem;
 
         /// <summary>
-        /// Passes no elevation, because Run has already required administrator rights. The return
-        /// value is the app's RestartRequired flag after the uninstall.
+        /// Passes no elevation, because Run has already required administrator rights, and runs the
+        /// quiet uninstaller, as nobody answers an uninstaller's window here. The return value is the
+        /// app's RestartRequired flag after the uninstall.
         /// </summary>
         public bool Remove(AppPackage app, AppPackage.RemovalType removalType)
         {
-            app.Uninstall(removalType, elevation: null);
+            app.Uninstall(removalType, elevation: null, quiet: true);
             return app.RestartRequired;
         }
 

@@ -6,6 +6,7 @@
  */
 using MelsaRa.AppBuster.LibEngine.Elevation;
 using MelsaRa.AppBuster.LibEngine.Forced;
+using MelsaRa.AppBuster.LibEngine.History;
 using MelsaRa.AppBuster.LibEngine.Recording;
 using MelsaRa.AppBuster.LibEngine.Undo;
 using Microsoft.Win32;
@@ -78,6 +79,7 @@ public static class LogRollback
     /// <summary>
     /// As <see cref="Remove(RollbackPlan, IReadOnlyCollection{string})"/>, but the chosen targets that
     /// need administrator rights go to the elevated broker first when an elevation service is given.
+    /// A rollback that removed or failed anything is noted in the action history.
     /// </summary>
     /// <exception cref="ElevationDeclinedException">The UAC prompt was declined; nothing was removed.</exception>
     public static ForcedRemovalResult Remove(RollbackPlan plan, IReadOnlyCollection<string> ids, IElevationService? elevation)
@@ -85,7 +87,7 @@ public static class LogRollback
         List<RollbackTarget> elevated = elevation == null ? [] : plan.Removable.Where(t => t.NeedsAdministrator && ids.Contains(t.Id)).ToList();
         if (elevated.Count == 0)
         {
-            return Remove(plan, ids);
+            return RecordRollback(plan, Remove(plan, ids));
         }
         ForcedRemovalResult brokered = elevation!.ExecuteAsync(new RemoveLogRollbackTargetsCommand { Targets = elevated.Select(t => t.ToDto()).ToList() })
             .GetAwaiter().GetResult().RemovalResult(elevated.Select(t => t.Id));
@@ -95,6 +97,17 @@ public static class LogRollback
         foreach (KeyValuePair<string, string> failed in brokered.Failed)
         {
             result.Failed[failed.Key] = failed.Value;
+        }
+        return RecordRollback(plan, result);
+    }
+
+    private static ForcedRemovalResult RecordRollback(RollbackPlan plan, ForcedRemovalResult result)
+    {
+        if (result.Removed.Count > 0 || result.Failed.Count > 0)
+        {
+            ActionHistory.Record(HistoryAction.RolledBack,
+                result.Failed.Count == 0 && result.Skipped.Count == 0 ? HistoryOutcome.Succeeded : result.Removed.Count > 0 ? HistoryOutcome.Partial : HistoryOutcome.Failed,
+                string.IsNullOrWhiteSpace(plan.Log.ProgramName) ? plan.Log.Name : plan.Log.ProgramName, plan.Log.Version, plan.Log.Publisher, detail: result.Removed.Count + " removed");
         }
         return result;
     }

@@ -180,10 +180,10 @@ namespace MelsaRa.AppBuster.WinApp.ViewModel {
         /// <summary>Same as IsAvailableForInstall: the row can be selected for install.</summary>
         public bool CanBeInstalled => IsAvailableForInstall;
 
-        /// <summary>As its callers use it: true when the package has an uninstall command, so it can be selected for uninstall.</summary>
-        public bool IsNotUninstallable => Package.UninstallCommandFor(AppPackage.RemovalType.ForCurrentUser, false) != null;
+        /// <summary>As its callers use it: true when the package has an uninstall command or is a leftover, so it can be selected for uninstall.</summary>
+        public bool IsNotUninstallable => IsLeftover || Package.UninstallCommandFor(AppPackage.RemovalType.ForCurrentUser, false) != null;
 
-        /// <summary>As its callers use it (CountCannotBeUninstalled): true when the package has no uninstall command.</summary>
+        /// <summary>As its callers use it (CountCannotBeUninstalled): true when the package has no uninstall command and is no leftover.</summary>
         public bool IsUninstallable => !IsNotUninstallable;
 
         /// <summary>True when the program offers a change command.</summary>
@@ -238,9 +238,9 @@ namespace MelsaRa.AppBuster.WinApp.ViewModel {
         #endregion
 
         #region Actions
-        /// <summary>Removes the app through its package, passing the progress on.</summary>
+        /// <summary>Removes the app through its package, passing the progress on; /quiet runs its quiet uninstaller.</summary>
         public void Uninstall(AppPackage.RemovalType removalType, IElevationService elevation, IProgress<AppActionProgress> progress = null) {
-            Package.Uninstall(removalType, elevation, progress);
+            Package.Uninstall(removalType, elevation, progress, App.StartParameters.Quiet);
         }
 
         /// <summary>Installs the app for the current user through its package, passing the progress on.</summary>

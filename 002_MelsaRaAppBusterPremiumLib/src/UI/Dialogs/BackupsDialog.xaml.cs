@@ -39,8 +39,8 @@ public partial class BackupsDialog : Window
     /// Rows from this store get the machine origin text, because Row picks the origin from
     /// AdministratorsOnly; the user store below gets the user origin text.
     /// </summary>
-    private readonly RemovalBackupStore _MachineStore = new(RemovalBackupStore.MachineRoot, administratorsOnly: true);
-    private readonly RemovalBackupStore _UserStore = new(RemovalBackupStore.UserRoot, administratorsOnly: false);
+    private readonly RemovalBackupStore _MachineStore = RemovalRestore.MachineStore();
+    private readonly RemovalBackupStore _UserStore = RemovalRestore.UserStore();
 
     /// <summary>
     /// True only while the constructor sets the checkbox from the saved setting. Setting IsChecked
@@ -165,6 +165,7 @@ public partial class BackupsDialog : Window
             bool On = this.EnabledCheckBox.IsChecked == true;
         PremiumIntegration.Host.Settings.RemovalBackupEnabled = On;
         PremiumIntegration.Host.Settings.Save();
+        RemovalRestore.ConfigureBackup();
 
         Internals.Log?.Info("Backup before a removal turned {0} by the user.", On ? "on" : "off");
     }

@@ -1230,12 +1230,7 @@ namespace MelsaRa.AppBuster.WinApp {
         private static void UninstallAskingAboutBackup(AppPackageVM package, AppPackage.RemovalType removalType, IProgress<AppActionProgress> progress) {
             AppPackage app = package?.AppPackage;
             if (app != null && RemovalBackup.Current is RemovalBackup backup) {
-                RemovalKind kind = package.IsWindowsApp || package.IsStagedRemnant ? RemovalKind.UserProfileState : app.DescribeRemoval().Kind;
-                bool files = kind is RemovalKind.MsiProgram or RemovalKind.ExeProgram or RemovalKind.Leftover;
-                var keys = app.ProductProperties.Where(p => files && p.SourceKeyPath != null && p.SourceHive != null)
-                    .Select(p => new RegistryKeyRef(p.SourceHive.Value, p.ArchitectureType == LibEngine.MSI.ProductBuilder.ArchitectureTypes.X86 ? Microsoft.Win32.RegistryView.Registry32 : Microsoft.Win32.RegistryView.Registry64, p.SourceKeyPath));
-                var paths = files && !string.IsNullOrEmpty(app.InstalledLocation) && Directory.Exists(app.InstalledLocation) ? new[] { app.InstalledLocation } : Array.Empty<string>();
-                backup.Save(app.DisplayName, app.VersionText, app.Publisher, kind, !app.IsInstalledForCurrentUser, paths, keys);
+                backup.SaveBefore(app);
             }
             package?.Uninstall(removalType, App.ElevationService, progress);
         }

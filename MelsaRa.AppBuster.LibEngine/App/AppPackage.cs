@@ -139,8 +139,8 @@ public class AppPackage
             {
                 RestartRequired = false;
                 if (!brokered)
-                    RemoveLeftover(InstalledLocation, LeftoverKeys());
-                else if (elevation!.ExecuteAsync(new RemoveLeftoverCommand { Folder = InstalledLocation, Keys = LeftoverKeys() }).GetAwaiter().GetResult() is { Success: false } failed)
+                    RemoveLeftover(InstalledLocation, UninstallEntryKeys());
+                else if (elevation!.ExecuteAsync(new RemoveLeftoverCommand { Folder = InstalledLocation, Keys = UninstallEntryKeys() }).GetAwaiter().GetResult() is { Success: false } failed)
                     throw new PackageRemovalFailedException(failed.Error ?? "Removing '" + DisplayName + "' failed.", failed.ExitCode);
             }
             else if (brokered && (ComponentType.HasFlag(ComponentType.AppX) || ComponentType.HasFlag(ComponentType.AppXRemnant)))
@@ -164,7 +164,7 @@ public class AppPackage
     }
 
     ///<summary>The Uninstall entries of this package, in the view each was found in.</summary>
-    private List<RegistryKeyRef> LeftoverKeys() => ProductProperties.Where(p => p.SourceHive != null && p.SourceKeyPath != null)
+    public List<RegistryKeyRef> UninstallEntryKeys() => ProductProperties.Where(p => p.SourceHive != null && p.SourceKeyPath != null)
         .Select(p => new RegistryKeyRef(p.SourceHive!.Value, p.ArchitectureType == ArchitectureTypes.X86 ? RegistryView.Registry32 : RegistryView.Registry64, p.SourceKeyPath!))
         .ToList();
 

@@ -1,4 +1,5 @@
 using System.Globalization;
+using MelsaRa.AppBuster.LibEngine.App;
 
 namespace MelsaRa.AppBuster.LibEngine.Undo;
 
@@ -54,6 +55,19 @@ public sealed class RemovalBackup
         {
             throw new RemovalBackupFailedException(app, ex);
         }
+    }
+
+    ///<summary>
+    ///Saves before the app's removal: the folder and Uninstall entries of a program or leftover; of a
+    ///Store app or staged remnant only its profile state is noted.
+    ///</summary>
+    public RemovalBackupStore.Entry SaveBefore(AppPackage app)
+    {
+        RemovalKind kind = app.ComponentType.HasFlag(ComponentType.AppX) || app.ComponentType.HasFlag(ComponentType.AppXRemnant)
+            ? RemovalKind.UserProfileState : app.DescribeRemoval().Kind;
+        bool files = kind is RemovalKind.MsiProgram or RemovalKind.ExeProgram or RemovalKind.Leftover;
+        string[] paths = files && !string.IsNullOrEmpty(app.InstalledLocation) && Directory.Exists(app.InstalledLocation) ? [app.InstalledLocation] : [];
+        return Save(app.DisplayName, app.VersionText, app.Publisher, kind, !app.IsInstalledForCurrentUser, paths, files ? app.UninstallEntryKeys() : []);
     }
 
     public string DescribeFailure(RemovalBackupFailedException exception)

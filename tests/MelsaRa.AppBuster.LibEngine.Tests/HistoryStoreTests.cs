@@ -1,5 +1,8 @@
 using MelsaRa.AppBuster.LibEngine.History;
 
+// The engine's actions record into the one static history hook these tests connect, so the classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MelsaRa.AppBuster.LibEngine.Tests;
 
 public sealed class HistoryStoreTests : IDisposable

@@ -70,12 +70,12 @@ public static class ProfileBuilder
     }
 
     /// <summary>
-    /// True when the app can be removed without a user interface: a store app always, a desktop
-    /// program when it has a quiet uninstall command or an MSI product code.
+    /// True when the app can be removed without a user interface: a store app and a leftover always,
+    /// a desktop program when it has a quiet uninstall command or an MSI product code.
     /// </summary>
     public static bool CanUninstallSilently(AppPackage app)
     {
-        if (!app.IsDesktopApp)
+        if (!app.IsDesktopApp || app.DescribeRemoval().Kind == LibEngine.Undo.RemovalKind.Leftover)
         {
             return true;
         }

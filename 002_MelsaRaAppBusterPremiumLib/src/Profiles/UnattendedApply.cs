@@ -13,6 +13,7 @@ using MelsaRa.AppBuster.LibEngine.App;
 using MelsaRa.AppBuster.LibEngine.Elevation;
 using MelsaRa.AppBuster.LibEngine.Support;
 using MelsaRa.AppBuster.LibEngine.Tweaks;
+using MelsaRa.AppBuster.LibEngine.Undo;
 using MelsaRa.AppBuster.Premium.Lib.Integration;
 using MelsaRa.AppBuster.Premium.Lib.Licensing;
 using MelsaRa.AppBuster.Premium.Lib.Properties;
@@ -58,6 +59,8 @@ public static class UnattendedApply
                 ShowError(quiet, Resources.Apply_NotLicensed);
                 return Finish(ProfilesCommandLine.ExitNotLicensed);
             }
+            // The licence may have been validated online just now.
+            MelsaRa.AppBuster.Premium.Lib.Undo.RemovalRestore.ConfigureBackup();
 
             ConfigurationProfile profile;
             try
@@ -199,11 +202,13 @@ public static class UnattendedApply
 
         /// <summary>
         /// Passes no elevation, because Run has already required administrator rights, and runs the
-        /// quiet uninstaller, as nobody answers an uninstaller's window here. The return value is the
-        /// app's RestartRequired flag after the uninstall.
+        /// quiet uninstaller, as nobody answers an uninstaller's window here. While a removal backup
+        /// is active the app is saved first; a failed backup throws and the app is not removed. The
+        /// return value is the app's RestartRequired flag after the uninstall.
         /// </summary>
         public bool Remove(AppPackage app, AppPackage.RemovalType removalType)
         {
+            RemovalBackup.Current?.SaveBefore(app);
             app.Uninstall(removalType, elevation: null, quiet: true);
             return app.RestartRequired;
         }

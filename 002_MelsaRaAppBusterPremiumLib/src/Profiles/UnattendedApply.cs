@@ -18,6 +18,7 @@ using MelsaRa.AppBuster.Premium.Lib.Integration;
 using MelsaRa.AppBuster.Premium.Lib.Licensing;
 using MelsaRa.AppBuster.Premium.Lib.Properties;
 using MelsaRa.AppBuster.Premium.Lib.UI;
+using MelsaRa.AppBuster.Premium.Lib.Undo;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Base.Security;
 using MelsaRa.Shared.Lib.UI.Dialogs;
@@ -60,7 +61,7 @@ public static class UnattendedApply
                 return Finish(ProfilesCommandLine.ExitNotLicensed);
             }
             // The licence may have been validated online just now.
-            MelsaRa.AppBuster.Premium.Lib.Undo.RemovalRestore.ConfigureBackup();
+            RemovalRestore.ConfigureBackup();
 
             ConfigurationProfile profile;
             try

@@ -22,7 +22,7 @@ public static class RemovalRestore
 
     /// <summary>The version of an app of that name in the host's app list, or null when none is installed.</summary>
     private static string? InstalledVersion(string app)
-        => PremiumIntegration.Host.AppPackageList.ToList().FirstOrDefault(p => string.Equals(p.DisplayName, app, StringComparison.OrdinalIgnoreCase))?.VersionText;
+        => PremiumIntegration.Host.AppPackageList.FirstOrDefault(p => string.Equals(p.DisplayName, app, StringComparison.OrdinalIgnoreCase))?.VersionText;
 
     /// <summary>Installs the backup before each removal while the setting is on and the licence is valid, and removes it otherwise.</summary>
     public static void ConfigureBackup()

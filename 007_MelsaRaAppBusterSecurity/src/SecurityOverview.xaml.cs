@@ -45,10 +45,9 @@ public partial class SecurityOverview : UserControl
     /// <summary>Loads a frozen icon, so reports share one copy per name.</summary>
     private static ImageSource LoadIcon(string file)
     {
-        // The pack URI names this control's own assembly, so the Resources folder resolves there
-        // even when another assembly hosts the control.
+        // The shared status icons, loaded the same way as the premium overview's.
         var icon = new System.Windows.Media.Imaging.BitmapImage(new System.Uri(
-            $"pack://application:,,,/{typeof(SecurityOverview).Assembly.GetName().Name};component/Resources/{file}"));
+            "pack://application:,,,/MelsaRa.Shared.Lib.Images;component/Resources/status/" + file));
         // A frozen image is read-only and usable from any thread, which lets one static copy serve
         // every instance.
         icon.Freeze();

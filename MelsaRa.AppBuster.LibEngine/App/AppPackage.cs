@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using MelsaRa.AppBuster.LibEngine.Elevation;
 using MelsaRa.AppBuster.LibEngine.History;
 using MelsaRa.AppBuster.LibEngine.MSI.ProductBuilder;
+using MelsaRa.AppBuster.LibEngine.Support;
 using MelsaRa.AppBuster.LibEngine.Uninstall;
 using MelsaRa.AppBuster.LibEngine.Undo;
 using MelsaRa.AppBuster.LibEngine.Winget;
@@ -169,10 +170,15 @@ public class AppPackage
         .ToList();
 
     ///<summary>Removes a leftover: what remains of its folder and its Uninstall entries.</summary>
+    ///<exception cref="UnsafeDeletionPathException">The folder is a protected location; nothing was removed.</exception>
     public static void RemoveLeftover(string? folder, IEnumerable<RegistryKeyRef> keys)
     {
         if (!string.IsNullOrWhiteSpace(folder) && Directory.Exists(folder))
+        {
+            if (!FileOps.IsSafeDeletionTarget(folder))
+                throw new UnsafeDeletionPathException(folder);
             Directory.Delete(folder, true);
+        }
         foreach (RegistryKeyRef key in keys)
         {
             using RegistryKey baseKey = RegistryKey.OpenBaseKey(key.Hive, key.View);

@@ -108,9 +108,7 @@ public static class ForcedSearch
     public static void RecordRemoval(ForcedQuery query, ForcedRemovalResult result)
     {
         if (result.Removed.Count > 0 || result.Failed.Count > 0)
-            ActionHistory.Record(HistoryAction.ForcedRemoval,
-                result.Failed.Count == 0 && result.Skipped.Count == 0 ? HistoryOutcome.Succeeded : result.Removed.Count > 0 ? HistoryOutcome.Partial : HistoryOutcome.Failed,
-                query.Text, detail: result.Removed.Count + " removed");
+            ActionHistory.Record(HistoryAction.ForcedRemoval, result.Outcome(), query.Text, detail: result.Removed.Count + " removed");
     }
 
     private static ForcedFinding Entry(ForcedUninstallEntry e, ForcedReason reason, ForcedConfidence confidence) => new()

@@ -112,6 +112,10 @@ public sealed class ForcedRemovalResult
     public Dictionary<string, string> Failed { get; } = [];
     ///<summary>Ids not found again (or now blocked), so left alone.</summary>
     public List<string> Skipped { get; } = [];
+
+    ///<summary>As noted in the action history: succeeded when nothing failed or was skipped, partial when something was removed, else failed.</summary>
+    public History.HistoryOutcome Outcome()
+        => Failed.Count == 0 && Skipped.Count == 0 ? History.HistoryOutcome.Succeeded : Removed.Count > 0 ? History.HistoryOutcome.Partial : History.HistoryOutcome.Failed;
 }
 
 ///<summary>An Uninstall registry entry as the forced search sees it.</summary>

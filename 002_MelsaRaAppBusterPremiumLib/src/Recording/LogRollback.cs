@@ -105,8 +105,7 @@ public static class LogRollback
     {
         if (result.Removed.Count > 0 || result.Failed.Count > 0)
         {
-            ActionHistory.Record(HistoryAction.RolledBack,
-                result.Failed.Count == 0 && result.Skipped.Count == 0 ? HistoryOutcome.Succeeded : result.Removed.Count > 0 ? HistoryOutcome.Partial : HistoryOutcome.Failed,
+            ActionHistory.Record(HistoryAction.RolledBack, result.Outcome(),
                 string.IsNullOrWhiteSpace(plan.Log.ProgramName) ? plan.Log.Name : plan.Log.ProgramName, plan.Log.Version, plan.Log.Publisher, detail: result.Removed.Count + " removed");
         }
         return result;

@@ -114,7 +114,8 @@ namespace MelsaRa.Setup
             if (!AllowClose)
             {
                 e.Cancel = true;
-                model.RequestClose();
+                // WPF refuses Close() while Closing is raised, so the request runs after it returns.
+                Dispatcher.BeginInvoke(new Action(model.RequestClose));
             }
             base.OnClosing(e);
         }

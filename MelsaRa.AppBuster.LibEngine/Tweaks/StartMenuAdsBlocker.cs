@@ -1,3 +1,7 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Security.Principal;
+
 using Microsoft.Win32;
 
 namespace MelsaRa.AppBuster.LibEngine.Tweaks;
@@ -25,9 +29,37 @@ public sealed class StartMenuAdsBlocker : IDisposable
         IsDifferentFromProcessUser = differentFromProcessUser;
     }
 
-    ///<summary>The blocker for the user of this session (the account the program runs as).</summary>
+    ///<summary>
+    ///The blocker for the user signed in to this session: the current user's hive, or that user's own
+    ///hive under HKEY_USERS when the program runs as another account.
+    ///</summary>
     public static StartMenuAdsBlocker ForSessionUser()
-        => new(Registry.CurrentUser, Environment.UserDomainName + "\\" + Environment.UserName, false);
+    {
+        string processUser = Environment.UserDomainName + "\\" + Environment.UserName;
+        int session = Process.GetCurrentProcess().SessionId;
+        string user = QuerySession(session, WTSUserName), domain = QuerySession(session, WTSDomainName);
+        string sessionUser = domain + "\\" + user;
+        if (user.Length == 0 || string.Equals(sessionUser, processUser, StringComparison.OrdinalIgnoreCase))
+            return new(Registry.CurrentUser, processUser, false);
+        string sid = new NTAccount(domain, user).Translate(typeof(SecurityIdentifier)).Value;
+        return new(Registry.Users.OpenSubKey(sid, writable: true), sessionUser, true);
+    }
+
+    private const int WTSUserName = 5, WTSDomainName = 7;
+
+    private static string QuerySession(int session, int infoClass)
+    {
+        if (!WTSQuerySessionInformation(IntPtr.Zero, session, infoClass, out IntPtr buffer, out _))
+            return string.Empty;
+        try { return Marshal.PtrToStringUni(buffer) ?? string.Empty; }
+        finally { WTSFreeMemory(buffer); }
+    }
+
+    [DllImport("wtsapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern bool WTSQuerySessionInformation(IntPtr server, int sessionId, int infoClass, out IntPtr buffer, out int bytes);
+
+    [DllImport("wtsapi32.dll")]
+    private static extern void WTSFreeMemory(IntPtr memory);
 
     public string UserName { get; }
     public bool IsDifferentFromProcessUser { get; }

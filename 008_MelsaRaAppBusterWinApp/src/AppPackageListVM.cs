@@ -933,8 +933,8 @@ namespace MelsaRa.AppBuster.WinApp {
             try {
                 InvokeOnGrid(g => {
                     // Same matching as for component types, applied to the row's Recommendation
-                    // flags.
-                    foreach (var p in SelectablePackages.Where(p => recommendation.HasFlag(p.Recommendation))) {
+                    // flags; a row without a recommendation is never taken.
+                    foreach (var p in SelectablePackages.Where(p => p.Recommendation != RecommendationType.None && recommendation.HasFlag(p.Recommendation))) {
                         if (value) {
                             if (!g.SelectedItems.Contains(p)) {
                                 g.SelectedItems.Add(p);

@@ -37,6 +37,7 @@ public class AppPackage
     public string? FamilyName { get; set; }
     public ComponentType ComponentType { get; set; }
     public RecommendationType Recommendation { get; set; }
+    public RecommendationReason RecommendationReason { get; set; }
     public string? InstalledLocation { get; set; }
     public DateTime? InstalledDate { get; set; }
     ///<summary>Size in bytes; 0 when unknown.</summary>

@@ -31,7 +31,7 @@ public class AppPackageList : List<AppPackage>
         AddRange(Fill(scanned, knownApps));
     }
 
-    ///<summary>Drops repeats of one program (the same entry seen in two views), marks apps not in knownApps, classifies orphaned entries, sorts by name.</summary>
+    ///<summary>Drops repeats of one program (the same entry seen in two views), marks apps not in knownApps, gives the shipped recommendations, classifies orphaned entries, sorts by name.</summary>
     public static List<AppPackage> Fill(IEnumerable<AppPackage> scanned, List<string>? knownApps)
     {
         var known = knownApps is null ? null : new HashSet<string>(knownApps, StringComparer.OrdinalIgnoreCase);
@@ -44,6 +44,7 @@ public class AppPackageList : List<AppPackage>
         foreach (AppPackage p in result)
         {
             p.IsNewOrChanged = known is not null && !known.Contains(p.FingerPrint);
+            (p.Recommendation, p.RecommendationReason) = PackageRecommendations.Of(p);
             p.OrphanedClassification = p.IsOrphanedApp || p.IsOrphanedDesktopApp ? OrphanedClassification.Of(p.DisplayName, p.Fullname) : null;
         }
         return result;

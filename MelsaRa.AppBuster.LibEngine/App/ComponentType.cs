@@ -48,6 +48,26 @@ public enum RecommendationType
     RecommendedToRemove = 1 << 2
 }
 
+///<summary>Why a recommendation is given; each names a RecommendationReason_ text.</summary>
+public enum RecommendationReason
+{
+    NoKnownReason,
+    Telemetry,
+    Promotion,
+    Manufacturer,
+    ManufacturerExtra,
+    MediaExtension,
+    OnlineService,
+    DeveloperTool,
+    EverydayApp,
+    Extra,
+    Discontinued,
+    SharedComponent,
+    SystemComponent,
+    Framework,
+    DesktopProgram
+}
+
 ///<summary>Processor architecture of a Store package, as in its full name.</summary>
 public enum PackagePlatform
 {

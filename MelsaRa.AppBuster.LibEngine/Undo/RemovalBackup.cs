@@ -1,5 +1,6 @@
 using System.Globalization;
 using MelsaRa.AppBuster.LibEngine.App;
+using MelsaRa.AppBuster.LibEngine.Support;
 
 namespace MelsaRa.AppBuster.LibEngine.Undo;
 
@@ -58,15 +59,16 @@ public sealed class RemovalBackup
     }
 
     ///<summary>
-    ///Saves before the app's removal: the folder and Uninstall entries of a program or leftover; of a
-    ///Store app or staged remnant only its profile state is noted.
+    ///Saves before the app's removal: the folder (where the safe-deletion rule allows deleting it) and
+    ///Uninstall entries of a program or leftover; of a Store app or staged remnant only its profile
+    ///state is noted.
     ///</summary>
     public RemovalBackupStore.Entry SaveBefore(AppPackage app)
     {
         RemovalKind kind = app.ComponentType.HasFlag(ComponentType.AppX) || app.ComponentType.HasFlag(ComponentType.AppXRemnant)
             ? RemovalKind.UserProfileState : app.DescribeRemoval().Kind;
         bool files = kind is RemovalKind.MsiProgram or RemovalKind.ExeProgram or RemovalKind.Leftover;
-        string[] paths = files && !string.IsNullOrEmpty(app.InstalledLocation) && Directory.Exists(app.InstalledLocation) ? [app.InstalledLocation] : [];
+        string[] paths = files && FileOps.IsSafeDeletionTarget(app.InstalledLocation) && Directory.Exists(app.InstalledLocation) ? [app.InstalledLocation] : [];
         return Save(app.DisplayName, app.VersionText, app.Publisher, kind, !app.IsInstalledForCurrentUser, paths, files ? app.UninstallEntryKeys() : []);
     }
 

@@ -1,3 +1,4 @@
+using MelsaRa.AppBuster.LibEngine.App;
 using MelsaRa.AppBuster.LibEngine.Undo;
 
 namespace MelsaRa.AppBuster.LibEngine.Tests;
@@ -73,5 +74,20 @@ public sealed class BackupRestoreTests : IDisposable
         Assert.Equal(RestoreRefusal.NotFound,
             Assert.Throws<RestoreRefusedException>(() => store.Restore(entry, true)).Reason);
         Assert.Empty(store.List());
+    }
+
+    [Fact]
+    public void BackupBeforeRemovalLeavesOutAFolderThatMayNotBeDeleted()
+    {
+        var (store, _, program) = Backup();
+        var backup = new RemovalBackup(store, store);
+        AppPackage App(string location) => new()
+        {
+            DisplayName = "Tool", Fullname = "HKCU\\Tool", ComponentType = ComponentType.DesktopApp,
+            InstalledLocation = location, UninstallString = "uninstall.exe", IsInstalledForCurrentUser = true
+        };
+
+        Assert.Equal(2, backup.SaveBefore(App(program)).Manifest.Files.Count);
+        Assert.Empty(backup.SaveBefore(App(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile))).Manifest.Files);
     }
 }

@@ -45,4 +45,21 @@ public class AppListTests
         // The details dialog finds every row it lists as a member of the row.
         Assert.All(new ProfileItems(Resources.ResourceManager).Where(i => i.Name != null), i => Assert.NotNull(typeof(AppPackageVM).GetProperty(i.Name!)));
     }
+
+    [Fact]
+    public void ScannedPackagesGetTheShippedRecommendationAndItsReason()
+    {
+        AppPackage Program(string name) => AppPackageList.FromUninstallEntry(name, v => v == "DisplayName" ? name : v == "UninstallString" ? "u.exe" : null,
+            RegistryHive.LocalMachine, RegistryView.Registry64, _ => true)!;
+        AppPackage news = AppPackageList.FromPackageFullName("Microsoft.BingNews_4.1.0.0_x64__8wekyb3d8bbwe", "News", @"C:\Apps\News", _ => true)!;
+        Dictionary<string, AppPackageVM> rows = AppPackageList.Fill([news, Program("Microsoft Visual C++ 2015-2022 Redistributable (x64)"), Program("Acme Tool")], null)
+            .ToDictionary(p => p.DisplayName, p => new AppPackageVM(p));
+
+        Assert.Equal(RecommendationType.RecommendedToRemove, rows["News"].Recommendation);
+        Assert.Equal(Resources.DataGrid_RecommendationType_Remove, rows["News"].RecommendationText);
+        Assert.Equal(Resources.RecommendationReason_OnlineService, rows["News"].RecommendationReasonText);
+        Assert.Equal(Resources.RecommendationReason_SharedComponent, rows["Microsoft Visual C++ 2015-2022 Redistributable (x64)"].RecommendationReasonText);
+        Assert.True(rows["Acme Tool"].HasNoRecommendation);
+        Assert.Null(rows["Acme Tool"].RecommendationReasonText);
+    }
 }

@@ -81,9 +81,12 @@ namespace MelsaRa.AppBuster.WinApp.ViewModel {
         #region Details
         // The details rows (ProfileItems) look these up by name; null or empty shows no row.
 
-        /// <summary>Why a recommendation is given, from the kind of package; null without a recommendation.</summary>
-        public string RecommendationReasonText => HasNoRecommendation ? null : Resource("RecommendationReason_"
-            + (ComponentType.HasFlag(ComponentType.Framework) ? "Framework" : IsSystemApp ? "SystemComponent" : IsDesktopApp ? "DesktopProgram" : "NoKnownReason"));
+        /// <summary>Why the recommendation is given, as the shipped data says; null without a recommendation.</summary>
+        public string RecommendationReasonText => HasNoRecommendation ? null : Resource("RecommendationReason_" + Package.RecommendationReason);
+
+        /// <summary>The Recommendation column's text; null without a recommendation.</summary>
+        public string RecommendationText => HasNoRecommendation ? null : Resource("DataGrid_RecommendationType_"
+            + (Recommendation == RecommendationType.RecommendedToRemove ? "Remove" : Recommendation.ToString()));
 
         public string InstalledDateText => Package.InstalledDate?.ToString("d", CultureInfo.CurrentCulture);
 

@@ -71,7 +71,8 @@ public class AppPackageDataGridControl : UserControl
 
         foreach ((AppColumn column, string header, string path) in ColumnPaths)
         {
-            var gridColumn = new DataGridTextColumn { Header = header, Binding = new Binding(path), SortMemberPath = path };
+            // The recommendation shows as its text and sorts by its value.
+            var gridColumn = new DataGridTextColumn { Header = header, Binding = new Binding(column == AppColumn.Recommendation ? "RecommendationText" : path), SortMemberPath = path };
             _Columns[column] = gridColumn;
             DataGrid.Columns.Add(gridColumn);
         }

@@ -132,11 +132,14 @@ public partial class HistoryPage : UserControl
         // Read here because PeriodBox belongs to the UI thread and cannot be accessed inside
         // Task.Run.
         DateTime? since = Since;
+        int generation = ++_Generation;
         try
         {
             (List<HistoryEntry> entries, List<BackupInfo> backups) =
                 await Task.Run(() => (ActionHistoryConnector.Store.List(since),
                                       ListBackups())).ConfigureAwait(true);
+            if (generation != _Generation)
+                return;
             // ConfigureAwait(true) above resumes on the UI thread, which the control updates from
             // here on need.
             Dictionary<HistoryEntry, string> matched = HistoryBackups.Match(entries, backups);
@@ -152,6 +155,8 @@ public partial class HistoryPage : UserControl
         catch (Exception ex)
         {
             Logging.Internals.Log?.Info("History not readable: {0}", ex.Message);
+            if (generation != _Generation)
+                return;
             StatusText.Text = string.Format(CultureInfo.CurrentCulture,
                 Properties.Resources.History_Error, ex.Message);
         }
@@ -225,6 +230,9 @@ public partial class HistoryPage : UserControl
     }
 
     private bool _Loading;
+
+    /// <summary>Counts started reloads; only the latest one may update the list.</summary>
+    private int _Generation;
 
     /// <summary>A history row for the ListView - localized texts and the backup
     /// status (empty cell for entries without one).</summary>

@@ -56,6 +56,10 @@ public partial class ReportDialog : Window
 
     private readonly IReadOnlyList<AppPackage> _Apps;
     /// <summary>
+    /// Counts summary requests, so only the latest one sets the summary text.
+    /// </summary>
+    private int _SummaryGeneration;
+    /// <summary>
     /// Field initializers run before the constructor, so the Edge lookup is done once per dialog
     /// and is ready when the constructor reads it.
     /// </summary>
@@ -120,16 +124,19 @@ public partial class ReportDialog : Window
     /// </summary>
     private async Task ShowSummary()
     {
+        int generation = ++_SummaryGeneration;
         try
         {
             // Period reads the combo box, so it is taken on the UI thread before Task.Run; after
             // the await, execution is back on the UI thread to set the text.
             var (fromUtc, untilUtc) = Period;
             ReportData report = await Task.Run(() => Build((fromUtc, untilUtc)));
+            if (generation != _SummaryGeneration) return;
             SummaryText.Text = string.Join(Environment.NewLine, ReportHtmlWriter.SummaryLines(report));
         }
         catch (Exception ex)
         {
+            if (generation != _SummaryGeneration) return;
             SummaryText.Text = string.Format(CultureInfo.CurrentCulture, Properties.Resources.Report_Error, ex.Message);
         }
     }

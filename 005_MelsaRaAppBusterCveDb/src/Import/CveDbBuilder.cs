@@ -189,6 +189,7 @@ public sealed class CveDbBuilder
         // One reader, N parsers, one writer. Reading and inflating the archive and tens of thousands of
         // tiny JSON documents are separate costs from writing rows, and neither belongs on the writer's
         // critical path.
+        using var stop = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
         var raw = Channel.CreateBounded<byte[]>(new BoundedChannelOptions(2048) { SingleWriter = true });
         // Both channels hold at most 2048 items. A fast reader therefore waits for the parsers,
         // and the parsers wait for the writer, instead of the whole archive being buffered in
@@ -201,10 +202,10 @@ public sealed class CveDbBuilder
                 // ReadJsonEntries is synchronous, so when the channel is full the reader blocks on
                 // WaitToWriteAsync and then retries TryWrite. Completing the channel with the
                 // caught exception makes the parsers' ReadAllAsync end with that error.
-                foreach (var json in ReadJsonEntries(_Options.CveListZip, tempFiles, cancellation))
+                foreach (var json in ReadJsonEntries(_Options.CveListZip, tempFiles, stop.Token))
                 {
                     while (!raw.Writer.TryWrite(json))
-                        raw.Writer.WaitToWriteAsync(cancellation).AsTask().GetAwaiter().GetResult();
+                        raw.Writer.WaitToWriteAsync(stop.Token).AsTask().GetAwaiter().GetResult();
                 }
                 raw.Writer.Complete();
             }
@@ -212,45 +213,56 @@ public sealed class CveDbBuilder
             {
                 raw.Writer.Complete(exception);
             }
-        }, cancellation);
+        }, stop.Token);
         // Leaves two cores for the reader and the writer. For example, 4 cores give 2 parsers, 2
         // cores give 0 clamped to 1, and 16 cores give 14 clamped to 8.
         var parserCount = Math.Clamp(Environment.ProcessorCount - 2, 1, 8);
         var parsers = Enumerable.Range(0, parserCount).Select(_ => Task.Run(async () =>
         {
-            await foreach (var json in raw.Reader.ReadAllAsync(cancellation).ConfigureAwait(false))
+            await foreach (var json in raw.Reader.ReadAllAsync(stop.Token).ConfigureAwait(false))
             {
                 CveRecord? record = null;
                 // Only JsonException is caught. The record then becomes a placeholder with an
                 // empty Id, which the writer loop counts as skipped, so Read still counts every
                 // document. Records from different parsers can arrive out of archive order.
                 try { record = CveRecordParser.Parse(json); } catch (JsonException) { }
-                await parsed.Writer.WriteAsync(record ?? new CveRecord { Id = "" }, cancellation).ConfigureAwait(false);
+                await parsed.Writer.WriteAsync(record ?? new CveRecord { Id = "" }, stop.Token).ConfigureAwait(false);
             }
-        }, cancellation)).ToArray();
+        }, stop.Token)).ToArray();
         // The parsed channel is completed only when every parser has finished. The first parser
         // exception, if any, is passed on so that the writer loop below throws it.
         var closer = Task.WhenAll(parsers).ContinueWith(
             t => parsed.Writer.Complete(t.Exception?.InnerException),
             TaskScheduler.Default);
 
-        await foreach (var record in parsed.Reader.ReadAllAsync(cancellation).ConfigureAwait(false))
+        try
         {
-            // Progress is reported at the first record with 0, and then at every 20,000th record,
-            // such as 20,000 and 40,000.
-            counters.Read++;
-            if (counters.Read == 1)
-                _Progress?.Report(new CveDbBuildProgress(CveDbBuildStage.ReadingCveList, 0));
-            else if (counters.Read % 20_000 == 0)
-                _Progress?.Report(new CveDbBuildProgress(CveDbBuildStage.ReadingCveList, counters.Read));
-            // Placeholders, unpublished records and records outside the vendor filter are counted
-            // but produce no rows.
-            if (record.Id.Length == 0 || !record.IsPublished || !PassesFilter(record))
+            await foreach (var record in parsed.Reader.ReadAllAsync(cancellation).ConfigureAwait(false))
             {
-                counters.Skipped++;
-                continue;
+                // Progress is reported at the first record with 0, and then at every 20,000th record,
+                // such as 20,000 and 40,000.
+                counters.Read++;
+                if (counters.Read == 1)
+                    _Progress?.Report(new CveDbBuildProgress(CveDbBuildStage.ReadingCveList, 0));
+                else if (counters.Read % 20_000 == 0)
+                    _Progress?.Report(new CveDbBuildProgress(CveDbBuildStage.ReadingCveList, counters.Read));
+                // Placeholders, unpublished records and records outside the vendor filter are counted
+                // but produce no rows.
+                if (record.Id.Length == 0 || !record.IsPublished || !PassesFilter(record))
+                {
+                    counters.Skipped++;
+                    continue;
+                }
+                inserter.Insert(record, counters);
             }
-            inserter.Insert(record, counters);
+        }
+        catch
+        {
+            // Stops the background tasks and waits for them, so the archive and temp files are
+            // released before the caller cleans up.
+            stop.Cancel();
+            try { await Task.WhenAll(reader, closer).ConfigureAwait(false); } catch { }
+            throw;
         }
         // Both background tasks are awaited once the parsed channel is drained, so ImportAsync
         // returns only after they have finished.

@@ -304,8 +304,8 @@ public static class VersionRangeEvaluator
 			{
 				case ">=": lower = version; lowerInclusive = true; break;
 				case ">": lower = version; lowerInclusive = false; break;
-				case "<=": upper = version; upperInclusive = true; break;
-				case "<": upper = version; upperInclusive = false; break;
+				case "<=": upper = version; upperInclusive = true; exact = false; break;
+				case "<": upper = version; upperInclusive = false; exact = false; break;
 				// "=" and "==" set both ends to the version and mark the bound exact.
 				default: lower = upper = version; exact = upperInclusive = lowerInclusive = true; break;
 			}

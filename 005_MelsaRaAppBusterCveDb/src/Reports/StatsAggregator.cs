@@ -151,12 +151,11 @@ public static class StatsAggregator
         {
             // Defaults keep every hit usable: program and CVE become "?", and confidence becomes
             // "uncertain". KEV is true only for a literal JSON true. CVSS is kept only when
-            // TryGetDouble succeeds; a non-number value there throws InvalidOperationException,
-            // which skips the whole report.
+            // it is a JSON number that TryGetDouble reads; any other value there becomes null.
             sample.Add(new SampleHit(report, Str(h, "program") ?? "?", Str(h, "component"), Str(h, "version"),
                 Str(h, "cve") ?? "?", Str(h, "confidence") ?? "uncertain",
                 h.TryGetProperty("kev", out var kev) && kev.ValueKind == JsonValueKind.True,
-                h.TryGetProperty("cvss", out var c) && c.TryGetDouble(out var d) ? d : null,
+                h.TryGetProperty("cvss", out var c) && c.ValueKind == JsonValueKind.Number && c.TryGetDouble(out var d) ? d : null,
                 Str(h, "cveVendor"), Str(h, "cveProduct"), Str(h, "range"), Str(h, "reason")));
         }
         return (m, sample);

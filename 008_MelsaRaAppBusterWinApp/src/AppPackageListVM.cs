@@ -40,7 +40,7 @@ namespace MelsaRa.AppBuster.WinApp {
     public partial class AppPackageListVM : ObservableCollection<AppPackageVM> {
 
         [Flags]
-        public enum ShowItemsType { All, Desktop, Windows, Framework, System}
+        public enum ShowItemsType { All = 0, Desktop = 1, Windows = 2, Framework = 4, System = 8 }
 
         /// <summary>
         /// Current search text, stored lowercased by SetFilter. Matching lowercases each row's name
@@ -324,7 +324,7 @@ namespace MelsaRa.AppBuster.WinApp {
                 } else if (AppConfig.UserSettings.ShowOnlyAppsWithRecommendation && item.HasNoRecommendation) {
                     item.IsHidden = true;
                     visible = false;
-                } else if (ShowItems.HasFlag(ShowItemsType.All)) {
+                } else if (ShowItems == ShowItemsType.All) {
                     // Flags are tested in this order and the first match decides, so a row
                     // carrying both DesktopApp and System follows ShowDesktopApps. AppX, System
                     // and Framework rows that are available for install follow
@@ -440,7 +440,7 @@ namespace MelsaRa.AppBuster.WinApp {
                 visible = false;
             } else if (applyRecommendationFilter && AppConfig.UserSettings.ShowOnlyAppsWithRecommendation && item.HasNoRecommendation) {
                 visible = false;
-            } else if (ShowItems.HasFlag(ShowItemsType.All)) {
+            } else if (ShowItems == ShowItemsType.All) {
                 if (item.ComponentType.HasFlag(ComponentType.DesktopApp)) {
                     visible = AppConfig.UserSettings.ShowDesktopApps;
                 } else if (item.ComponentType.HasFlag(ComponentType.AppX)) {

@@ -758,10 +758,10 @@ namespace MelsaRa.AppBuster.WinApp.Dialogs
 
             ForcedButton.Visibility = Visibility.Visible;
             // Retry is the easier first try; Force is the deliberate second step.
-            Dialog.SetIsPrimary(RetryButton, false);
-            // Once both are shown, the force button becomes the primary action and retry loses
-            // that role.
-            Dialog.SetIsPrimary(ForcedButton, true);
+            Dialog.SetIsPrimary(RetryButton, true);
+            // Once both are shown, retry stays the primary action and the force button does not
+            // take that role.
+            Dialog.SetIsPrimary(ForcedButton, false);
         }
 
         private void ForcedButton_Click(object sender, RoutedEventArgs e)

@@ -422,8 +422,8 @@ public partial class MainWindow : Window, ISecurityMainWindow, IPremiumMainWindo
     {
         // Premium handles the check itself...
         Task? handled = null;
-        // OnPremiumCheckForUpdate sets handled in each of its branches, and a non-null task ends
-        // this method with that task.
+        // OnPremiumCheckForUpdate leaves handled null only while the status bar updater can take
+        // the check; a non-null task ends this method with that task.
         OnPremiumCheckForUpdate(report: false, ref handled);
         if (handled is not null)
             return handled;
@@ -496,14 +496,20 @@ public partial class MainWindow : Window, ISecurityMainWindow, IPremiumMainWindo
         }
     }
 
-    // Hands the check to LiveUpdate while it is running; otherwise the
-    // check-for-update web page opens.
+    // Hands the check to LiveUpdate while it is running; otherwise the status bar
+    // updater is left to the caller, and without it the check-for-update web page opens.
     private void OnPremiumCheckForUpdate(bool report, ref Task? handled)
     {
         // While PremiumLiveUpdate runs, the check and any report are left to it.
         if (PremiumLiveUpdate.IsStarted)
         {
             handled = CheckWithLiveUpdateAsync(report);
+            return;
+        }
+
+        if (MainStatusBar.UpdateStatus.ViewModel is not null)
+        {
+            handled = null;
             return;
         }
 

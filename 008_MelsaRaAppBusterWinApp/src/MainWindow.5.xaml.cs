@@ -286,7 +286,8 @@ public partial class MainWindow : IPremiumMainWindow, ISecurityMainWindow
         UpdateFeatureHintMarks();
     }
 
-    // Resets the markers of every catalogue entry and of the top-level menus.
+    // Sets the markers of every catalogue entry and of the top-level menus; ShowFeatureHintMarks
+    // keeps them all off.
     private void UpdateFeatureHintMarks()
     {
         // Markers are left alone until Init_FeatureHints has started the hints.
@@ -296,13 +297,19 @@ public partial class MainWindow : IPremiumMainWindow, ISecurityMainWindow
         // Walks each top-level menu and every nested entry under it.
         foreach (var menu in MainMenu.Items.OfType<System.Windows.Controls.MenuItem>())
         {
+            bool hasNewEntries = false;
             foreach (var entry in MenuEntries(menu))
                 if (_FeatureHintEntries.TryGetValue(AutomationProperties.GetAutomationId(entry), out string? key))
-                    SetFeatureHintMark(entry, false);
+                {
+                    bool isNew = ShowFeatureHintMarks && _FeatureHints.IsNew(key);
+                    SetFeatureHintMark(entry, isNew);
+                    if (isNew && !_FeatureHints.State.Noticed.Contains(key))
+                        hasNewEntries = true;
+                }
 
             AutomationProperties.GetAutomationId(menu);
-            // The top-level menu's flag for new entries is cleared as well.
-            FeatureHintMarks.SetHasNewEntries(menu, false);
+            // The top-level menu's flag shows whether it holds new entries not yet noticed.
+            FeatureHintMarks.SetHasNewEntries(menu, hasNewEntries);
         }
     }
 

@@ -170,10 +170,10 @@ public partial class MainWindow : Window, IPremiumMainWindow, ISecurityMainWindo
 							return;
 
 						// The display name is sanitized for use in a file name, and spaces are
-						// then removed from the built path, so "My App" ends up as
+						// then removed from the name before the path is built, so "My App" ends up as
 						// MyApp_AppInfo.txt.
-						newFilePath = ExportFileForNotepadPath(MelsaRa.Shared.Lib.Base.FileEx.PathEx.SanitizeFilename(itemVM.DisplayName ?? string.Empty, string.Empty));
-						newFilePath = newFilePath.Replace(" ", string.Empty);
+						newFilePath = MelsaRa.Shared.Lib.Base.FileEx.PathEx.SanitizeFilename(itemVM.DisplayName ?? string.Empty, string.Empty);
+						newFilePath = ExportFileForNotepadPath(newFilePath.Replace(" ", string.Empty));
 						ClipboardEx.SendTextToNotepad(result, newFilePath);
 					}
 					else

@@ -149,6 +149,7 @@ public sealed class UpgradeDownloadService : IDisposable
     {
         // The linked source lets CancelDownload stop this download even when the caller's token is
         // never cancelled.
+        _cts?.Dispose();
         _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         var token = _cts.Token;
 

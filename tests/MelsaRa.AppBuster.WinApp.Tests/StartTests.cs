@@ -1,3 +1,4 @@
+using System.Globalization;
 using MelsaRa.AppBuster.WinApp.Configuration;
 using MelsaRa.AppBuster.WinApp.Support;
 
@@ -35,6 +36,12 @@ public class StartTests
         Assert.Equal("Desktop", p.SmartView);
         Assert.Equal("de", p.LangCode);
         Assert.Equal(StartPath.Window, AppStart.Choose(p, parsed));
+
+        // A capital I still matches under a Turkish culture, whose lowercase of it is a dotless i.
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+        try { Assert.Equal("Desktop", Parse("/SMARTVIEW:Desktop").Parameters.SmartView); }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]

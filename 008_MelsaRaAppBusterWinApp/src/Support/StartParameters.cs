@@ -140,7 +140,7 @@ public class StartParameters
                 string arg = args[idx];
                 // Matching uses lowerarg, but switches that carry a value after a colon, such as
                 // /search:, take the value from arg so its case is kept.
-                string lowerarg = arg.ToLower();
+                string lowerarg = arg.ToLowerInvariant();
 
                 if (lowerarg == PARAMETER_ELEVATED_BROKER)
                 {

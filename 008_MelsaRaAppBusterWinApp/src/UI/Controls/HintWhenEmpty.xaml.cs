@@ -19,9 +19,11 @@ namespace MelsaRa.AppBuster.WinApp.UI.Controls;
 public partial class HintWhenEmpty
 {
     /// <summary>
-    /// Set true when any handler is added to AddClick and false when any handler is removed.
+    /// Set true when any handler is added to AddClick and false when the last handler is removed.
     /// </summary>
     private bool m_addclick_subscribed;
+
+    private int m_addclick_count;
 
     // Using a DependencyProperty as the backing store for Title. This enables animation, styling, binding, etc...
     public static readonly DependencyProperty TitleProperty =
@@ -83,12 +85,18 @@ public partial class HintWhenEmpty
         add
         {
             base.AddHandler(HintWhenEmpty.AddClickEvent, value);
+            m_addclick_count++;
             m_addclick_subscribed = true;
+            this.GridToClick.Cursor = Cursors.Hand;
         }
         remove
         {
             base.RemoveHandler(HintWhenEmpty.AddClickEvent, value);
-            m_addclick_subscribed = false;
+            if (m_addclick_count > 0)
+            {
+                m_addclick_count--;
+            }
+            m_addclick_subscribed = m_addclick_count > 0;
         }
     }
 

@@ -178,6 +178,13 @@ public partial class RecordingWindow : Window
         StopButton.IsEnabled = false;
 
         // Finish runs on a thread-pool thread so the window stays responsive while it works.
-        await Task.Run(() => _Session.Finish());
+        try
+        {
+            await Task.Run(() => _Session.Finish());
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 }

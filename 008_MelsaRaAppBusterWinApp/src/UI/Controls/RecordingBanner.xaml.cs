@@ -75,6 +75,13 @@ public partial class RecordingBanner
         this.StopButton.IsEnabled = false;
 
         // Keep finishing the session off the UI thread.
-        await Task.Run(() => session.Finish());
+        try
+        {
+            await Task.Run(() => session.Finish());
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, Properties.Resources.Recording_Title, MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 }

@@ -70,6 +70,17 @@ public sealed class CveDatabaseTests : IDisposable
     }
 
     [Fact]
+    public async Task RecordsWithAnExactVersionThenAnUpperBoundOrAnUnscoredMetricAreBuiltAndMatched()
+    {
+        var db = await Build("forms", null,
+            ("CVE-2024-0002", Record("CVE-2024-0002", "widget", "x", 5.0).Replace("\"version\":\"0\",\"lessThan\":\"x\"", "\"version\":\"=6.5.0,<=6.5.5\"")),
+            ("CVE-2024-0003", Record("CVE-2024-0003", "widget", "7.0", 5.0).Replace("\"baseScore\":5", "\"baseScore\":null")));
+
+        using var matcher = CveMatcher.Open(db);
+        Assert.Contains(matcher.Match(Widget("6.5.3")), h => h.CveId == "CVE-2024-0002" && h.Confidence == MatchConfidence.Certain);
+    }
+
+    [Fact]
     public async Task DeltaBringsTheOldDatabaseToTheNewOne()
     {
         var old = await Build("old", null, ("CVE-2024-0001", Record("CVE-2024-0001", "widget", "2.0", 9.8)));

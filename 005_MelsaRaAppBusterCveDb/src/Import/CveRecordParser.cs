@@ -284,9 +284,9 @@ public static class CveRecordParser
                 if (!m.TryGetProperty(CvssKeys[i].Property, out var block) || block.ValueKind != JsonValueKind.Object)
                     continue;
 
-                // A block without baseScore is passed over and the next, older version key is
-                // tried.
-                if (!block.TryGetProperty("baseScore", out var score) || !score.TryGetDouble(out var baseScore))
+                // A block without a numeric baseScore is passed over and the next, older version key
+                // is tried.
+                if (!block.TryGetProperty("baseScore", out var score) || score.ValueKind != JsonValueKind.Number || !score.TryGetDouble(out var baseScore))
                     continue;
 
                 // Severity is upper-cased, and the container's source travels with the score.

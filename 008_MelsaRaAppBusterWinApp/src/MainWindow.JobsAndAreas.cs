@@ -38,7 +38,7 @@ namespace MelsaRa.AppBuster.WinApp;
 /// </summary>
 public partial class MainWindow
 {
-    #region Win 11/12 – uninstaller hub (Stage 7)
+    #region Win 11/12 – uninstaller hub
 
     /// <summary>
     /// Builds a fresh worker and dialog for each run. A retry from the dialog calls this method
@@ -299,7 +299,7 @@ public partial class MainWindow
 
     #endregion
 
-    #region Win 11/12 – area tabs (swing 4, opt.3)
+    #region Win 11/12 – area tabs
 
     /// <summary>
     /// Creates the three fixed area tabs in the order Apps, Updates, Cleanup. The second
@@ -502,7 +502,7 @@ public partial class MainWindow
 
     #endregion
 
-    #region Automation IDs – wp417
+    #region Automation IDs
 
     /// <summary>Wires the stable automation IDs of the title bar parts, the search box and the
     /// view-mode selector.</summary>

@@ -14,7 +14,7 @@ namespace MelsaRa.AppBuster.WinApp.Promotion;
 
 /// <summary>
 /// Starts a process in the desktop session of the logged-on user when the current process runs
-/// elevated (#216). The technique comes from Microsoft: the process obtains the desktop shell's
+/// elevated. The technique comes from Microsoft: the process obtains the desktop shell's
 /// view via IShellWindows and asks it to start the target process - the new process
 /// inherits that shell's token.
 /// </summary>

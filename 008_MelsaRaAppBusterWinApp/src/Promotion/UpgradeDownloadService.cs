@@ -404,11 +404,11 @@ public sealed class UpgradeDownloadService : IDisposable
 }
 
 // ---------------------------------------------------------------------------
-// Broker side of the upgrade offer (#572): copy, verify and install run elevated.
+// Broker side of the upgrade offer: copy, verify and install run elevated.
 // ---------------------------------------------------------------------------
 
 /// <summary>
-/// Installs an outdated-edition upgrade offer in the elevated broker (#572); O&amp;O-signed
+/// Installs an outdated-edition upgrade offer in the elevated broker; O&amp;O-signed
 /// packages only, with the result returned to the caller as a broker response.
 /// </summary>
 internal static class UpgradeOfferBrokerInstall

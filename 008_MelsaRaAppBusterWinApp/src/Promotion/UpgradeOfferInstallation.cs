@@ -15,7 +15,7 @@ using MelsaRa.AppBuster.WinApp.Configuration;
 namespace MelsaRa.AppBuster.WinApp.Promotion;
 
 /// <summary>
-/// Locates and starts a newly installed edition after an upgrade offer (#512).
+/// Locates and starts a newly installed edition after an upgrade offer.
 /// </summary>
 internal static class UpgradeOfferInstallation
 {
@@ -64,7 +64,7 @@ internal static class UpgradeOfferInstallation
 
     /// <summary>
     /// Starts the edition in the logged-on user's desktop session even when this process runs
-    /// elevated (#216), falling back to a plain start when the shell path is unavailable.
+    /// elevated, falling back to a plain start when the shell path is unavailable.
     /// </summary>
     public static void Start(string executable)
     {

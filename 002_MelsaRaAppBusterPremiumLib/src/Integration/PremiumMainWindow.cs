@@ -554,12 +554,12 @@ public sealed class PremiumMainWindow
     private static void AppendGroup(StringBuilder text, string format, IEnumerable<string> names)
     {
         // Blank names and duplicates are dropped; a group left empty adds no text at all.
-        var names2 = names.Where(n => !string.IsNullOrWhiteSpace(n)).Distinct().ToList();
-        if (names2.Count == 0) return;
+        var distinctNames = names.Where(n => !string.IsNullOrWhiteSpace(n)).Distinct().ToList();
+        if (distinctNames.Count == 0) return;
         // With 12 names the first 10 are shown followed by ", …"; with exactly 10 there is no
         // ellipsis.
-        string shown = string.Join(", ", names2.Take(ImportSummaryMaxNames));
-        if (names2.Count > ImportSummaryMaxNames) shown += ", …";
+        string shown = string.Join(", ", distinctNames.Take(ImportSummaryMaxNames));
+        if (distinctNames.Count > ImportSummaryMaxNames) shown += ", …";
         // Two line breaks separate each group from the text before it; the format receives the
         // joined names as a single argument.
         text.AppendLine().AppendLine().Append(string.Format(CultureInfo.CurrentCulture, format, shown));

@@ -228,15 +228,15 @@ public sealed class CveWatcher : IDisposable
         // Worked example: previous {Foo|CVE-1} and current {Foo|CVE-1, Foo|CVE-2, Bar|CVE-2} give
         // two new entries, programs [Bar, Foo] and a count of 2. The count is of program and
         // vulnerability pairs, not distinct vulnerabilities.
-        var new1 = current.Where(h => !reported.Contains(h.Key)).ToList();
-        if (new1.Count == 0)
+        var newEntries = current.Where(h => !reported.Contains(h.Key)).ToList();
+        if (newEntries.Count == 0)
         {
             return (next, null);
         }
         // A program with several new vulnerabilities appears only once in the alert's list.
-        List<string> programs = [.. new1.Select(h => h.Value)
+        List<string> programs = [.. newEntries.Select(h => h.Value)
             .Distinct(StringComparer.CurrentCultureIgnoreCase).Order(StringComparer.CurrentCultureIgnoreCase)];
-        return (next, new CveAlert(programs, new1.Count));
+        return (next, new CveAlert(programs, newEntries.Count));
     }
 
     /// <summary>

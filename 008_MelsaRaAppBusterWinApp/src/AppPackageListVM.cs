@@ -1201,7 +1201,7 @@ namespace MelsaRa.AppBuster.WinApp {
                     RemovedNames = finishedNames.Count > 0 ? finishedNames : null,
                     RebootNames = rebootNames.Count > 0 ? rebootNames : null,
                     Failures = failures.Count > 0 ? failures : null,
-                    RemovalType = anyWindowsApp ? removalType : (AppPackage.RemovalType?)null
+                    RemovalType = anyWindowsApp ? removalType : null
                 });
             } catch (Exception ex) {
                 // Anything escaping the loop, a declined elevation included, is wrapped with the

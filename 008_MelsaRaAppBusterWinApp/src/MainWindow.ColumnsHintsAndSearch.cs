@@ -307,7 +307,6 @@ public partial class MainWindow : IPremiumMainWindow, ISecurityMainWindow
                         hasNewEntries = true;
                 }
 
-            AutomationProperties.GetAutomationId(menu);
             // The top-level menu's flag shows whether it holds new entries not yet noticed.
             FeatureHintMarks.SetHasNewEntries(menu, hasNewEntries);
         }

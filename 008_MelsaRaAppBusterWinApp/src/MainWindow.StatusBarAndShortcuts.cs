@@ -510,7 +510,7 @@ public partial class MainWindow : IPremiumMainWindow, ISecurityMainWindow
         ContentRendered -= ShowRequestOfThisStart;
         StartRequest request = App.StartParameters.Request;
         // Behind the window's own start events
-        Dispatcher.BeginInvoke((Action)(() => HandleStartRequest(request)), DispatcherPriority.ApplicationIdle);
+        Dispatcher.BeginInvoke(() => HandleStartRequest(request), DispatcherPriority.ApplicationIdle);
     }
 
     private void HandleStartRequest(StartRequest request)
@@ -558,7 +558,7 @@ public partial class MainWindow : IPremiumMainWindow, ISecurityMainWindow
             _MonitoringTimer = new DispatcherTimer(TimeSpan.FromSeconds(15), DispatcherPriority.Background,
                                                    (_, _) => UpdateStatusBarMonitoring(), Dispatcher);
             _MonitoringTimer.Start();
-            Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, (Action)UpdateStatusBarMonitoring);
+            Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, UpdateStatusBarMonitoring);
         }
     }
 
@@ -606,13 +606,13 @@ public partial class MainWindow : IPremiumMainWindow, ISecurityMainWindow
             return;
         }
         _StatusAppsUpdatePending = true;
-        Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)(() =>
+        Dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
         {
             // The flag is cleared before the update, so changes made during the update schedule
             // another one.
             _StatusAppsUpdatePending = false;
             UpdateStatusBarApps();
-        }));
+        });
     }
 
     private void UpdateStatusBarApps()

@@ -415,7 +415,7 @@ private void OnCveAlert(CveAlert alert)
         // The discard arm covers Exit and any other value, so each entry yields some menu item.
         void Add(TrayMenuEntry entry) => menu.Items.Add(entry switch
         {
-            TrayMenuEntry.Separator => (object)new Separator(),
+            TrayMenuEntry.Separator => new Separator(),
 
             TrayMenuEntry.Open => MenuItem(Resources.Tray_Menu_Open, OpenAppBuster, bold: true),
             TrayMenuEntry.Identify => MenuItem(Resources.Tray_Menu_Identify, () => StartAppBuster("/identify")),

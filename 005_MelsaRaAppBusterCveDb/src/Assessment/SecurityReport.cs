@@ -48,7 +48,7 @@ public sealed record ProgramAssessment
     /// <summary>Every hit, the program's own and its libraries'.</summary>
     public IEnumerable<(LibraryHits? Library, CveHit Hit)> AllHits =>
         Hits.Select(h => (Library: (LibraryHits?)null, h))
-            .Concat(Libraries.SelectMany(l => l.Hits.Select(h => (Library: (LibraryHits?)l, h))));
+            .Concat(Libraries.SelectMany(l => l.Hits.Select(h => (Library: l, h))));
 }
 
 /// <summary>The result of one security check against a CVE database.</summary>

@@ -374,7 +374,7 @@ private void OnCveAlert(CveAlert alert)
     {
         // Example: seven programs show the first five names followed by ", …", while the count
         // argument still says 7.
-        var shown = string.Join(", ", alert.Programs.Take(5))
+        var shown = string.Join(", ", alert.Programs.Take(BalloonNames))
             + (alert.Programs.Count > BalloonNames ? ", …" : string.Empty);
 
         _LastBalloon = BalloonKind.Security;

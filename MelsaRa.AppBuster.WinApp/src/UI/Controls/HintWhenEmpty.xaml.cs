@@ -19,9 +19,9 @@ namespace MelsaRa.AppBuster.WinApp.UI.Controls;
 public partial class HintWhenEmpty
 {
     /// <summary>
-    /// Set true when any handler is added to AddClick and false when the last handler is removed.
+    /// True from the first handler added to AddClick until the last one is removed.
     /// </summary>
-    private bool m_addclick_subscribed;
+    private bool m_addclick_subscribed => m_addclick_count > 0;
 
     private int m_addclick_count;
 
@@ -86,7 +86,6 @@ public partial class HintWhenEmpty
         {
             base.AddHandler(HintWhenEmpty.AddClickEvent, value);
             m_addclick_count++;
-            m_addclick_subscribed = true;
             this.GridToClick.Cursor = Cursors.Hand;
         }
         remove
@@ -96,7 +95,6 @@ public partial class HintWhenEmpty
             {
                 m_addclick_count--;
             }
-            m_addclick_subscribed = m_addclick_count > 0;
         }
     }
 

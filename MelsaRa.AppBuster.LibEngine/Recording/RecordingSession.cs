@@ -5,7 +5,8 @@ namespace MelsaRa.AppBuster.LibEngine.Recording;
 ///<summary>
 ///One running recording: follows the setup processes and, when the last has exited or Finish is
 ///called, collects the recorder's changes into an installation log, stores it unless
-///StoreOnFinish is off, and raises Finished once.
+///StoreOnFinish is off, and raises Finished once. A store that fails leaves IsStored false, so
+///the owner can tell and store or report it.
 ///</summary>
 public sealed class RecordingSession : IDisposable
 {
@@ -54,7 +55,16 @@ public sealed class RecordingSession : IDisposable
             Truncated = running
         };
         if (StoreOnFinish && !log.IsEmpty)
-            Store(log);
+        {
+            try
+            {
+                Store(log);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                // Not stored; IsStored stays false for the Finished handlers.
+            }
+        }
         Finished?.Invoke(log);
     }
 

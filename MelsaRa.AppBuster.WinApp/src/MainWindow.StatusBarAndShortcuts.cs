@@ -68,7 +68,9 @@ public partial class MainWindow : IPremiumMainWindow, ISecurityMainWindow
             return;
         }
         // A session that was stored already is not stored twice, nor is a log without entries; a
-        // failed store is only logged, and teardown below still runs.
+        // failed store is logged and announced instead of the saved text, and teardown below still
+        // runs.
+        string failure = null;
         if (!session.IsStored && !log.IsEmpty)
         {
             // The default is to store it - a failure here must not lose the changes.
@@ -79,6 +81,7 @@ public partial class MainWindow : IPremiumMainWindow, ISecurityMainWindow
             catch (Exception ex)
             {
                 Internals.Log?.Error("Installation log of {0} could not be stored: {1}", session.Setup, ex.Message);
+                failure = string.Format(CultureInfo.CurrentCulture, Properties.Resources.ActionDialog_SaveLog_Error, ex.Message);
             }
         }
         // Teardown order: the current-recording reference is cleared, the window is closed, the
@@ -89,13 +92,13 @@ public partial class MainWindow : IPremiumMainWindow, ISecurityMainWindow
         _RecordingWindow = null;
         session.Dispose();
         ReleaseRecordingGate();
-        // Result text, for example Recording_Saved filled with the program name, the entry count
-        // and the file count; an empty log yields Recording_Nothing only when announceEmpty is
-        // set, otherwise null.
-        string result = !log.IsEmpty
+        // Result text: the failure of the store if it failed, else for example Recording_Saved
+        // filled with the program name, the entry count and the file count; an empty log yields
+        // Recording_Nothing only when announceEmpty is set, otherwise null.
+        string result = failure ?? (!log.IsEmpty
             ? string.Format(CultureInfo.CurrentCulture, Properties.Resources.Recording_Saved,
                             log.ProgramName, log.Entries.Count, log.FileCount)
-            : (announceEmpty ? Properties.Resources.Recording_Nothing : null);
+            : (announceEmpty ? Properties.Resources.Recording_Nothing : null));
         // The result is shown in the action dialog - unless that one is gone
         if (ActionDialog is { IsVisible: true } dialog)
         {

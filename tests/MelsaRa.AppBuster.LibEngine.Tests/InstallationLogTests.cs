@@ -70,6 +70,27 @@ public sealed class InstallationLogTests : IDisposable
         Assert.Equal(LogEntryKind.File, Assert.Single(Assert.Single(store.List()).Entries).Kind);
     }
 
+    [Fact]
+    public void FailedStoreStillFinishesUnstored()
+    {
+        string programs = Path.Combine(_Dir, "Programs");
+        Directory.CreateDirectory(programs);
+        // The log folder's path is taken by a file, so saving fails.
+        string logs = Path.Combine(_Dir, "Logs");
+        File.WriteAllText(logs, "");
+        var recorder = new InstallationRecorder([programs], registry: false);
+        recorder.Start();
+        File.WriteAllText(Path.Combine(programs, "tool.exe"), "x");
+
+        using var session = new RecordingSession(recorder, new InstallationLogStore(logs), "setup.exe", []);
+        InstallationLog? finished = null;
+        session.Finished += log => finished = log;
+        session.Finish();
+
+        Assert.False(finished!.IsEmpty);
+        Assert.False(session.IsStored);
+    }
+
     [Theory]
     [InlineData("msiexec.exe", true)]
     [InlineData("FooSetup", true)]
